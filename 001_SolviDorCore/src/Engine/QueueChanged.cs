@@ -1,0 +1,6 @@
+namespace SolviDor.Core.Engine;
+
+public sealed class QueueChanged : EngineEvent
+{
+    public QueueChanged() { }
+}
