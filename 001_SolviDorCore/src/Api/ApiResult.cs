@@ -26,6 +26,14 @@ public enum ApiOutcome
     Offline,
     Refused,
     ServerError,
+    BadRequest,
+    Forbidden,
+    Disabled,
+    NoPlan = PlanRequired,
+    SubscriptionRequired = PlanRequired,
+    NotAuthenticated = Unauthorized,
+    NeedsSignIn = Unauthorized,
+    Unreachable = Offline,
 }
 
 /// <summary>

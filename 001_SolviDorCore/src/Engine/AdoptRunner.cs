@@ -64,7 +64,7 @@ internal sealed class AdoptRunner
             return AdoptDecision.Nothing;
         }
 
-        if (_ctx.Platform.GetState(local) != PlaceholderState.Local)
+        if (_ctx.Platform.GetState(local) != PlaceholderState.NotPlaceholder)
         {
             _ctx.RemoveAdoptCandidate(vault);
             return AdoptDecision.Nothing;
@@ -157,7 +157,7 @@ internal sealed class AdoptRunner
                     ModifiedUtc = cloud.ModifiedUtc ?? _ctx.Clock.UtcNow,
                     Identity = VaultPathMapper.EncodeIdentity(vault),
                 },
-                handoffContent: true);
+                contentChanged: true);
 
             if (fill.Status == PlatformStatus.Unavailable)
             {
@@ -203,7 +203,7 @@ internal sealed class AdoptRunner
         // file and the copy is uploaded under the new name, create-only.
         _ctx.TryClaim(vaultPath!);
         _writer.Apply(new[] { cloud }, null);
-        _queue.EnqueueUpload(target, vaultPath!, createOnly: true);
+        _queue.EnqueueUpload(target, vaultPath!, forceConvert: true);
 
         _ctx.RemoveAdoptCandidate(vault);
         _ctx.RaiseOnce("adopt-conflict", "Some files in your SolviDor folder differed from your drive. Your copies were kept as separate files.");

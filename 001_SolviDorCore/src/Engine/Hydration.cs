@@ -158,7 +158,7 @@ internal sealed class HydrationRunner
         // complete the request.
         if (ranges.Count == 0)
         {
-            if (!_ctx.Platform.TransferData(request, 0, ReadOnlyMemory<byte>.Empty, finalChunk: true).IsOk)
+            if (!_ctx.Platform.TransferData(request, 0, ReadOnlyMemory<byte>.Empty, final: true).IsOk)
             {
                 Fail(request, name, size, ApiOutcome.Refused, "transfer refused");
                 return;

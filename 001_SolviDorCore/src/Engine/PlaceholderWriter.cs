@@ -101,7 +101,7 @@ internal sealed class PlaceholderWriter
             // is noted as a candidate for adoption.
             if (_ctx.Fs.FileExists(local))
             {
-                if (_ctx.Platform.GetState(local) == PlaceholderState.Empty) _ctx.NoteAdoptCandidate(file.Path);
+                if (_ctx.Platform.GetState(local) == PlaceholderState.NotPlaceholder) _ctx.NoteAdoptCandidate(file.Path);
                 applied++;
                 continue;
             }

@@ -325,7 +325,7 @@ internal sealed class RemoteFollower
             case PlaceholderState.PlaceholderOnline:
             case PlaceholderState.PlaceholderHydratedInSync:
                 // A plain placeholder is ours to update.
-                var result = _ctx.Platform.UpdatePlaceholder(local, ToPlaceholder(cloud), invalidateContent: true);
+                var result = _ctx.Platform.UpdatePlaceholder(local, ToPlaceholder(cloud), contentChanged: true);
                 // The record is updated only when the platform accepted the update.
                 if (result.IsOk) _ctx.Known.SetFile(vault, size, modified);
                 else if (result.Status == PlatformStatus.Unavailable) _ctx.ReportPlatform(result);
@@ -379,7 +379,7 @@ internal sealed class RemoteFollower
         // free for it.
         _writer.Apply(new[] { cloud }, null);           // theirs takes the name
         // The user's copy goes up under its own conflict name, so both versions reach the drive.
-        _queue.EnqueueUpload(keptPath, name!, conflictCopy: true);
+        _queue.EnqueueUpload(keptPath, name!, forceConvert: true);
         _ctx.Publish(new NeedsAttention("A file changed on two computers. Your copy was kept as a separate file."));
     }
 
@@ -441,7 +441,7 @@ internal sealed class RemoteFollower
             var state = _ctx.Platform.GetState(entry.FullPath);
             // A non-placeholder file is deleted only when it is a junk name.
             if (state is PlaceholderState.PlaceholderOnline or PlaceholderState.PlaceholderHydratedInSync
-                || (state == PlaceholderState.Empty && JunkFiles.IsJunkName(name)))
+                || (state == PlaceholderState.NotPlaceholder && JunkFiles.IsJunkName(name)))
             {
                 _ctx.Fs.DeleteFile(entry.FullPath);
             }

@@ -121,7 +121,7 @@ internal static class LocalScan
             // Plain local files are uploaded only when no cloud file matches; existing matches are
             // left for adoption. Length and time are unset because only the cloud entry decides
             // UploadNew here.
-            if (state == PlaceholderState.Local)
+            if (state == PlaceholderState.NotPlaceholder)
             {
                 VaultEntry? cloud = null;
                 if (ctx.Known.TryGet(mapped.Path!, out KnownEntry? known) && !known.IsFolder)
@@ -137,7 +137,7 @@ internal static class LocalScan
 
             // Anything not an in-sync or online placeholder (for example a changed hydrated file)
             // is queued as an update.
-            queue.EnqueueUpload(entry.FullPath, mapped.Path!, createOnly: false);
+            queue.EnqueueUpload(entry.FullPath, mapped.Path!, forceConvert: false);
             queued++;
         }
 

@@ -438,7 +438,7 @@ internal sealed class UploadQueue
         using (stream)
         {
             // An empty file where the drive has a document is not an edit, so it is not sent.
-            if (state == PlaceholderState.Local
+            if (state == PlaceholderState.NotPlaceholder
                 && _ctx.Known.TryGet(vault, out KnownEntry staged)
                 && !staged.IsFolder && staged.Size > 0
                 && (length == 0 || (_ctx.IsAdoptCandidate(vault) && length < staged.Size)))
@@ -476,7 +476,7 @@ internal sealed class UploadQueue
         }
         // A plain local file must first become a placeholder. A file that is already a placeholder
         // only needs its in-sync mark.
-        if (state == PlaceholderState.Local || item.ForceConvert)
+        if (state == PlaceholderState.NotPlaceholder || item.ForceConvert)
         {
             PlatformResult converted = _ctx.Platform.Convert(path, VaultPathMapper.EncodeIdentity(vault));
             if (converted.IsOk)
@@ -621,7 +621,7 @@ internal sealed class UploadQueue
             // rather than being left under a name nothing knows.
             _ctx.ObservedOutcome(result.Outcome);
             PlaceholderState moveState = _ctx.Fs.FileExists(item.LocalPath)
-                ? _ctx.Platform.GetState(item.LocalPath) : PlaceholderState.Unknown;
+                ? _ctx.Platform.GetState(item.LocalPath) : PlaceholderState.NotPlaceholder;
             // An online-only placeholder has no content on disk to upload, so it can only be
             // reported.
             if (_ctx.Fs.FileExists(item.LocalPath) && moveState != PlaceholderState.PlaceholderOnline)
@@ -700,7 +700,7 @@ internal sealed class UploadQueue
         }
         PlaceholderState state = _ctx.Platform.GetState(newLocal);
         // A plain local file carries no placeholder identity to update.
-        if (state == PlaceholderState.Local)
+        if (state == PlaceholderState.NotPlaceholder)
         {
             return;
         }

@@ -71,7 +71,7 @@ public sealed class StorageAdvisorEngine
             // skipped too.
             if (syncRoot.Length > 0 && normW.StartsWith(syncRoot, StringComparison.OrdinalIgnoreCase)) continue;
             var files = _platform.InspectSourcePath(
-                normW, recursive: true, includePermissionDenied: true, includeReparsePoints: true,
+                normW, skipVcs: true, skipConfigs: true, skipEnvKeys: true,
                 out _, out _);
             foreach (var f in files)
             {

@@ -6,7 +6,6 @@ using System.Text.RegularExpressions;
 using System.Security.Cryptography;
 using System.Text.Json;
 using System.IO.Compression;
-using SolviDor.Core.Starkbot;
 
 namespace SolviDor.Core.Studio
 {

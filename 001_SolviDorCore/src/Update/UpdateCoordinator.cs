@@ -189,7 +189,7 @@ public sealed class UpdateCoordinator
                         LastFailure = "check_failed";
                     }
                 }
-                else if (result.Outcome == FeedOutcome.NoOffer)
+                else if (result.Outcome == FeedOutcome.None)
                 {
                     _offer = null;
                     _deferred = false;
@@ -442,7 +442,7 @@ public sealed class UpdateCoordinator
             // runs.
             verified = VerifyOutcome.BadSize;
         }
-        if (verified != VerifyOutcome.Matches)
+        if (verified != VerifyOutcome.Ok)
         {
             TryDelete(file);
             TryDelete(part);

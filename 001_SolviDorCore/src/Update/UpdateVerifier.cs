@@ -83,7 +83,7 @@ public sealed class UpdateVerifier
             ecdsa.ImportFromPem(_publicKeyPem.Trim());
             // Expects a DER-encoded signature. A raw r||s signature would fail here.
             return ecdsa.VerifyData(payload, signature, HashAlgorithmName.SHA256, DSASignatureFormat.Rfc3279DerSequence)
-                ? VerifyOutcome.Matches
+                ? VerifyOutcome.Ok
                 : VerifyOutcome.BadSignature;
         }
         catch (CryptographicException)

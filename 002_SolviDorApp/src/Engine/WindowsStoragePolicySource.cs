@@ -211,7 +211,7 @@ public sealed class WindowsStoragePolicySource : IStoragePolicySource
                 if ((attributes & (FileAttributes)SkipAttributeMask) != 0) continue;
 
                 var state = WindowsCloudFilesPlatform.ReadPlaceholderState(child.FullName, _log);
-                if (state != PlaceholderState.Hydrated) continue;
+                if (state != PlaceholderState.PlaceholderHydratedInSync) continue;
 
                 try
                 {

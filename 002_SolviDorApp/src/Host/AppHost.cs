@@ -11,7 +11,6 @@ using SolviDor.App.Credentials;
 using SolviDor.App.Engine;
 using SolviDor.App.Native;
 using SolviDor.App.Setup;
-using SolviDor.App.SignIn;
 using SolviDor.App.Uninstall;
 using SolviDor.App.Update;
 using SolviDor.Core;
@@ -987,7 +986,7 @@ public sealed class AppHost : IAppMode
     {
         // Only a Different verdict keeps the engine stopped. Unknown, for example from a failed
         // read or network call, still starts it.
-        if (await Task.Run(() => CheckOwnerAsync()) == OwnerVerdict.Different)
+        if (await Task.Run(() => CheckOwnerAsync()) == OwnerVerdict.Other)
         {
             _log!.Warn("host: the folder belongs to another account; the engine is not started");
             await Task.Run(() => _engine!.RefuseStart());

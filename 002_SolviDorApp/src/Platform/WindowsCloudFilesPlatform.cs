@@ -324,7 +324,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             int hr;
             // This check runs before any convert because converting a placeholder is refused; an
             // identity-only update keeps its in-sync state as it is.
-            if (File.Exists(path) && GetState(path) != PlaceholderState.NotAPlaceholder)
+            if (File.Exists(path) && GetState(path) != PlaceholderState.NotPlaceholder)
             {
                 // This update passes only the identity and contentChanged false, so size and time
                 // in the entry are unused.
@@ -458,7 +458,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             // flag rides in the find data, which is the single documented route for it.
             var found = FindFirstFileW(path, out var data);
             // A path that cannot be found, or a lookup that fails, reads as no placeholder.
-            if (found == INVALID_HANDLE_VALUE) return PlaceholderState.NotAPlaceholder;
+            if (found == INVALID_HANDLE_VALUE) return PlaceholderState.NotPlaceholder;
             // The find handle is plain kernel32 - dropping it unclosed is a leak in an
             // Explorer process, so a close that fails says so.
             if (!FindClose(found)) log.Warn("state: the find handle could not be closed");
@@ -467,12 +467,12 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             // platform marks every synced directory a placeholder, and badging or
             // dehydrating one would strip its contents.
             if ((data.dwFileAttributes & (uint)FILE_ATTRIBUTE.DIRECTORY) != 0)
-                return PlaceholderState.NotAPlaceholder;
+                return PlaceholderState.NotPlaceholder;
 
             var state = CfGetPlaceholderStateFromFindData(ref data);
             // An invalid state - the query failed; treat it as nothing known.
             if (state == 0xFFFFFFFFu || (state & (uint)CF_PLACEHOLDER_STATE_VALUE.IS_PLACEHOLDER) == 0)
-                return PlaceholderState.NotAPlaceholder;
+                return PlaceholderState.NotPlaceholder;
 
             // OFFLINE | RECALL_ON_OPEN | RECALL_ON_DATA_ACCESS - the content is not all on disk.
             const uint notOnDisk = 0x00441000u;
@@ -480,19 +480,19 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             // not on disk; this is checked before the in-sync bit.
             if ((data.dwFileAttributes & notOnDisk) != 0
                 || (state & (uint)CF_PLACEHOLDER_STATE_VALUE.PARTIALLY_ON_DISK) != 0)
-                return PlaceholderState.Partial;
+                return PlaceholderState.PlaceholderOnline;
 
             // 0x8 - the placeholder is in sync.
             return (state & 0x8u) != 0
-                ? PlaceholderState.Full
-                : PlaceholderState.Conflicted;
+                ? PlaceholderState.PlaceholderHydratedInSync
+                : PlaceholderState.PlaceholderHydratedModified;
         }
         catch (Exception ex)
         {
             // The read failed - rather say what happened than leave the path to quietly
             // read as never a placeholder.
             log.Warn("state: could not be read (" + ex.GetType().Name + ")");
-            return PlaceholderState.NotAPlaceholder;
+            return PlaceholderState.NotPlaceholder;
         }
     }
 
@@ -509,7 +509,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
         {
             // Only a full placeholder is dehydrated; missing, partial and conflicted paths are all
             // refused with the same HrInvalidRequest.
-            if (ReadPlaceholderState(path, log) != PlaceholderState.Full)
+            if (ReadPlaceholderState(path, log) != PlaceholderState.PlaceholderHydratedInSync)
                 return PlatformResult.Refused(HrInvalidRequest);
             // EXCLUSIVE, WRITE_ACCESS and an oplock - the same shape a convert opens
             // under; DEHYDRATE needs the write so the provider's own reads are allowed.

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using SolviDor.App.Diagnostics;
 using Microsoft.Win32;
 using SolviDor.App.Host;
 using SolviDor.App.Native;

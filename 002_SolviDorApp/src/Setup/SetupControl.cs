@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
-using SolviDor.App.Diagnostics;
 using System.Text;
 using System.Text.Json;
 using SolviDor.App.Host;

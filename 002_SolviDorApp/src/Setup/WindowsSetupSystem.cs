@@ -296,19 +296,19 @@ internal sealed class WindowsSetupSystem : ISetupSystem
     }
     public QuitResult AskRunningAppToQuit(TimeSpan timeout)
     {
-        if (!AppIsRunning()) return QuitResult.AlreadyStopped;
+        if (!AppIsRunning()) return QuitResult.NotRunning;
         // The quit request is only a request; the app counts as stopped once its mutex can no
         // longer be opened.
         SingleInstance.AskRunningInstance(_identity, "quit");
         DateTime deadline = DateTime.UtcNow + timeout;
         while (DateTime.UtcNow < deadline)
         {
-            if (!AppIsRunning()) return QuitResult.Stopped;
+            if (!AppIsRunning()) return QuitResult.Quit;
             Thread.Sleep(200);
         }
         // Checked once more after the deadline, so an app that quits right at timeout counts as
         // stopped.
-        if (!AppIsRunning()) return QuitResult.Stopped;
+        if (!AppIsRunning()) return QuitResult.Quit;
         return QuitResult.StillRunning;
     }
 

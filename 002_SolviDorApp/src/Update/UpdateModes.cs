@@ -21,7 +21,7 @@ internal sealed class CheckUpdateMode : IAppMode
         FeedResult result = feed.CheckAsync("3.8.0", CancellationToken.None).GetAwaiter().GetResult();
         // Only an unreachable feed is a failure; any other non-offer outcome prints "no update"
         // and exits 0.
-        if (result.Outcome == FeedOutcome.Unreachable)
+        if (result.Outcome == FeedOutcome.Failed)
         {
             Console.Out.WriteLine("update check failed");
             return 1;
