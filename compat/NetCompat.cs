@@ -1,6 +1,9 @@
 // .NET 8 members that net48 lacks, added once as C# 14 extension members (../shared/DESIGN.md).
 // Only the members that the code calls; each project compiles this file as its own internal copy.
+using System.Collections.ObjectModel;
+using System.Diagnostics;
 using System.IO.Compression;
+using System.Runtime.InteropServices;
 using System.Net.Sockets;
 using System.Numerics;
 using System.Security.Cryptography;
@@ -16,6 +19,92 @@ namespace System
             {
                 using var sha = SHA256.Create();
                 return sha.ComputeHash(data);
+            }
+        }
+
+        extension(SHA256)
+        {
+            public static byte[] HashData(Stream stream)
+            {
+                using var sha = SHA256.Create();
+                return sha.ComputeHash(stream);
+            }
+        }
+
+        extension(Environment)
+        {
+            /// <summary>The running program's file: under Mono the entry assembly, not mono itself.</summary>
+            public static string? ProcessPath => Reflection.Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry
+                ? entry : Process.GetCurrentProcess().MainModule?.FileName;
+
+            public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
+        }
+
+        extension(nint)
+        {
+            public static nint Zero => IntPtr.Zero;
+        }
+
+        extension(File)
+        {
+            public static void Move(string source, string destination, bool overwrite)
+            {
+                if (overwrite && File.Exists(destination)) File.Delete(destination);
+                File.Move(source, destination);
+            }
+
+            public static Microsoft.Win32.SafeHandles.SafeFileHandle OpenHandle(string path, FileMode mode, FileAccess access, FileShare share) =>
+                new FileStream(path, mode, access, share).SafeFileHandle;
+        }
+
+        extension(FileSystemInfo info)
+        {
+            /// <summary>The target of a symbolic link or junction; null for anything else.</summary>
+            public string? LinkTarget
+            {
+                get
+                {
+                    if (!info.Exists || (info.Attributes & FileAttributes.ReparsePoint) == 0) return null;
+                    if (Path.DirectorySeparatorChar == '\\') return null;
+                    var buffer = new byte[4096];
+                    var length = readlink(info.FullName, buffer, buffer.Length);
+                    return length > 0 ? Encoding.UTF8.GetString(buffer, 0, (int)length) : null;
+                }
+            }
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern long readlink(string path, byte[] buffer, long size);
+
+        extension(ProcessStartInfo info)
+        {
+            /// <summary>Arguments kept as a list; each change rewrites Arguments with Windows quoting.</summary>
+            public Collection<string> ArgumentList => ArgumentLists.GetValue(info, i => new ArgumentCollection(i));
+        }
+
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ProcessStartInfo, ArgumentCollection> ArgumentLists = new();
+
+        private sealed class ArgumentCollection(ProcessStartInfo info) : Collection<string>
+        {
+            protected override void InsertItem(int index, string item) { base.InsertItem(index, item); Update(); }
+            protected override void SetItem(int index, string item) { base.SetItem(index, item); Update(); }
+            protected override void RemoveItem(int index) { base.RemoveItem(index); Update(); }
+            protected override void ClearItems() { base.ClearItems(); Update(); }
+
+            private void Update() => info.Arguments = string.Join(" ", this.Select(Quote));
+
+            private static string Quote(string arg)
+            {
+                if (arg.Length > 0 && arg.IndexOfAny([' ', '\t', '"']) < 0) return arg;
+                var sb = new StringBuilder("\"");
+                int slashes = 0;
+                foreach (var c in arg)
+                {
+                    if (c == '\\') { slashes++; continue; }
+                    sb.Append('\\', c == '"' ? slashes * 2 + 1 : slashes).Append(c);
+                    slashes = 0;
+                }
+                return sb.Append('\\', slashes * 2).Append('"').ToString();
             }
         }
 
@@ -55,6 +144,9 @@ namespace System
 
         extension(string s)
         {
+            public string[] Split(char separator, StringSplitOptions options) => s.Split([separator], options);
+            public string[] Split(char separator, int count, StringSplitOptions options) => s.Split([separator], count, options);
+
             public string Replace(string oldValue, string? newValue, StringComparison comparison)
             {
                 if (comparison == StringComparison.Ordinal) return s.Replace(oldValue, newValue);

@@ -188,7 +188,7 @@ public sealed class EngineHost : IDisposable
         // Credentials are read at the start of every run, so a sign-in between restarts is picked
         // up without rebuilding the host.
         var store = _store.Read();
-        if (!store.IsSuccess)
+        if (store.Outcome != ReadOutcome.Found)
         {
             // No readable credentials: report the missing token and end this run
             // instead of starting an engine that would fail at once.
@@ -209,8 +209,8 @@ public sealed class EngineHost : IDisposable
         var events = new TokenAwareEvents(_machine, _tokens);
 
         var engine = new SyncEngine(platform, new LocalFileSystem(), _api, events, _log,
-            syncRootPath: root,
-            localChanges: source,
+            syncRoot: root,
+            changes: source,
             clock: _clock,
             options: new EngineOptions { StoragePolicy = _storagePolicy, BandwidthPacer = _bandwidthPacer });
 

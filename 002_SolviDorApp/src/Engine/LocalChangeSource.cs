@@ -39,7 +39,7 @@ public sealed class LocalChangeSource : ILocalChangeSource
         watcher.Renamed += (_, e) => Raise(LocalChangeKind.Renamed, e.FullPath, e.OldFullPath);
         // Every watcher error is reported as an overflow with no path, telling the engine to treat
         // individual events as lost.
-        watcher.Error += (_, e) => Raise(LocalChangeKind.BufferOverflow, null, null);
+        watcher.Error += (_, e) => Raise(LocalChangeKind.Overflow, null, null);
         _watcher = watcher;
         watcher.EnableRaisingEvents = true;
     }

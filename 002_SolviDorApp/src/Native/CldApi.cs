@@ -20,7 +20,7 @@ public static class CldApi
     /// The value FindFirstFileW returns on failure. Compare handles against this and never against
     /// zero.
     /// </summary>
-    public static readonly nint INVALID_HANDLE_VALUE = new(-1);
+    public static readonly nint INVALID_HANDLE_VALUE = -1;
 
     /// <summary>
     /// Native callback shape for cldapi notifications (CF_CALLBACK type in the
@@ -319,6 +319,7 @@ public static class CldApi
     /// NTSTATUS codes are negative as int; unchecked keeps the high bit.
     /// </summary>
     public const int STATUS_CLOUD_FILE_UNSUCCESSFUL = unchecked((int)0xC000CF06);
+    public const uint FILE_ATTRIBUTE_DIRECTORY = 0x00000010;
     public const uint FILE_ATTRIBUTE_OFFLINE = 0x00001000;
     public const uint FILE_ATTRIBUTE_REPARSE_POINT = 0x00000400;
     public const uint FILE_ATTRIBUTE_RECALL_ON_OPEN = 0x00040000;

@@ -119,24 +119,24 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             {
                 new CF_CALLBACK_REGISTRATION
                 {
-                    Type = (uint)CF_CALLBACK_TYPE.FETCH_DATA,
+                    Type = (uint)CF_CALLBACK_TYPE_FETCH_DATA,
                     Callback = Marshal.GetFunctionPointerForDelegate(fetch),
                 },
                 new CF_CALLBACK_REGISTRATION
                 {
-                    Type = (uint)CF_CALLBACK_TYPE.CANCEL_FETCH_DATA,
+                    Type = (uint)CF_CALLBACK_TYPE_CANCEL_FETCH_DATA,
                     Callback = Marshal.GetFunctionPointerForDelegate(cancel),
                 },
                 new CF_CALLBACK_REGISTRATION
                 {
-                    Type = (uint)CF_CALLBACK_TYPE.NONE,
+                    Type = (uint)CF_CALLBACK_TYPE_NONE,
                     Callback = IntPtr.Zero,
                 },
             };
 
             var hr = CfConnectSyncRoot(
                 syncRoot, table, IntPtr.Zero,
-                (uint)CF_CONNECT_FLAGS.REQUIRE_FULL_FILE_PATH, out var connectionKey);
+                (uint)CF_CONNECT_FLAG_REQUIRE_FULL_FILE_PATH, out var connectionKey);
             if (hr != 0)
             {
                 _log.Error("connect: refused " + Hr(hr));
@@ -239,7 +239,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
     /// <inheritdoc />
     public PlatformResult UpdatePlaceholder(string path, PlaceholderEntry entry, bool contentChanged) => Guard(() =>
     {
-        var openFlags = CF_OPEN_FILE_FLAGS.EXCLUSIVE | CF_OPEN_FILE_FLAGS.WRITE_ACCESS;
+        var openFlags = CF_OPEN_FILE_FLAG_EXCLUSIVE | CF_OPEN_FILE_FLAG_WRITE_ACCESS;
         var openHr = OpenProtectedWithRetry(path, (uint)openFlags, out var handle);
         if (openHr != 0) return PlatformResult.Failed(openHr);
 
@@ -276,9 +276,9 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
                 length = 1;
                 // Without contentChanged the flags stay zero and no metadata or range is passed,
                 // so only the identity is replaced.
-                flags = (uint)(CF_UPDATE_FLAGS.VERIFY_IN_SYNC
-                             | CF_UPDATE_FLAGS.MARK_IN_SYNC
-                             | CF_UPDATE_FLAGS.DEHYDRATE);
+                flags = (uint)(CF_UPDATE_FLAG_VERIFY_IN_SYNC
+                             | CF_UPDATE_FLAG_MARK_IN_SYNC
+                             | CF_UPDATE_FLAG_DEHYDRATE);
             }
 
             var hr = CfUpdatePlaceholder(
@@ -304,7 +304,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
 
     /// <inheritdoc />
     public PlatformResult ConvertFolder(string path, byte[] identity) =>
-        ConvertWith(path, identity, (uint)CF_CONVERT_FLAGS.MARK_IN_SYNC);
+        ConvertWith(path, identity, (uint)CF_CONVERT_FLAG_MARK_IN_SYNC);
 
     private PlatformResult ConvertWith(string path, byte[] identity, uint flags) => Guard(() =>
     {
@@ -349,14 +349,14 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
                     _log.Info("platform: Convert flags=" + flags + " with an ordinary handle failed " + Hr(hr)
                               + ", trying the exclusive protected handle");
                     hr = ConvertWithProtectedHandle(path, memory, bytes.Length, flags,
-                        (uint)CF_OPEN_FILE_FLAGS.EXCLUSIVE | (uint)CF_OPEN_FILE_FLAGS.WRITE_ACCESS);
+                        (uint)CF_OPEN_FILE_FLAG_EXCLUSIVE | (uint)CF_OPEN_FILE_FLAG_WRITE_ACCESS);
                 }
             }
             else
             {
                 // Not a file - a folder: opened for write access under an oplock.
                 hr = ConvertWithProtectedHandle(path, memory, bytes.Length, flags,
-                    (uint)CF_OPEN_FILE_FLAGS.WRITE_ACCESS);
+                    (uint)CF_OPEN_FILE_FLAG_WRITE_ACCESS);
             }
             _log.Info("platform: Convert flags=" + flags + " " + (hr == 0 ? "ok" : "failed " + Hr(hr)));
             return hr == 0 ? PlatformResult.Success : PlatformResult.Failed(hr);
@@ -428,11 +428,11 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
     {
         // There is no busy retry here, unlike the update and convert paths; a sharing conflict
         // fails at once.
-        var hr = CfOpenFileWithOplock(path, (uint)CF_OPEN_FILE_FLAGS.WRITE_ACCESS, out var handle);
+        var hr = CfOpenFileWithOplock(path, (uint)CF_OPEN_FILE_FLAG_WRITE_ACCESS, out var handle);
         if (hr != 0) return PlatformResult.Failed(hr);
         try
         {
-            var setHr = CfSetInSyncState(handle, (uint)CF_IN_SYNC_STATE.IN_SYNC, 0, IntPtr.Zero);
+            var setHr = CfSetInSyncState(handle, (uint)CF_IN_SYNC_STATE_IN_SYNC, 0, IntPtr.Zero);
             return setHr == 0 ? PlatformResult.Success : PlatformResult.Failed(setHr);
         }
         finally
@@ -466,12 +466,12 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             // Folders read as no placeholder whatever their reparse state (spec §5.6) - the
             // platform marks every synced directory a placeholder, and badging or
             // dehydrating one would strip its contents.
-            if ((data.dwFileAttributes & (uint)FILE_ATTRIBUTE.DIRECTORY) != 0)
+            if ((data.dwFileAttributes & (uint)FILE_ATTRIBUTE_DIRECTORY) != 0)
                 return PlaceholderState.NotPlaceholder;
 
             var state = CfGetPlaceholderStateFromFindData(ref data);
             // An invalid state - the query failed; treat it as nothing known.
-            if (state == 0xFFFFFFFFu || (state & (uint)CF_PLACEHOLDER_STATE_VALUE.IS_PLACEHOLDER) == 0)
+            if (state == 0xFFFFFFFFu || (state & (uint)CF_PLACEHOLDER_STATE_PLACEHOLDER) == 0)
                 return PlaceholderState.NotPlaceholder;
 
             // OFFLINE | RECALL_ON_OPEN | RECALL_ON_DATA_ACCESS - the content is not all on disk.
@@ -479,7 +479,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             // A file counts as partial if the attributes or the placeholder state say any part is
             // not on disk; this is checked before the in-sync bit.
             if ((data.dwFileAttributes & notOnDisk) != 0
-                || (state & (uint)CF_PLACEHOLDER_STATE_VALUE.PARTIALLY_ON_DISK) != 0)
+                || (state & (uint)CF_PLACEHOLDER_STATE_PARTIALLY_ON_DISK) != 0)
                 return PlaceholderState.PlaceholderOnline;
 
             // 0x8 - the placeholder is in sync.
@@ -513,14 +513,14 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
                 return PlatformResult.Refused(HrInvalidRequest);
             // EXCLUSIVE, WRITE_ACCESS and an oplock - the same shape a convert opens
             // under; DEHYDRATE needs the write so the provider's own reads are allowed.
-            var openFlags = (uint)(CF_OPEN_FILE_FLAGS.EXCLUSIVE | CF_OPEN_FILE_FLAGS.WRITE_ACCESS);
+            var openFlags = (uint)(CF_OPEN_FILE_FLAG_EXCLUSIVE | CF_OPEN_FILE_FLAG_WRITE_ACCESS);
             var openHr = CfOpenFileWithOplock(path, openFlags, out var handle);
             if (openHr != 0) return PlatformResult.Failed(openHr);
             try
             {
                 const long toEnd = -1; // the whole file, whatever its length is now
                 var hr = CfDehydratePlaceholder(handle, 0, toEnd,
-                    (uint)CF_DEHYDRATE_FLAGS.BACKGROUND, IntPtr.Zero);
+                    (uint)CF_DEHYDRATE_FLAG_BACKGROUND, IntPtr.Zero);
                 return hr == 0 ? PlatformResult.Success : PlatformResult.Failed(hr);
             }
             finally
