@@ -189,48 +189,103 @@ namespace System
                     return await (await Task.WhenAny(task, cancelled.Task).ConfigureAwait(false)).ConfigureAwait(false);
             }
         }
-
-        extension(ECDsa ecdsa)
-        {
-            /// <summary>Imports a PEM "PUBLIC KEY" (SubjectPublicKeyInfo) of a P-256 key.</summary>
-            public void ImportFromPem(string pem)
-            {
-                var body = string.Concat(pem.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("-----")));
-                var der = Convert.FromBase64String(body);
-                // The uncompressed point 04||X||Y closes the structure for a named-curve key.
-                if (der.Length < 65 || der[der.Length - 65] != 0x04) throw new CryptographicException("Unsupported public key.");
-                ecdsa.ImportParameters(new ECParameters
-                {
-                    Curve = ECCurve.NamedCurves.nistP256,
-                    Q = new ECPoint { X = der.Skip(der.Length - 64).Take(32).ToArray(), Y = der.Skip(der.Length - 32).ToArray() },
-                });
-            }
-
-            public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
-            {
-                if (format == DSASignatureFormat.IeeeP1363FixedFieldConcatenation) return ecdsa.VerifyData(data, signature, hash);
-                // DER: SEQUENCE { INTEGER r, INTEGER s } to the fixed r||s form.
-                int at = 2;
-                if (signature.Length < 8 || signature[0] != 0x30) throw new CryptographicException("Malformed signature.");
-                if ((signature[1] & 0x80) != 0) at += signature[1] & 0x7F;
-                byte[] Next()
-                {
-                    if (signature[at] != 0x02) throw new CryptographicException("Malformed signature.");
-                    int len = signature[at + 1];
-                    var v = signature.Skip(at + 2).Take(len).SkipWhile(b => b == 0).ToArray();
-                    at += 2 + len;
-                    if (v.Length > 32) throw new CryptographicException("Malformed signature.");
-                    return new byte[32 - v.Length].Concat(v).ToArray();
-                }
-                return ecdsa.VerifyData(data, Next().Concat(Next()).ToArray(), hash);
-            }
-        }
     }
 }
 
 namespace System.Security.Cryptography
 {
     internal enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }
+
+    /// <summary>
+    /// ECDSA P-256 signature checking in managed code: Mono has no ECDsa implementation
+    /// (ECDsa.Create throws there), and net48 lacks ImportFromPem and the signature formats.
+    /// Only the members that the code calls; it verifies, it never signs.
+    /// </summary>
+    internal sealed class ECDsa : IDisposable
+    {
+        private static readonly BigInteger P = Hex("FFFFFFFF00000001000000000000000000000000FFFFFFFFFFFFFFFFFFFFFFFF");
+        private static readonly BigInteger N = Hex("FFFFFFFF00000000FFFFFFFFFFFFFFFFBCE6FAADA7179E84F3B9CAC2FC632551");
+        private static readonly BigInteger B = Hex("5AC635D8AA3A93E7B3EBBD55769886BC651D06B0CC53B0F63BCE3C3E27D2604B");
+        private static readonly (BigInteger X, BigInteger Y) G =
+            (Hex("6B17D1F2E12C4247F8BCE6E563A440F277037D812DEB33A0F4A13945D898C296"),
+             Hex("4FE342E2FE1A7F9B8EE7EB4A7C0F9E162BCE33576B315ECECBB6406837BF51F5"));
+        private (BigInteger X, BigInteger Y)? _q;
+
+        public static ECDsa Create() => new();
+
+        /// <summary>Imports a PEM "PUBLIC KEY" (SubjectPublicKeyInfo) of a P-256 key.</summary>
+        public void ImportFromPem(string pem)
+        {
+            var body = string.Concat(pem.Split('\n').Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith("-----")));
+            var der = Convert.FromBase64String(body);
+            // The uncompressed point 04||X||Y closes the structure for a named-curve key.
+            if (der.Length < 65 || der[der.Length - 65] != 0x04) throw new CryptographicException("Unsupported public key.");
+            var q = (Num(der, der.Length - 64, 32), Num(der, der.Length - 32, 32));
+            if (Mod(q.Item2 * q.Item2 - (q.Item1 * q.Item1 * q.Item1 - 3 * q.Item1 + B), P) != 0) throw new CryptographicException("The key is not on the curve.");
+            _q = q;
+        }
+
+        public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
+        {
+            if (_q is null || hash != HashAlgorithmName.SHA256) throw new CryptographicException("No key, or an unsupported hash.");
+            var (r, s) = format == DSASignatureFormat.Rfc3279DerSequence ? FromDer(signature)
+                : signature.Length == 64 ? (Num(signature, 0, 32), Num(signature, 32, 32)) : throw new CryptographicException("Malformed signature.");
+            if (r <= 0 || r >= N || s <= 0 || s >= N) return false;
+            byte[] digest;
+            using (var sha = SHA256.Create()) digest = sha.ComputeHash(data);
+            var w = BigInteger.ModPow(s, N - 2, N);
+            var point = Add(Multiply(G, Mod(Num(digest, 0, 32) * w, N)), Multiply(_q.Value, Mod(r * w, N)));
+            return point is { } x && Mod(x.X, N) == r;
+        }
+
+        public void Dispose() { }
+
+        private static (BigInteger, BigInteger) FromDer(byte[] sig)
+        {
+            // SEQUENCE { INTEGER r, INTEGER s }
+            if (sig.Length < 8 || sig[0] != 0x30 || sig[1] != sig.Length - 2) throw new CryptographicException("Malformed signature.");
+            int at = 2;
+            BigInteger Next()
+            {
+                if (at + 2 > sig.Length || sig[at] != 0x02 || at + 2 + sig[at + 1] > sig.Length) throw new CryptographicException("Malformed signature.");
+                var v = Num(sig, at + 2, sig[at + 1]);
+                at += 2 + sig[at + 1];
+                return v;
+            }
+            return (Next(), Next());
+        }
+
+        private static (BigInteger X, BigInteger Y)? Add((BigInteger X, BigInteger Y)? a, (BigInteger X, BigInteger Y)? b)
+        {
+            if (a is not { } p1) return b;
+            if (b is not { } p2) return a;
+            BigInteger slope;
+            if (p1.X == p2.X)
+            {
+                if (Mod(p1.Y + p2.Y, P) == 0) return null;
+                slope = Mod((3 * p1.X * p1.X - 3) * BigInteger.ModPow(2 * p1.Y, P - 2, P), P);
+            }
+            else slope = Mod((p2.Y - p1.Y) * BigInteger.ModPow(Mod(p2.X - p1.X, P), P - 2, P), P);
+            var x = Mod(slope * slope - p1.X - p2.X, P);
+            return (x, Mod(slope * (p1.X - x) - p1.Y, P));
+        }
+
+        private static (BigInteger X, BigInteger Y)? Multiply((BigInteger X, BigInteger Y) point, BigInteger k)
+        {
+            (BigInteger X, BigInteger Y)? result = null, addend = point;
+            for (; k > 0; k >>= 1)
+            {
+                if (!k.IsEven) result = Add(result, addend);
+                addend = Add(addend, addend);
+            }
+            return result;
+        }
+
+        private static BigInteger Mod(BigInteger v, BigInteger m) => ((v % m) + m) % m;
+        private static BigInteger Num(byte[] b, int offset, int length) =>
+            new(b.Skip(offset).Take(length).Reverse().Concat(new byte[] { 0 }).ToArray());
+        private static BigInteger Hex(string hex) => BigInteger.Parse("0" + hex, System.Globalization.NumberStyles.HexNumber);
+    }
 }
 
 namespace System.Buffers

@@ -658,7 +658,9 @@ public sealed partial class Server : IDisposable
       ["platform"] = "windows", ["latest_version"] = best.Text, ["update_available"] = true,
       ["platform_artifact"] = new JsonObject
       {
-        ["filename"] = fi.Name, ["url"] = BaseUrl + "/download/" + fi.Name, ["size"] = fi.Length, ["sha256"] = sha, ["signature"] = ""
+        ["filename"] = fi.Name, ["url"] = BaseUrl + "/download/" + fi.Name, ["size"] = fi.Length, ["sha256"] = sha,
+        // The release's signature is published beside it as <artifact>.sig; this server holds no key to make one.
+        ["signature"] = File.Exists(fi.FullName + ".sig") ? File.ReadAllText(fi.FullName + ".sig").Trim() : ""
       }
     };
   }
