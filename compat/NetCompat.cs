@@ -40,6 +40,19 @@ namespace System
             public static long TickCount64 => Stopwatch.GetTimestamp() * 1000 / Stopwatch.Frequency;
         }
 
+        extension(Marshal)
+        {
+            public static string? PtrToStringUTF8(IntPtr ptr)
+            {
+                if (ptr == IntPtr.Zero) return null;
+                var length = 0;
+                while (Marshal.ReadByte(ptr, length) != 0) length++;
+                var bytes = new byte[length];
+                Marshal.Copy(ptr, bytes, 0, length);
+                return Encoding.UTF8.GetString(bytes);
+            }
+        }
+
         extension(nint)
         {
             public static nint Zero => IntPtr.Zero;
@@ -145,7 +158,7 @@ namespace System
         extension(string s)
         {
             public string[] Split(char separator, StringSplitOptions options) => s.Split([separator], options);
-            public string[] Split(char separator, int count, StringSplitOptions options) => s.Split([separator], count, options);
+            public string[] Split(char separator, int count, StringSplitOptions options = StringSplitOptions.None) => s.Split([separator], count, options);
 
             public string Replace(string oldValue, string? newValue, StringComparison comparison)
             {

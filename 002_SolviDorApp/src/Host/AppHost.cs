@@ -55,7 +55,7 @@ public sealed class AppHost : IAppMode
     private SignInWindow? _signIn;
     private SignInFlow? _flow;
     private bool _firstRun;
-    private SignInSnapshot _signInSnapshot = new(SignInState.NotSignedIn, null);
+    private SignInSnapshot _signInSnapshot = new(SignInState.Ready, null);
     private GateStatus _gates = new();
 
     private StateSnapshot? _last;
@@ -454,7 +454,7 @@ public sealed class AppHost : IAppMode
         if (window is SignInWindow && !_held.Contains("signin"))
         {
             ((SignInWindow)window).FocusesFirstButton =
-                _signInSnapshot.State == SignInState.NotSignedIn && !_firstRun;
+                _signInSnapshot.State == SignInState.Ready && !_firstRun;
             window.Post("signin", _signInSnapshot.ToJson());
             if (_firstRun)
             {
@@ -1014,7 +1014,7 @@ public sealed class AppHost : IAppMode
         // CheckOwnerAsync runs on a pool thread, so the credential read and the network probe
         // never block the UI.
         var read = _store!.Read();
-        if (read.Outcome != ReadOutcome.Ok)
+        if (read.Outcome != ReadOutcome.Found)
         {
             return OwnerVerdict.Unknown;
         }
@@ -1056,7 +1056,7 @@ public sealed class AppHost : IAppMode
         _firstRun = false;
         // The state is reset before the window opens, so the page never shows the outcome of an
         // earlier flow.
-        _signInSnapshot = new SignInSnapshot(SignInState.NotSignedIn, null);
+        _signInSnapshot = new SignInSnapshot(SignInState.Ready, null);
 
         flow.StateChanged += snapshot => Ui(() => OnSignInState(flow, snapshot));
         EnsureSignInWindow();
@@ -1088,7 +1088,7 @@ public sealed class AppHost : IAppMode
             _ = _signIn.RefreshTitleAsync();
         }
 
-        if (snapshot.State == SignInState.Succeeded)
+        if (snapshot.State == SignInState.Done)
         {
             // _firstRun stays set, so later state updates repost the sheet, until the sign-in
             // window is closed or another sign-in starts.
@@ -1096,7 +1096,7 @@ public sealed class AppHost : IAppMode
             PostFirstRun();
             _ = StartEngineAsync(true);
         }
-        else if (snapshot.State == SignInState.Markerless)
+        else if (snapshot.State == SignInState.NoPlan)
         {
             _ = Task.Run(() => _engine!.SetNoPlan());
         }
@@ -1149,7 +1149,7 @@ public sealed class AppHost : IAppMode
     internal void CopyAddress()
     {
         // There is only an address to copy while a browser is awaited and an address is known.
-        if (_signInSnapshot.State != SignInState.AwaitingBrowser || string.IsNullOrEmpty(_signInSnapshot.Address))
+        if (_signInSnapshot.State != SignInState.BrowserFailed || string.IsNullOrEmpty(_signInSnapshot.Address))
         {
             return;
         }
@@ -1169,7 +1169,7 @@ public sealed class AppHost : IAppMode
         _ = Task.Run(async () =>
         {
             var read = _store!.Read();
-            if (read.Outcome != ReadOutcome.Ok)
+            if (read.Outcome != ReadOutcome.Found)
             {
                 return;
             }
@@ -1538,7 +1538,7 @@ public sealed class AppHost : IAppMode
         {
             if (_signIn is not { IsDisposed: false })
             {
-                _signInSnapshot = new SignInSnapshot(SignInState.NotSignedIn, null);
+                _signInSnapshot = new SignInSnapshot(SignInState.Ready, null);
                 EnsureSignInWindow();
             }
             await WaitFor(() => _signIn?.PageReady == true);
@@ -1615,7 +1615,7 @@ public sealed class AppHost : IAppMode
             // reported as BadSource without reaching the bridge.
             var outcome = parts.Length == 2 && _flyout is not null
                 ? _bridge!.Receive("flyout", _flyout, parts[0], parts[1])
-                : BridgeOutcome.BadSource;
+                : BridgeOutcome.RefusedSource;
             WriteHost("raw", outcome.ToString());
         }
         else if (action == "studio")
@@ -1837,7 +1837,7 @@ public sealed class AppHost : IAppMode
         {
             if (_signIn is not { IsDisposed: false })
             {
-                _signInSnapshot = new SignInSnapshot(SignInState.NotSignedIn, null);
+                _signInSnapshot = new SignInSnapshot(SignInState.Ready, null);
                 EnsureSignInWindow();
             }
 

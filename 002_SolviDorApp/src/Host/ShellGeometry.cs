@@ -26,21 +26,21 @@ internal static class ShellGeometry
         Nullable<NativeRect> anchor = tray?.GetRect(out _);
 
         var barData = new AppBarData { cbSize = Marshal.SizeOf<AppBarData>() };
-        var taskbarFound = Shell32.SHAppBarMessage(Shell32.AbmGetTaskbarPos, ref barData) != IntPtr.Zero;
+        var taskbarFound = Shell32.SHAppBarMessage(Shell32.ABM_GETTASKBARPOS, ref barData) != IntPtr.Zero;
         var autoState = new AppBarData { cbSize = barData.cbSize };
         // Bit 1 of the state answer is the auto-hide flag; the other bits are ignored.
-        var autoHide = (Shell32.SHAppBarMessage(Shell32.AbmGetState, ref autoState) & 1) != 0;
+        var autoHide = (Shell32.SHAppBarMessage(Shell32.ABM_GETSTATE, ref autoState) & 1) != 0;
 
         NativePoint spot;
         if (anchor is { } rect) spot = new NativePoint { X = (rect.Left + rect.Right) / 2, Y = (rect.Top + rect.Bottom) / 2 };
         else if (taskbarFound) spot = new NativePoint { X = (barData.rc.Left + barData.rc.Right) / 2, Y = (barData.rc.Top + barData.rc.Bottom) / 2 };
         else spot = new NativePoint { X = 0, Y = 0 };
 
-        var monitor = Shell32.MonitorFromPoint(spot, Shell32.MonitorDefaultToNearest);
+        var monitor = Shell32.MonitorFromPoint(spot, Shell32.MONITOR_DEFAULTTONEAREST);
         var info = new MonitorInfo { cbSize = Marshal.SizeOf<MonitorInfo>() };
         Shell32.GetMonitorInfo(monitor, ref info);
         uint dpiX = 96, dpiY = 96;
-        Shell32.GetDpiForMonitor(monitor, Shell32.MdtEffectiveDpi, out dpiX, out dpiY);
+        Shell32.GetDpiForMonitor(monitor, Shell32.MDT_EFFECTIVE_DPI, out dpiX, out dpiY);
         // A failed DPI query can leave zero; 96 keeps the scale at 1.0 instead of dividing to
         // zero.
         if (dpiX == 0) dpiX = 96;
@@ -57,8 +57,8 @@ internal static class ShellGeometry
         if (taskbarFound && barData.rc.Right > monitorRect.Left && barData.rc.Left < monitorRect.Right
             && barData.rc.Bottom > monitorRect.Top && barData.rc.Top < monitorRect.Bottom)
         {
-            edge = barData.uEdge == Shell32.AbeLeft ? TaskbarEdge.Left : barData.uEdge == Shell32.AbeTop ? TaskbarEdge.Top
-                : barData.uEdge == Shell32.AbeRight ? TaskbarEdge.Right : TaskbarEdge.Bottom;
+            edge = barData.uEdge == Shell32.ABE_LEFT ? TaskbarEdge.Left : barData.uEdge == Shell32.ABE_TOP ? TaskbarEdge.Top
+                : barData.uEdge == Shell32.ABE_RIGHT ? TaskbarEdge.Right : TaskbarEdge.Bottom;
             taskbar = new PixelRect(barData.rc.Left, barData.rc.Top, barData.rc.Right, barData.rc.Bottom);
         }
         else if (work.Bottom < monitorRect.Bottom) { edge = TaskbarEdge.Bottom; taskbar = new PixelRect(monitorRect.Left, work.Bottom, monitorRect.Right, monitorRect.Bottom); }

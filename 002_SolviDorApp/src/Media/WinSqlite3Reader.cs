@@ -25,7 +25,7 @@ public sealed class WinSqlite3Reader : IDisposable
     /// is required because the marshalled managed array is only pinned for the duration of the
     /// call.
     /// </summary>
-    private static readonly nint SQLITE_TRANSIENT = new(-1);
+    private static readonly nint SQLITE_TRANSIENT = (nint)(-1);
 
     private readonly SqliteDbHandle _db;
     private bool _disposed;

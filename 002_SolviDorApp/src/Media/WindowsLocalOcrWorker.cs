@@ -489,7 +489,7 @@ internal sealed class WindowsLocalOcrWorker
 
     private static async Task<byte[]> ReadFileBytesBoundedAsync(string path, int maxBytes, CancellationToken ct)
     {
-        await using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
+        using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, useAsync: true);
         using var ms = new MemoryStream();
         var buffer = new byte[65536];
         var total = 0;

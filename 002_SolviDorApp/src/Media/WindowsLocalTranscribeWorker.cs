@@ -3,7 +3,6 @@ namespace SolviDor.App.Media;
 using System.Linq;
 using System.Text;
 using SolviDor.Core;
-using SolviDor.Core.Media;
 using SolviDor.Core.Studio;
 
 /// <summary>Processes opted-in folders with Parakeet ASR + optional pyannote speaker diarization.</summary>

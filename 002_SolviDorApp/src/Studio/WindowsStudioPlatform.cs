@@ -687,11 +687,11 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
             Marshal.Copy(materialBytes, 0, blobPtr, materialBytes.Length);
             var cred = new Advapi32.CREDENTIAL
             {
-                Type = Advapi32.CredTypeGeneric,
+                Type = Advapi32.CRED_TYPE_GENERIC,
                 TargetName = ProviderTargetName(providerName),
                 CredentialBlobSize = (uint)materialBytes.Length,
                 CredentialBlob = blobPtr,
-                Persist = Advapi32.PersistLocalMachine,
+                Persist = Advapi32.CRED_PERSIST_LOCAL_MACHINE,
                 UserName = _identity.ProviderName,
             };
             return Advapi32.CredWriteW(ref cred, 0);
@@ -710,13 +710,13 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     public bool ClearByoProviderKey(string providerName)
     {
         if (string.IsNullOrWhiteSpace(providerName)) return false;
-        if (Advapi32.CredDeleteW(ProviderTargetName(providerName), Advapi32.CredTypeGeneric, 0)) return true;
+        if (Advapi32.CredDeleteW(ProviderTargetName(providerName), Advapi32.CRED_TYPE_GENERIC, 0)) return true;
         return Marshal.GetLastWin32Error() == 1168;
     }
 
     private string? ReadByoProviderKey(string providerName)
     {
-        if (!Advapi32.CredReadW(ProviderTargetName(providerName), Advapi32.CredTypeGeneric, 0, out var ptr)) return null;
+        if (!Advapi32.CredReadW(ProviderTargetName(providerName), Advapi32.CRED_TYPE_GENERIC, 0, out var ptr)) return null;
         try
         {
             var cred = (Advapi32.CREDENTIAL)Marshal.PtrToStructure(ptr, typeof(Advapi32.CREDENTIAL))!;
