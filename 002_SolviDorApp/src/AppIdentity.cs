@@ -126,6 +126,13 @@ public sealed class AppIdentity
     /// </summary>
     public string DriveFolderName => DriveFolderNameValue;
 
+    /// <summary>The user's SID; where the runtime cannot tell it (Mono), the user name stands in.</summary>
+    public static string CurrentUserSid()
+    {
+        try { return System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? Environment.UserName; }
+        catch (NotImplementedException) { return Environment.UserName; }
+    }
+
     /// <summary>
     /// The sync root id, ProviderName!SID!Primary, limited to 174
     /// characters.
@@ -201,7 +208,9 @@ public sealed class AppIdentity
     /// Programs folder.
     /// </summary>
     public string StartMenuShortcutPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.Programs),
+        // Mono knows no Programs folder: the roaming profile's Start Menu path stands in.
+        Environment.GetFolderPath(Environment.SpecialFolder.Programs) is { Length: > 0 } programs ? programs
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows", "Start Menu", "Programs"),
         ShortcutFileName);
 
     /// <summary>

@@ -96,7 +96,7 @@ internal sealed class DefaultMode : IAppMode
             var image = Path.GetFullPath(Environment.ProcessPath ?? "");
             // The trailing separator stops "Programs\SolviDor\" from matching an image under
             // "Programs\SolviDor-5m\".
-            var folder = Path.GetFullPath(identity.InstallFolder).TrimEnd('\\', '/') + "\\";
+            var folder = Path.GetFullPath(identity.InstallFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             return image.StartsWith(folder, StringComparison.OrdinalIgnoreCase);
         }
         catch (Exception)

@@ -59,7 +59,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
         try
         {
             Directory.CreateDirectory(syncRoot);
-            var sid = WindowsIdentity.GetCurrent().User!.Value;
+            var sid = AppIdentity.CurrentUserSid();
             var shellId = _identity.SyncRootId(sid);
             var folder = StorageFolder.GetFolderFromPathAsync(syncRoot).AsTask().GetAwaiter().GetResult();
             StorageProviderSyncRootManager.Register(new StorageProviderSyncRootInfo
@@ -177,7 +177,7 @@ public sealed class WindowsCloudFilesPlatform : ICloudFilesPlatform
             if (_connected) return PlatformResult.Refused(HrInvalidRequest);
             // Without a remembered id from Register, the id is rebuilt from the current user's
             // SID, which has to give the same id Register used.
-            id = _shellId ?? _identity.SyncRootId(WindowsIdentity.GetCurrent().User!.Value);
+            id = _shellId ?? _identity.SyncRootId(AppIdentity.CurrentUserSid());
         }
         return Guard(() =>
         {

@@ -39,7 +39,7 @@ internal sealed class WindowsSetupSystem : ISetupSystem
         string fullPath = Full(path);
         // The separator is added to the root so a sibling such as "C:\XY" never counts as under
         // "C:\X".
-        string fullRoot = Full(root) + "\\";
+        string fullRoot = Full(root) + Path.DirectorySeparatorChar;
         // The root itself is refused, and any ".." left after normalising is refused as well.
         return fullPath.StartsWith(fullRoot, StringComparison.OrdinalIgnoreCase)
             && fullPath.Length > fullRoot.Length
@@ -64,7 +64,7 @@ internal sealed class WindowsSetupSystem : ISetupSystem
     {
         // The mutex name includes the user's SID, so setups run by different users on one machine
         // do not block each other.
-        string sid = WindowsIdentity.GetCurrent().User!.Value;
+        string sid = AppIdentity.CurrentUserSid();
         Mutex mutex = new(true, $@"Global\{_identity.ProviderName}-setup-{sid}", out bool created);
         // When the mutex already existed, it is taken only if free right now; a zero wait means a
         // second setup returns null at once.
@@ -323,7 +323,9 @@ internal sealed class WindowsSetupSystem : ISetupSystem
         }
         catch (WaitHandleCannotBeOpenedException)
         {
-            return false;
+            // Where named mutexes do not reach across processes (Mono), the app's pipe answering
+            // is what tells.
+            return SingleInstance.AskPendingChanges(_identity) is not null;
         }
         catch (Exception)
         {

@@ -44,11 +44,11 @@ namespace SolviDor.App.Uninstall
             if (string.IsNullOrEmpty(folder)) return false;
             // The folder must sit directly in TEMP, with the match ignoring case and trailing
             // separators, and its name must start with the prefix.
-            string parent = Path.GetDirectoryName(folder.TrimEnd('\\'));
-            string temp = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\');
+            string parent = Path.GetDirectoryName(folder.TrimEnd('\\', '/'));
+            string temp = Path.GetFullPath(Path.GetTempPath()).TrimEnd('\\', '/');
             return parent != null
-                && string.Equals(Path.GetFullPath(parent).TrimEnd('\\'), temp, StringComparison.OrdinalIgnoreCase)
-                && Path.GetFileName(folder.TrimEnd('\\')).StartsWith(FolderPrefix, StringComparison.Ordinal);
+                && string.Equals(Path.GetFullPath(parent).TrimEnd('\\', '/'), temp, StringComparison.OrdinalIgnoreCase)
+                && Path.GetFileName(folder.TrimEnd('\\', '/')).StartsWith(FolderPrefix, StringComparison.Ordinal);
         }
 
         // Returns the copy's path, or null when none can be made.
@@ -75,9 +75,9 @@ namespace SolviDor.App.Uninstall
         {
             try
             {
-                string self = string.IsNullOrEmpty(tempFolder) ? null : Path.GetFullPath(tempFolder).TrimEnd('\\');
+                string self = string.IsNullOrEmpty(tempFolder) ? null : Path.GetFullPath(tempFolder).TrimEnd('\\', '/');
                 // Only the exact copy this process was started from ever deletes itself.
-                if (self == null || !IsTemporaryFolder(self) || !string.Equals(self, TemporaryFolderOfThisProcess()?.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                if (self == null || !IsTemporaryFolder(self) || !string.Equals(self, TemporaryFolderOfThisProcess()?.TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase))
                     return false;
 
                 string extraction = string.IsNullOrEmpty(extractionFolder) ? null : Path.GetFullPath(extractionFolder).TrimEnd('\\');

@@ -77,7 +77,7 @@ public sealed class UninstallContinueMode : IAppMode
         try
         {
             var full = Path.GetFullPath(path);
-            var root = Path.GetFullPath(identity.InstallFolder).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(identity.InstallFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
 
             // The given path is accepted only inside the install folder and with no "..", and
             // anything else becomes null.

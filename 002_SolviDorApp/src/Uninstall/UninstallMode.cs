@@ -116,11 +116,11 @@ public sealed class UninstallMode : IAppMode
         try
         {
             var self = Path.GetFullPath(Environment.ProcessPath ?? "");
-            var root = Path.GetFullPath(identity.InstallFolder).TrimEnd('\\');
+            var root = Path.GetFullPath(identity.InstallFolder).TrimEnd('\\', '/');
 
             // The trailing separator makes a sibling such as "SolviDorOld" fail the test while the
             // install folder itself passes.
-            if (!self.StartsWith(root + "\\", StringComparison.OrdinalIgnoreCase))
+            if (!self.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 return null;
             }
@@ -128,7 +128,7 @@ public sealed class UninstallMode : IAppMode
             // A path through the "current" junction is given through the folder the junction points at.
             var current = Path.Combine(root, "current");
 
-            if (self.StartsWith(current + "\\", StringComparison.OrdinalIgnoreCase))
+            if (self.StartsWith(current + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
             {
                 var version = Junction.Read(current);
 
