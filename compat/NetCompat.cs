@@ -53,6 +53,53 @@ namespace System
             }
         }
 
+        extension(Directory)
+        {
+            public static FileSystemInfo CreateSymbolicLink(string path, string pathToTarget)
+            {
+                var ok = Path.DirectorySeparatorChar == '/'
+                    ? symlink(pathToTarget, path) == 0
+                    : CreateSymbolicLinkW(path, pathToTarget, 1 | 2);
+                if (!ok) throw new IOException("The link " + path + " could not be made.");
+                return new DirectoryInfo(path);
+            }
+        }
+
+        [DllImport("libc", SetLastError = true)]
+        private static extern int symlink(string target, string path);
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern bool CreateSymbolicLinkW(string link, string target, int flags);
+
+        extension(Path)
+        {
+            public static string GetRelativePath(string relativeTo, string path)
+            {
+                var comparison = Path.DirectorySeparatorChar == '\\' ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal;
+                char[] separators = ['\\', '/'];
+                var from = Path.GetFullPath(relativeTo).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+                var to = Path.GetFullPath(path).Split(separators, StringSplitOptions.RemoveEmptyEntries);
+                var common = 0;
+                while (common < from.Length && common < to.Length && string.Equals(from[common], to[common], comparison)) common++;
+                if (common == 0 && Path.DirectorySeparatorChar == '\\') return Path.GetFullPath(path);
+                var parts = Enumerable.Repeat("..", from.Length - common).Concat(to.Skip(common)).ToArray();
+                return parts.Length == 0 ? "." : string.Join(Path.DirectorySeparatorChar.ToString(), parts);
+            }
+        }
+
+        extension(Process process)
+        {
+            public Task WaitForExitAsync(CancellationToken ct = default)
+            {
+                var exited = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                process.EnableRaisingEvents = true;
+                process.Exited += (_, _) => exited.TrySetResult(true);
+                if (process.HasExited) exited.TrySetResult(true);
+                ct.Register(() => exited.TrySetCanceled(ct));
+                return exited.Task;
+            }
+        }
+
         extension(nint)
         {
             public static nint Zero => IntPtr.Zero;
@@ -153,6 +200,11 @@ namespace System
         {
             public static Encoding Latin1 => Encoding.GetEncoding(28591);
             public string GetString(ReadOnlySpan<byte> bytes) => encoding.GetString(bytes.ToArray());
+        }
+
+        extension(string)
+        {
+            public static string Create(IFormatProvider? provider, FormattableString text) => text.ToString(provider);
         }
 
         extension(string s)

@@ -7,7 +7,7 @@ namespace VaultServer;
 
 public sealed partial class Server
 {
-  sealed class Scan { public string Id = "", Path = ""; public List<JsonObject> Groups = new(); }
+  sealed class Scan { public string Id = "", Path = ""; public int Hashed; public List<JsonObject> Groups = new(); }
   readonly Dictionary<string, Scan> _scans = new();
   string? _lastScan;
 
@@ -134,7 +134,7 @@ public sealed partial class Server
   {
     var scan = new Scan { Id = "scan_" + NewId(9), Path = rel };
     foreach (var bySize in Files(rel).Where(f => f.Info.Length > 0 && !InSystem(f.Rel)).GroupBy(f => f.Info.Length).Where(g => g.Count() > 1))
-    foreach (var byHash in bySize.GroupBy(f => { using var fs = f.Info.OpenRead(); return Sha256Hex(fs); }).Where(g => g.Count() > 1))
+    foreach (var byHash in bySize.GroupBy(f => { scan.Hashed++; using var fs = f.Info.OpenRead(); return Sha256Hex(fs); }).Where(g => g.Count() > 1))
     {
       var paths = byHash.Select(f => f.Rel).OrderBy(p => p.Length).ThenBy(p => p, StringComparer.Ordinal).ToList();
       scan.Groups.Add(new JsonObject
@@ -151,6 +151,7 @@ public sealed partial class Server
   static JsonObject Summary(Scan s, int offset, int limit) => new()
   {
     ["scan_id"] = s.Id, ["path"] = s.Path, ["done"] = true, ["busy"] = false, ["next_offset"] = null, ["total_groups"] = s.Groups.Count,
+    ["to_hash"] = s.Hashed, ["hashed"] = s.Hashed,
     ["groups"] = A(s.Groups.Skip(offset).Take(limit).Select(g => g.DeepClone())),
     ["wasted_bytes"] = s.Groups.Sum(g => L(g, "wasted", 0)), ["duplicate_groups"] = s.Groups.Count,
     ["duplicate_files"] = s.Groups.Sum(g => ((JsonArray)g["files"]!).Count - 1)

@@ -22,6 +22,9 @@ public sealed class DuplicateScanSummary
     public long WastedBytes { get; set; }
     public int DuplicateGroups { get; set; }
     public int DuplicateFiles { get; set; }
+    /// <summary>How many files the scan has to hash, and has hashed so far.</summary>
+    public int ToHash { get; set; }
+    public int Hashed { get; set; }
 }
 
 public sealed class DuplicateGroupItem

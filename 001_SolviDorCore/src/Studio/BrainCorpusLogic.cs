@@ -839,6 +839,19 @@ public static class BrainCorpusLogic
     }
 
     /// <summary>
+    /// The prompt sent to the provider CLI for one run: the agentic prompt, with a note in front
+    /// when the run resumes an earlier provider session. Null when there is nothing to ask.
+    /// </summary>
+    public static string? BuildProviderPrompt(string? agenticPrompt, string? resumeSessionId)
+    {
+        var body = (agenticPrompt ?? "").Trim();
+        if (body.Length == 0) return null;
+        return string.IsNullOrWhiteSpace(resumeSessionId)
+            ? body
+            : "[FOLLOW-UP IN THE SAME RESEARCH CONVERSATION — earlier turns are in this session]\n\n" + body;
+    }
+
+    /// <summary>
     /// Static instructions for the assistant workspace. The tool names listed here must match the
     /// names handled in FriendlyBrainStepTitle.
     /// </summary>

@@ -9,6 +9,9 @@ namespace SolviDor.Core.Studio
 {
     public static class RoutinesCloudsParityLogic
     {
+        /// <summary>Where this PC's display label is sent (PATCH {node_id, display_name}); relative to the API base.</summary>
+        public const string ThisPcNamePath = "v1/nodes/local-workspace";
+
         public static IReadOnlyList<RoutineKindOption> RoutineKinds()
         {
             return new[]

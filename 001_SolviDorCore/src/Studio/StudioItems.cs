@@ -53,6 +53,7 @@ public sealed class AgentWorkspaceEntry
 /// <summary>One step of a brain answer's research, shown under the message.</summary>
 public sealed class BrainResearchStep
 {
+    [JsonPropertyName("id")] public string Id { get; set; } = "";
     [JsonPropertyName("title")] public string Title { get; set; } = "";
     [JsonPropertyName("detail")] public string Detail { get; set; } = "";
     [JsonPropertyName("kind")] public string Kind { get; set; } = "";
@@ -61,6 +62,7 @@ public sealed class BrainResearchStep
     [JsonPropertyName("isFinished")] public bool IsFinished { get; set; }
     [JsonPropertyName("startedAt")] public string? StartedAt { get; set; }
     [JsonPropertyName("endedAt")] public string? EndedAt { get; set; }
+    [JsonPropertyName("durationSeconds")] public double DurationSeconds { get; set; }
 }
 
 /// <summary>One message of a brain conversation, as brain-conversations.json keeps it.</summary>
@@ -128,6 +130,8 @@ public sealed class SecondarySolviDorAccount
     public string Label { get; set; } = "";
     /// <summary>The folder name this account gets under the sync root, unique among the linked ones.</summary>
     public string? ResolvedFolderName { get; set; }
+    /// <summary>When the account was (re)linked, round-trip ("o") UTC.</summary>
+    public string? AddedAt { get; set; }
 }
 
 /// <summary>One indexed passage of a connected local source.</summary>

@@ -176,6 +176,22 @@ public sealed class EngineHost : IDisposable
     public void SetGates(GateStatus gates) => _machine.SetGates(gates);
     public void SetUpdate(UpdateStatus update) => _machine.UpdateInfo(update);
 
+    /// <summary>
+    /// A command from another surface, as an object with a "cmd": vault_create_folder makes the
+    /// folder given by folder_path in the vault. Other commands are ignored.
+    /// </summary>
+    public async Task SendAsync(object message, CancellationToken ct)
+    {
+        using var doc = System.Text.Json.JsonDocument.Parse(System.Text.Json.JsonSerializer.Serialize(message));
+        var root = doc.RootElement;
+        if (!root.TryGetProperty("cmd", out var cmd) || cmd.GetString() != "vault_create_folder") return;
+        var folder = root.TryGetProperty("folder_path", out var f) ? f.GetString()?.Trim('/') : null;
+        if (string.IsNullOrEmpty(folder)) return;
+        // A zero-length keep file is how the vault makes a folder.
+        using var empty = new MemoryStream();
+        await _api.UploadAsync(folder + "/.solvidor_keep", empty, 0, ct).ConfigureAwait(false);
+    }
+
     public void Pause() => _machine.PauseRequested();
     public void Resume() => _machine.ResumeRequested();
 

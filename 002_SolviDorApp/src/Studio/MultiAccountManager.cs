@@ -158,7 +158,7 @@ internal sealed class MultiAccountManager
         var port = 0;
         // Binding port 0 lets the OS pick a free loopback port. The listener is stopped at once so
         // the HttpListener below can bind the same port for the redirect.
-        using (var tempListener = new TcpListener(IPAddress.Loopback, 0))
+        var tempListener = new TcpListener(IPAddress.Loopback, 0); // net48: TcpListener is not IDisposable; Stop() below frees it
         {
             tempListener.Start();
             port = ((IPEndPoint)tempListener.LocalEndpoint).Port;

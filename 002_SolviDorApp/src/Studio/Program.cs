@@ -13,8 +13,6 @@ using Microsoft.Win32;
 using SolviDor.App.Host;
 using SolviDor.Core;
 using SolviDor.Core.Api;
-using SolviDor.Core.Auth;
-using SolviDor.Core.Envelope;
 
 namespace SolviDor.App.Studio;
 
@@ -178,7 +176,7 @@ internal sealed partial class StudioService : IHostService
         {
             this.WriteParityState(w);
         });
-        string jsonStart = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string jsonStart = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("source", "cli");
         });
@@ -485,7 +483,7 @@ internal sealed partial class StudioService : IHostService
         });
         // A blank folder id scans from the root. The scan is limited to 500 items and 4 levels
         // deep.
-        string jsonScan = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string jsonScan = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("folder_id", string.IsNullOrWhiteSpace(folderId) ? "root" : folderId);
             w.WriteNumber("max_items", 500L);
@@ -560,7 +558,7 @@ internal sealed partial class StudioService : IHostService
             return;
         }
 
-        string jsonWrite = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string jsonWrite = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             string itemId = GetStr(payload, "item_id");
             if (!string.IsNullOrEmpty(itemId))
@@ -615,7 +613,7 @@ internal sealed partial class StudioService : IHostService
             return;
         }
 
-        string json = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string json = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("parent_id", GetStr(payload, "parent_id") ?? this._cloudCurrentFolderId);
             w.WriteString("name", name);
@@ -634,7 +632,7 @@ internal sealed partial class StudioService : IHostService
             return;
         }
 
-        string json = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string json = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("item_id", itemId);
             w.WriteString("new_name", newName);
@@ -653,7 +651,7 @@ internal sealed partial class StudioService : IHostService
             return;
         }
 
-        string json = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string json = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("item_id", itemId);
             w.WriteString("destination_folder_id", destId);
@@ -673,7 +671,7 @@ internal sealed partial class StudioService : IHostService
             return;
         }
 
-        string json = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string json = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("item_id", itemId);
             // Deletion is always sent as non-permanent.
@@ -705,7 +703,7 @@ internal sealed partial class StudioService : IHostService
         {
             this.WriteParityState(w);
         });
-        string json = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string json = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("item_id", itemId);
             w.WriteString("target_drive_id", "primary");
@@ -743,7 +741,7 @@ internal sealed partial class StudioService : IHostService
             return;
         }
 
-        string json = this.BuildJsonBody(delegate(Utf8JsonWriter w)
+        string json = BuildJsonBody(delegate(Utf8JsonWriter w)
         {
             w.WriteString("source_drive_id", "primary");
             w.WriteString("source_path", sourcePath);

@@ -18,10 +18,7 @@ using Windows.Storage;
 using SolviDor.App.Host;
 using SolviDor.Core;
 using SolviDor.Core.Api;
-using SolviDor.Core.Cf;
 using SolviDor.Core.Engine;
-using SolviDor.Core.Oauth;
-using SolviDor.Core.Security;
 using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
@@ -100,7 +97,7 @@ internal sealed partial class StudioService : IHostService
                     }
                     // copyMode false makes this a move, unlike absorb_source, which stages a copy.
                     StagePathsAndOpenModal(new[] { dir }, display,
-                        copyMode: false);
+                        isCopy: false);
                 }
                 break;
             }
@@ -307,7 +304,7 @@ internal sealed partial class StudioService : IHostService
                 {
                     StagePathsAndOpenModal(new[] { root },
                         "Imported/" + MultiAccountManager.SanitizeFolderName(label),
-                        copyMode: true);
+                        isCopy: true);
                 }
 
                 break;

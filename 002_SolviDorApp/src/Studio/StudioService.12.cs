@@ -14,17 +14,7 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using SolviDor.App.Host;
-using SolviDor.App.Host.Hyperlocal;
-using SolviDor.Core.Defrag;
-using SolviDor.Core.Half;
-using SolviDor.Core.Identity;
-using SolviDor.Core.Library;
-using SolviDor.Core.Mesh;
-using SolviDor.Core.Models;
-using SolviDor.Core.Satellite;
-using SolviDor.Core.Sovereign;
 using SolviDor.Core.Studio;
-using SolviDor.Core.Vault;
 
 namespace SolviDor.App.Studio;
 
@@ -380,7 +370,7 @@ internal sealed partial class StudioService : IHostService
                 // Every selected file is staged to the destination suggested for the first item,
                 // with "_SORT" as the fallback when it has none.
                 var dest = toMove[0].SuggestedVaultDestination ?? "_SORT";
-                StagePathsAndOpenModal(toMove.Select(x => x.SourcePath).ToList(), dest, createFolder: false);
+                StagePathsAndOpenModal(toMove.Select(x => x.SourcePath).ToList(), dest, isCopy: false);
             }
 
             await RunFullCheckupAsync().ConfigureAwait(false);

@@ -2,16 +2,9 @@ using System.Text.Json;
 using System.Diagnostics;
 using SolviDor.App;
 using SolviDor.App.Host;
-using SolviDor.Core.Saas;
 using SolviDor.Core.Studio;
 using Microsoft.Win32;
 using WinF = System.Windows.Forms;
-using SolviDor.Core.Utilities;
-using ZeroFileOperations = SolviDor.Core.Utilities.FileOperations;
-using ZeroProgressEventArgs = SolviDor.Core.Utilities.ProgressEventArgs;
-using SolviDor.Core.Services;
-using SolviDor.Core.Models;
-using SolviDor.Core.Interfaces;
 
 namespace SolviDor.App.Studio;
 
@@ -576,7 +569,7 @@ internal sealed partial class StudioService : IHostService
         // The helpers after these property names must each write exactly one value, or the writer
         // is left in an invalid state.
         w.WritePropertyName("scanReport");
-        WriteParsedJsonOrNull(w, scanJson);
+        WriteParsedJsonOrNull(w, scanJson, null);
 
         w.WritePropertyName("openDoc");
         WriteSanitizedCloudOpenDoc(w, openDocJson);

@@ -8,7 +8,6 @@ using System.Text;
 using SolviDor.App.Host;
 using SolviDor.App.Native;
 using SolviDor.Core.Api;
-using SolviDor.Core.Services;
 using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;

@@ -11,11 +11,8 @@ using System.Threading.Tasks;
 using System.Windows.Forms;
 using SolviDor.App.Host;
 using SolviDor.Core.Api;
-using SolviDor.Core.Client;
-using SolviDor.Core.Config;
 using SolviDor.Core.State;
 using SolviDor.Core.Studio;
-using SolviDor.App.Onboarding;
 namespace SolviDor.App.Studio;
 
 internal sealed partial class StudioService : IHostService
@@ -206,7 +203,7 @@ internal sealed partial class StudioService : IHostService
         // The pairing code is stored as raw JSON text and written as a parsed value (or null), not
         // as a quoted string.
         w.WritePropertyName("pairingCode");
-        WriteParsedJsonOrNull(w, lastPairingCodeJsonLocal);
+        WriteParsedJsonOrNull(w, lastPairingCodeJsonLocal, null);
         w.WriteStartArray("cloudDrives");
         foreach (var d in cloudDrivesDto)
         {
@@ -722,7 +719,7 @@ internal sealed partial class StudioService : IHostService
 
         // The cloud folder is re-listed on both outcomes, so a new file appears or the error
         // shows.
-        await ListCloudFolderAsync(connId, _cloudCurrentFolderId).ConfigureAwait(false);
+        await ListCloudFolderAsync(connId, _cloudCurrentFolderId, null, -1).ConfigureAwait(false);
     }
 
     private void PickCloudExportFileDialog(string driveId)
@@ -802,7 +799,7 @@ internal sealed partial class StudioService : IHostService
                 _ = RefreshSearchIndexAsync();
                 return true;
             case "workspace_open_vault_item":
-                OpenVaultItemInShell(GetStr(payload, "vault_path"), GetBool(payload, "is_folder"));
+                OpenVaultItemInShell(GetStr(payload, "vault_path"), GetBool(payload, "is_folder", false));
                 return true;
             case "workspace_copy_path":
                 CopyVaultOrLocalPath(GetStr(payload, "vault_path"), GetStr(payload, "local_path"));

@@ -3,7 +3,6 @@ using System.Text.Json;
 using System.Windows.Forms;
 using SolviDor.App.Host;
 using SolviDor.Core.Api;
-using SolviDor.Core.Indexing;
 using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
@@ -425,10 +424,7 @@ internal sealed partial class StudioService : IHostService
                             next.DestinationVaultPath,
                             string.IsNullOrWhiteSpace(next.PreserveFrom) ? null : next.PreserveFrom,
                             next.IsCopy,
-                            next.LeaveShortcut,
-                            conflictApplyToAll: true,
-                            isFullyAutomated: true,
-                            loadQueue: true);
+                            next.LeaveShortcut);
                         // Keeps the queue id as the job id so a later resume can match this job's
                         // checkpoint again.
                         staged.Id = next.QueueId;
@@ -617,7 +613,7 @@ internal sealed partial class StudioService : IHostService
 
         await Task.Run(() =>
         {
-            var staged = _moveEngine.Stage(localPaths, dest, preserveFrom, isCopy, false, conflictApplyToAll: true, isFullyAutomated: true, loadQueue: true);
+            var staged = _moveEngine.Stage(localPaths, dest, preserveFrom, isCopy, false);
             lock (_parityLock)
             {
                 _openStagedPaths = staged.SourcePaths != null

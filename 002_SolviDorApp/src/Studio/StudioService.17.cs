@@ -11,14 +11,13 @@ using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
 
-[HostService]
 internal sealed partial class StudioService : IHostService
 {
     private void OnAiStreamLine(
         int gen,
         AiConversationThread active,
         List<AiConversationThread> threads,
-        AiConversationMessage assistantMsg,
+        AiChatMessage assistantMsg,
         AiStreamTurnState turnState,
         string stdoutLine)
     {

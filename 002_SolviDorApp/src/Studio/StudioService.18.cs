@@ -15,7 +15,6 @@ using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
 
-[HostService]
 internal sealed partial class StudioService : IHostService
 {
     /// <summary>

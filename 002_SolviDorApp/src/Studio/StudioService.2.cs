@@ -13,9 +13,7 @@ using SolviDor.App.Cli;
 using SolviDor.App.Host;
 using SolviDor.App.Native;
 using SolviDor.Core.Api;
-using SolviDor.Core.Ask;
 using SolviDor.Core.Studio;
-using SolviDor.Core.Sync;
 using System.Threading.Tasks;
 
 namespace SolviDor.App.Studio;
@@ -671,7 +669,7 @@ internal sealed partial class StudioService : SolviDor.App.Host.IHostService
                 _ = Task.Run(() => TriggerBrainReindexAsync(payload));
                 return true;
             case "brain_classify_preview":
-                _ = Task.Run(() => ClassifyBrainPreviewAsync());
+                _ = Task.Run(() => ClassifyBrainAsync());
                 return true;
             case "brain_apply_suggestions":
                 _ = Task.Run(() => ApplyBrainSuggestionsAsync(payload));
@@ -729,7 +727,7 @@ internal sealed partial class StudioService : SolviDor.App.Host.IHostService
                 _ = Task.Run(() => RunRunItBackImportAsync());
                 return true;
             case "brain_chat_ask":
-                _ = Task.Run(() => RunBrainChatTurnAsync(payload));
+                _ = Task.Run(() => StartBrainChatV2Async(payload));
                 return true;
             case "brain_chat_stop":
                 StopBrainChatTurn();

@@ -9,8 +9,6 @@ using System.Text.Json;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Win32;
 using SolviDor.App.Host;
-using SolviDor.Core.Bundles;
-using SolviDor.Core.Integrations;
 using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
@@ -266,7 +264,7 @@ internal sealed partial class StudioService : IHostService
                 // The overview and corpus list are refreshed only after a successful reindex, so
                 // the counts in the UI follow the new index.
                 await FetchBrainOverviewAsync().ConfigureAwait(false);
-                await LoadBrainCorporaInternalAsync(includeStarters: false).ConfigureAwait(false);
+                await LoadBrainCorporaAsync(includeStarters: false).ConfigureAwait(false);
             }
             else
             {
@@ -642,7 +640,7 @@ internal sealed partial class StudioService : IHostService
         {
             // Media links load only after the corpora have loaded. The loading flag is cleared in
             // finally, even when a load throws.
-            await LoadBrainCorporaInternalAsync(includeStarters).ConfigureAwait(false);
+            await LoadBrainCorporaAsync(includeStarters).ConfigureAwait(false);
             if (includeMedia)
             {
                 await LoadBrainMediaLinksInternalAsync(null).ConfigureAwait(false);
@@ -705,7 +703,7 @@ internal sealed partial class StudioService : IHostService
         {
             string body = BrainCorpusLogic.BuildCorpusPayloadJson(
                 draft,
-                isUpdate: !string.IsNullOrWhiteSpace(draft.Id));
+                includeId: !string.IsNullOrWhiteSpace(draft.Id));
             var result = await _context.Engine.StudioApi
                 .SendStudioJsonAsync("POST", "v1/brain/corpora", body, _stop.Token)
                 .ConfigureAwait(false);

@@ -2,7 +2,6 @@ using System.Text.Json;
 using SolviDor.App.Host;
 using SolviDor.Core;
 using SolviDor.Core.Api;
-using SolviDor.Core.Models;
 using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
@@ -284,7 +283,7 @@ internal sealed partial class StudioService : IHostService
 
                 // The corpus list is reloaded after the lock is released, so totals shown in the
                 // list reflect the new embeddings.
-                await LoadBrainCorporaInternalAsync(forceDefaults: false).ConfigureAwait(false);
+                await LoadBrainCorporaAsync(includeStarters: false).ConfigureAwait(false);
                 return;
             }
 

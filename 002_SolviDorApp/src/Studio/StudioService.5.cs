@@ -355,7 +355,7 @@ internal sealed partial class StudioService : IHostService
         // before the background turn reads the payload.
         using var doc = JsonDocument.Parse(body);
         var cloned = doc.RootElement.Clone();
-        _ = Task.Run(() => RunBrainChatTurnAsync(cloned));
+        _ = Task.Run(() => StartBrainChatV2Async(cloned));
     }
 
     /// <summary>Sync agent transcript into the brain thread message.</summary>
@@ -389,7 +389,7 @@ internal sealed partial class StudioService : IHostService
             {
                 toolIndex++;
                 var stepTitle = BrainCorpusLogic.FriendlyBrainStepTitle(
-                    block.Title, block.ToolInput);
+                    block.Title, block.ToolInput, null);
                 if (!block.Finished)
                     _brainChatStepLabel = stepTitle;
                 // Previews are capped at 260 characters plus an ellipsis. The full output is still
@@ -544,7 +544,7 @@ internal sealed partial class StudioService : IHostService
         w.WritePropertyName("mediaSuggestions");
         WriteParsedJsonOrNull(w, mediaSuggestionsJson, "suggestions", true);
         w.WritePropertyName("lastEmbedResult");
-        WriteParsedJsonOrNull(w, lastEmbedResultJson);
+        WriteParsedJsonOrNull(w, lastEmbedResultJson, null);
         w.WriteEndObject();
 
         w.WriteStartObject("brainChat");
@@ -706,7 +706,7 @@ internal sealed partial class StudioService : IHostService
             w.WriteString("error", error);
             w.WriteString("corpus_id", corpusId);
             w.WritePropertyName("graph");
-            WriteParsedJsonOrNull(w, graphJson);
+            WriteParsedJsonOrNull(w, graphJson, null);
             w.WriteEndObject();
         });
     }

@@ -17,9 +17,6 @@ namespace SolviDor.App.Studio
 {
     internal sealed partial class StudioService : IHostService
     {
-        private const uint FosForceFileSystem = 0x40;
-        private const uint FosAllowMultiSelect = 0x200;
-        private const uint FosPathMustExist = 0x800;
 
         /// <summary>
         /// Attaches a parsed optimization preview to a chat message and returns a short summary to
@@ -253,7 +250,7 @@ namespace SolviDor.App.Studio
                     // gone. The figure is capped by entry count and time, so a large cache reports
                     // a partial total rather than stalling the batch.
                     long bytes = MeasurePathBytesBounded(full, isFile: File.Exists(full), maxEntries: 15_000, maxMs: 400);
-                    if (RecycleOrDeleteLocalPath(full, quiet: false))
+                    if (RecycleOrDeleteLocalPath(full, permanent: false))
                     {
                         ok++;
                         // A failed measurement reports 0, never a negative number. The clamp keeps

@@ -8,8 +8,6 @@ using System.Net.Http;
 using System.Net.Sockets;
 using SolviDor.App.Host;
 using SolviDor.Core.Api;
-using SolviDor.Core.Settings;
-using SolviDor.Core.Shell;
 using SolviDor.Core.State;
 using SolviDor.Core.Studio;
 
@@ -138,7 +136,8 @@ internal sealed partial class StudioService : IHostService
                     GetStr(payload, "name"),
                     GetStr(payload, "source_path"),
                     GetStr(payload, "destination_vault_path"),
-                    GetStr(payload, "schedule"));
+                    GetStr(payload, "schedule"),
+                    enabled: true);
                 PushFullStudioState();
                 break;
             case "delete_backup":
@@ -174,7 +173,7 @@ internal sealed partial class StudioService : IHostService
             case "brain_load":
                 // Unlike the other async handlers here, several brain commands are called without
                 // discarding a task; they are expected to return without awaiting.
-                LoadBrainOverviewAsync(GetBool(payload, "refresh"));
+                LoadBrainOverviewAsync(GetBool(payload, "refresh", false));
                 break;
             case "brain_demo_plan":
                 _ = SwitchDemoPlanAsync(payload);
@@ -390,7 +389,7 @@ internal sealed partial class StudioService : IHostService
         _ = Task.Run(async () =>
         {
             var req = _moveEngine!.Stage(paths, dest, preserve, isCopy, shortcut);
-            await _moveEngine.ExecuteAsync(req, ct: _stop.Token).ConfigureAwait(false);
+            await _moveEngine.ExecuteAsync(req, externalCt: _stop.Token).ConfigureAwait(false);
             if (isCopy && detonationDays > 0)
             {
                 ArmPostCopyDetonations(req, detonationDays * 24, detonationMode);
@@ -622,7 +621,7 @@ internal sealed partial class StudioService : IHostService
             }
         }
 
-        var choices = DuplicateCoordinator.BuildChoices(_lastDuplicates.Groups, keeps);
+        var choices = WorkspaceParityLogic.BuildChoicesExcludingKeptGroups(_lastDuplicates.Groups, keeps, KeptDuplicateGroups());
         var rm = await _duplicates!.RemoveSelectedAsync(
             _lastDuplicates.ScanId,
             choices,

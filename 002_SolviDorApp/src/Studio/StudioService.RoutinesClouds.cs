@@ -8,7 +8,6 @@ using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
 
-[HostService]
 internal sealed partial class StudioService : IHostService
 {
     /// <summary>
@@ -453,7 +452,7 @@ internal sealed partial class StudioService : IHostService
             else
             {
                 var dest = string.IsNullOrWhiteSpace(r.DestinationSubfolder) ? "_Backups/Windows" : r.DestinationSubfolder;
-                StagePathsAndOpenModal(sources, dest, copyOnly: true);
+                StagePathsAndOpenModal(sources, dest, isCopy: true);
                 _routines.RecordRun(r.Id, "Completed", "Staged copy-only backup to " + dest, 0);
             }
             PushStudioPatch(w => WriteParityState(w));

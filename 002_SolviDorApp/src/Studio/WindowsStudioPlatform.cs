@@ -59,7 +59,9 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     public IReadOnlyList<LocalDriveSnapshot> GetDrives()
     {
         var list = new List<LocalDriveSnapshot>();
-        var systemRoot = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.System)) ?? "C:\\";
+        // Mono reports no System folder (""), which GetPathRoot refuses; C:\ stands in.
+        var systemFolder = Environment.GetFolderPath(Environment.SpecialFolder.System);
+        var systemRoot = Path.GetPathRoot(systemFolder.Length > 0 ? systemFolder : "C:\\") ?? "C:\\";
 
         try
         {
@@ -750,7 +752,15 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     /// Returns 127 when the needed CLI is missing. Otherwise it returns the process exit code after
     /// both output streams have been fully drained.
     /// </summary>
-    public async Task<int> RunAgentTurnAsync(AgentRunOptions options, Action<string>? onStdoutLine, Action<string>? onStderrLine, CancellationToken ct)
+    public Task<int> RunAgentTurnAsync(AgentRunOptions options, Action<string>? onStdoutLine, Action<string>? onStderrLine, CancellationToken ct) =>
+        RunAgentTurnAsync(options, onStdoutLine, onStderrLine, ct, null, null);
+
+    /// <summary>
+    /// The same run with spawn limits (the hosts the agent's web tools may reach; Codex's sandbox
+    /// network) and a callback that receives the started process.
+    /// </summary>
+    internal async Task<int> RunAgentTurnAsync(AgentRunOptions options, Action<string>? onStdoutLine, Action<string>? onStderrLine, CancellationToken ct,
+        CliToolSpawnOptions? spawn, Action<Process>? onSpawn)
     {
         var clis = ProbeAgentClis();
         var isCodex = string.Equals(options.Provider, "codex", StringComparison.OrdinalIgnoreCase);
@@ -819,6 +829,16 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
             WorkingDirectory = workingDir,
         });
         foreach (var arg in args) psi.ArgumentList.Add(arg);
+        if (spawn is not null && isCodex && spawn.PreprovisionNetworkProxy)
+        {
+            psi.ArgumentList.Insert(needsShell ? 3 : 1, "-c");
+            psi.ArgumentList.Insert(needsShell ? 4 : 2, "sandbox_workspace_write.network_access=true");
+        }
+        else if (spawn?.AllowedNetworkDomains is { Count: > 0 } domains && !isCodex)
+        {
+            psi.ArgumentList.Add("--allowedTools");
+            foreach (var d in domains) psi.ArgumentList.Add("WebFetch(domain:" + d + ")");
+        }
 
         if (isCodex)
         {
@@ -835,6 +855,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
 
         using var proc = new Process { StartInfo = psi };
         proc.Start();
+        onSpawn?.Invoke(proc);
         // Closing stdin at once means a CLI that waits for piped input sees end of input instead
         // of hanging.
         try { proc.StandardInput.Close(); } catch { }
