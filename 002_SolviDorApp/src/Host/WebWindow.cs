@@ -47,7 +47,7 @@ internal class WebWindow : Form
 
     protected WindowServices Services => _services;
 
-    protected WebView2 View { get; }
+    protected internal WebView2 View { get; }
 
     /// <summary>True once the page has said "ready"; set by the host through <see cref="MarkReady"/>.</summary>
     public bool PageReady { get; private set; }
