@@ -185,7 +185,7 @@ public sealed partial class Server : IDisposable
     if (p == "/v1/auth/handoff/start" && m == "POST") return HandoffStart(c);
     if (p == "/v1/auth/handoff/exchange" && m == "POST") return HandoffExchange(c);
     if (p == "/auth/google") return HandoffBrowser(c);
-    if (p == "/clouds/oauth") throw new HttpError(501, "not_available", "connecting a cloud provider is not available on this server");
+    if (p == "/clouds/oauth") return CloudConsent(c);
     if (Under("/v1/license/")) throw new HttpError(403, "licence keys are not available");
     Authenticate(c);
     if (Under("/v1/me/") || p == "/api/v1/usage") return Me(c);
@@ -339,7 +339,8 @@ public sealed partial class Server : IDisposable
       case "GET /v1/me/credentials":
         if (!Paid) throw new HttpError(402, "plan_required", "A paid plan is required.");
         var a = (JsonObject)Account(c.Email!).DeepClone();
-        a["endpoint"] = BaseUrl + "/s3";
+        // Storage endpoints are https (the clients check it); none is served here.
+        a["endpoint"] = "https://" + new Uri(BaseUrl).Authority + "/s3";
         return a;
       case "POST /v1/me/tokens/revoke":
         lock (_gate) { Obj("tokens")[c.Token!]!["revoked"] = true; Save(); }
@@ -407,7 +408,7 @@ public sealed partial class Server : IDisposable
 
   // ---------- vault files ----------
 
-  static bool Reserved(string top) => top.Equals(".server", StringComparison.OrdinalIgnoreCase) || top.Equals(".releases", StringComparison.OrdinalIgnoreCase);
+  static bool Reserved(string top) => top.Equals(".server", StringComparison.OrdinalIgnoreCase) || top.Equals(".releases", StringComparison.OrdinalIgnoreCase) || top.Equals(".clouds", StringComparison.OrdinalIgnoreCase);
 
   internal static string Rel(string? p, bool allowRoot = false)
   {

@@ -43,7 +43,7 @@ public sealed partial class Server
       case "POST search/reindex":
         int n = Files().Count(f => TextOf(f.Info) != null);
         lock (_gate) { Obj("brain")["indexed_files"] = n; Obj("brain")["indexed_utc"] = Now; Save(); }
-        return new JsonObject { ["ok"] = true, ["done"] = true, ["indexed_files"] = n };
+        return new JsonObject { ["ok"] = true, ["done"] = true, ["backfill_state"] = "done", ["indexed_files"] = n, ["indexed_passages"] = n };
       case "POST query": return Query(c, null);
     }
     switch (s[0])
@@ -288,21 +288,29 @@ public sealed partial class Server
     for (int i = 0; i < top.Count; i++) md.Append($"- [{i + 1}] `{top[i].Rel}`" + (top[i].Excerpt.Length > 0 ? " — " + top[i].Excerpt : "") + "\n");
     return new JsonObject
     {
-      ["query"] = q, ["markdown"] = md.ToString(),
+      ["query"] = q, ["markdown"] = md.ToString(), ["advisor_rules"] = File.Exists(Full(AdvisorFile)) ? AdvisorRules() : null,
       ["sources"] = A(top.Select((h, i) => new JsonObject { ["path"] = h.Rel, ["citation"] = $"[{i + 1}]", ["excerpt"] = h.Excerpt, ["score"] = h.Score }))
     };
   }
 
+  const string AdvisorFile = "_SYSTEM/advisor-rules.md";
+  JsonObject AdvisorRules() => new() { ["path"] = AdvisorFile, ["text"] = File.Exists(Full(AdvisorFile)) ? File.ReadAllText(Full(AdvisorFile)) : "" };
+
+  /// <summary>The folder rules, [{prefix, bucket, client_id?}].</summary>
+  static JsonArray Rules(JsonObject brain) => brain["folder_rules"] as JsonArray ?? (JsonArray)(brain["folder_rules"] = new JsonArray());
+
+  /// <summary>A bucket for each top folder that has files and no folder rule, from its commonest kind of file.</summary>
   JsonArray Suggestions(JsonObject brain)
   {
     var result = new JsonArray();
-    foreach (var d in TopFolders())
+    var ruled = new HashSet<string>(Rules(brain).Select(r => S(r, "prefix") ?? ""), StringComparer.OrdinalIgnoreCase);
+    foreach (var d in TopFolders().Where(d => !ruled.Contains(d.Rel)))
     {
       var files = Files(d.Rel).ToList();
       if (files.Count == 0) continue;
       var top = files.GroupBy(f => Category(f.Info.Extension)).OrderByDescending(g => g.Count()).First();
-      if (S(brain["folder_rules"], d.Rel) != top.Key)
-        result.Add(new JsonObject { ["folder"] = d.Rel, ["category"] = top.Key, ["file_count"] = files.Count, ["reason"] = $"{top.Count()} of {files.Count} files are {top.Key}" });
+      var bucket = top.Key switch { "code" => "code", "audio" or "video" => "calls", _ => "knowledge" };
+      result.Add(new JsonObject { ["prefix"] = d.Rel, ["bucket"] = bucket, ["file_count"] = files.Count, ["reason"] = $"{top.Count()} of {files.Count} files are {top.Key}" });
     }
     return result;
   }
@@ -354,21 +362,31 @@ public sealed partial class Server
         {
           ["files"] = files.Count, ["folders"] = Walk("").Count(x => x.Info is DirectoryInfo && !InSystem(x.Rel)), ["bytes"] = files.Sum(f => f.Info.Length),
           ["categories"] = Totals(files, x => Category(x.Info.Extension), "category"),
-          ["folder_rules"] = brain["folder_rules"]?.DeepClone() ?? new JsonObject(), ["advisor_rules"] = brain["advisor_rules"]?.DeepClone() ?? new JsonObject(),
+          ["rules"] = new JsonObject { ["folder_rules"] = Rules(brain).DeepClone(), ["advisor_rules"] = AdvisorRules() },
           ["indexed_files"] = L(brain, "indexed_files", 0), ["indexed_utc"] = S(brain, "indexed_utc"), ["corpora"] = corpora.Count, ["media_links"] = links.Count
         };
       case "PUT rules":
-        brain["folder_rules"] = b["folder_rules"]?.DeepClone() ?? new JsonObject();
+        brain["folder_rules"] = b["folder_rules"] is JsonArray fr ? fr.DeepClone() : new JsonArray();
         return Saved(new JsonObject { ["ok"] = true, ["folder_rules"] = brain["folder_rules"]!.DeepClone() });
-      case "GET advisor-rules": return (JsonObject?)brain["advisor_rules"]?.DeepClone() ?? new JsonObject();
-      case "PUT advisor-rules": brain["advisor_rules"] = Clone(b); return Saved(Clone(b));
+      case "GET advisor-rules": return AdvisorRules();
+      case "PUT advisor-rules":
+        Directory.CreateDirectory(Full("_SYSTEM"));
+        bool had = File.Exists(Full(AdvisorFile));
+        File.WriteAllText(Full(AdvisorFile), S(b, "text") ?? "");
+        Emit(had ? "written" : "created", AdvisorFile, new FileInfo(Full(AdvisorFile)).Length, DateTime.UtcNow);
+        return AdvisorRules();
       case "POST classify":
         var sug = b["suggestions"] as JsonArray ?? Suggestions(brain);
         bool apply = True(b, "apply");
         if (apply)
         {
-          var rules = brain["folder_rules"] as JsonObject ?? (JsonObject)(brain["folder_rules"] = new JsonObject());
-          foreach (var x in sug.OfType<JsonObject>()) if (S(x, "folder") is { } f && S(x, "category") is { } cat) rules[f] = cat;
+          var rules = Rules(brain);
+          foreach (var x in sug.OfType<JsonObject>())
+            if (S(x, "prefix") is { } pre && S(x, "bucket") is { } bucket)
+            {
+              foreach (var old in rules.OfType<JsonObject>().Where(r => string.Equals(S(r, "prefix"), pre, StringComparison.OrdinalIgnoreCase)).ToList()) rules.Remove(old);
+              rules.Add(new JsonObject { ["prefix"] = pre, ["bucket"] = bucket });
+            }
           Save();
         }
         return new JsonObject { ["suggestions"] = sug.DeepClone(), ["used_llm"] = false, ["applied"] = apply ? sug.Count : 0 };
@@ -389,18 +407,22 @@ public sealed partial class Server
         corpus["updated_at"] = Now;
         corpora.Add(corpus);
         return Saved(new JsonObject { ["corpus"] = CorpusOut(corpus) });
-      case "GET media-links": return new JsonObject { ["links"] = links.DeepClone() };
+      case "GET media-links": return new JsonObject { ["links"] = links.DeepClone(), ["unlinked_media_count"] = MediaSuggestions().Count };
       case "POST media-links": var link = NewLink(b); links.Add(link); return Saved(new JsonObject { ["link"] = link.DeepClone() });
       case "POST media-links/suggest": return new JsonObject { ["suggestions"] = MediaSuggestions() };
       case "POST media-links/approve":
-        foreach (var x in (b["suggestions"] as JsonArray ?? b["links"] as JsonArray ?? MediaSuggestions()).OfType<JsonObject>().ToList()) links.Add(NewLink(x));
+        foreach (var x in (b["pairs"] as JsonArray ?? b["suggestions"] as JsonArray ?? b["links"] as JsonArray ?? MediaSuggestions()).OfType<JsonObject>().ToList()) links.Add(NewLink(x));
         return Saved(new JsonObject { ["ok"] = true, ["links"] = links.DeepClone() });
     }
     if (s.Length >= 2 && s[1] == "media-links" && c.Method == "DELETE")
     {
+      // By id (in the path, query or body), or by the {media_path, transcript_path} pair in the body.
       var id = s.Length == 3 ? s[2] : c.Arg("id") ?? c.B("id");
-      links.Remove(Find(links, "id", id));
-      return Saved(new JsonObject { ["ok"] = true, ["deleted"] = id });
+      string? pair = id == null ? Rel(c.B("media_path")) + "|" + Rel(c.B("transcript_path")) : null;
+      var gone = links.OfType<JsonObject>().Where(l => id != null ? S(l, "id") == id : S(l, "media_path") + "|" + S(l, "transcript_path") == pair).ToList();
+      if (gone.Count == 0) throw NotFound("no such media link");
+      foreach (var l in gone) links.Remove(l);
+      return Saved(new JsonObject { ["ok"] = true, ["deleted"] = gone.Count });
     }
     if (s.Length >= 3 && s[1] == "corpora")
     {
@@ -412,9 +434,13 @@ public sealed partial class Server
         case "PATCH ": Merge(corpus, b); corpus["updated_at"] = Now; return Saved(new JsonObject { ["corpus"] = CorpusOut(corpus) });
         case "DELETE ": corpora.Remove(corpus); return Saved(new JsonObject { ["ok"] = true, ["deleted"] = s[2] });
         case "POST embed":
-          corpus["embedded_count"] = Scope(corpus["include_paths"]).Count(f => TextOf(f.Info) != null);
+          // Passages are the corpus's text files; each run embeds up to max_passages more of them.
+          long passages = Scope(corpus["include_paths"]).Count(f => TextOf(f.Info) != null), before = True(b, "reset") ? 0 : L(corpus, "embedded_count", 0);
+          long after = Math.Min(Math.Min(passages, 5000), before + Math.Max(1, L(b, "max_passages", 200)));
+          corpus["embedded_count"] = after;
           corpus["embedded_at"] = Now;
-          return Saved(new JsonObject { ["ok"] = true, ["done"] = true, ["corpus"] = CorpusOut(corpus) });
+          return Saved(new JsonObject { ["ok"] = true, ["done"] = after >= passages, ["added_this_run"] = Math.Max(0, after - before), ["embedded_total"] = after,
+            ["pending_passages"] = passages - after, ["capped"] = after < passages && after >= 5000, ["corpus"] = CorpusOut(corpus) });
         case "POST query": return Query(c, corpus["include_paths"]);
         case "GET graph": return Graph(c, corpus["include_paths"]);
       }
@@ -424,16 +450,16 @@ public sealed partial class Server
 
   JsonObject NewLink(JsonObject b)
   {
-    string? media = S(b, "media_path"), doc = S(b, "doc_path") ?? S(b, "target_path");
-    if (media == null || doc == null || Stat(Rel(media)) == null || Stat(Rel(doc)) == null) throw new HttpError(400, "bad_request", "media_path and doc_path must be existing vault paths");
-    return new JsonObject { ["id"] = "link_" + NewId(9), ["media_path"] = Rel(media), ["doc_path"] = Rel(doc), ["status"] = "approved", ["created_utc"] = Now };
+    string? media = S(b, "media_path"), doc = S(b, "transcript_path") ?? S(b, "doc_path");
+    if (media == null || doc == null || Stat(Rel(media)) == null || Stat(Rel(doc)) == null) throw new HttpError(400, "bad_request", "media_path and transcript_path must be existing vault paths");
+    return new JsonObject { ["id"] = "link_" + NewId(9), ["media_path"] = Rel(media), ["transcript_path"] = Rel(doc), ["source"] = S(b, "source") ?? "suggested", ["status"] = "approved", ["created_utc"] = Now };
   }
 
   /// <summary>Pairs each image/audio/video file with the document of the same name (or the only document) in its folder.</summary>
   JsonArray MediaSuggestions()
   {
     var files = Scope(null).ToList();
-    var linked = new HashSet<string>(Arr("media_links").Select(l => S(l, "media_path") + "|" + S(l, "doc_path")));
+    var linked = new HashSet<string>(Arr("media_links").Select(l => S(l, "media_path") + "|" + S(l, "transcript_path")));
     bool IsMedia(FileInfo f) => Category(f.Extension) is "images" or "audio" or "video";
     var result = new JsonArray();
     foreach (var media in files.Where(f => IsMedia(f.Info)))
@@ -442,7 +468,7 @@ public sealed partial class Server
       var same = docs.FirstOrDefault(d => Path.GetFileNameWithoutExtension(d.Info.Name).Equals(Path.GetFileNameWithoutExtension(media.Info.Name), StringComparison.OrdinalIgnoreCase)).Rel;
       var pick = same ?? (docs.Count == 1 ? docs[0].Rel : null);
       if (pick != null && !linked.Contains(media.Rel + "|" + pick))
-        result.Add(new JsonObject { ["media_path"] = media.Rel, ["doc_path"] = pick, ["reason"] = same != null ? "same name" : "only document in the folder", ["confidence"] = same != null ? 0.9m : 0.5m });
+        result.Add(new JsonObject { ["media_path"] = media.Rel, ["transcript_path"] = pick, ["reason"] = same != null ? "same name" : "only document in the folder", ["confidence"] = same != null ? 0.9m : 0.5m });
     }
     return result;
   }
@@ -460,7 +486,7 @@ public sealed partial class Server
     {
       case ("GET", 1, _, _): return new JsonObject { ["brains"] = brains.DeepClone() };
       case ("POST", 1, _, _):
-        var name = S(b, "name");
+        var name = S(b, "name") ?? S(b, "brand_name");
         if (string.IsNullOrWhiteSpace(name)) throw new HttpError(400, "bad_request", "name is required");
         var slug = S(b, "slug") ?? Regex.Replace(name!.ToLowerInvariant(), "[^a-z0-9]+", "-").Trim('-');
         if (brains.OfType<JsonObject>().Any(x => S(x, "slug") == slug)) throw new HttpError(409, "conflict", "a brain with that slug exists");
@@ -472,7 +498,7 @@ public sealed partial class Server
         return Saved(new JsonObject { ["brain"] = brain.DeepClone() });
       case ("PATCH", 2, _, _): Merge(brain!, b); brain!["slug"] = s[1]; return Saved(new JsonObject { ["brain"] = brain.DeepClone() });
       case ("DELETE", 2, _, _): brains.Remove(brain); return Saved(Clone(Ok));
-      case ("POST", 3, "query", _): return Query(c, brain!["include_paths"]);
+      case ("POST", 3, "query", _): return Query(c, brain!["library_paths"] ?? brain["include_paths"]);
       case ("POST", 3, "clients", _):
         var client = new JsonObject { ["id"] = "client_" + NewId(9), ["name"] = S(b, "name") ?? "Client", ["keys"] = new JsonArray(), ["created_utc"] = Now };
         clients!.Add(client);
@@ -489,7 +515,34 @@ public sealed partial class Server
     throw NotFound();
   }
 
-  // ---------- connected clouds: providers listed, no connections ----------
+  // ---------- connected clouds: each connection is a folder under .clouds/<id>; item ids are paths in it ----------
+
+  string CloudRoot(string conn) => Path.Combine(DataFolder, ".clouds", conn);
+
+  JsonObject CloudItem(string root, FileSystemInfo fi)
+  {
+    var id = fi.FullName.Substring(root.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
+    return new JsonObject { ["id"] = id, ["name"] = fi.Name, ["kind"] = fi is DirectoryInfo ? "folder" : "file", ["size_bytes"] = fi is FileInfo f ? f.Length : 0, ["modified_utc"] = Iso(fi.LastWriteTimeUtc), ["mime_type"] = Mime(fi) };
+  }
+
+  IEnumerable<FileSystemInfo> CloudWalk(DirectoryInfo d, int depth = int.MaxValue) =>
+    d.EnumerateFileSystemInfos().Where(x => x.Name != ".trash").OrderBy(x => x.Name, StringComparer.Ordinal)
+      .SelectMany(x => x is DirectoryInfo sub && depth > 1 ? new[] { x }.Concat(CloudWalk(sub, depth - 1)) : new[] { x });
+
+  /// <summary>The browser step of a provider sign-in: the pending start becomes a connection.</summary>
+  JsonNode CloudConsent(Call c)
+  {
+    lock (_gate)
+    {
+      if (Obj("cloud_oauth")[c.Arg("state") ?? ""] is not JsonObject pending) throw NotFound("unknown or expired cloud sign-in");
+      Obj("cloud_oauth").Remove(c.Arg("state")!);
+      var conn = new JsonObject { ["id"] = "conn_" + NewId(9), ["provider"] = S(pending, "provider"), ["external_email"] = S(pending, "email"), ["workspace_name"] = S(pending, "provider"), ["status"] = "active", ["created_utc"] = Now };
+      Arr("cloud_connections").Add(conn);
+      Directory.CreateDirectory(CloudRoot(S(conn, "id")!));
+      Save();
+      return new JsonObject { ["ok"] = true, ["connection"] = conn.DeepClone() };
+    }
+  }
 
   JsonObject Clouds(Call c, string[] s)
   {
@@ -498,11 +551,89 @@ public sealed partial class Server
       case "GET providers":
         return new JsonObject { ["providers"] = A(new[] { "google_drive:Google Drive", "dropbox:Dropbox", "notion:Notion", "onedrive:OneDrive" }
           .Select(p => new JsonObject { ["id"] = p.Split(':')[0], ["name"] = p.Split(':')[1], ["configured"] = true })) };
-      case "GET connections": return new JsonObject { ["connections"] = new JsonArray() };
+      case "GET connections": return new JsonObject { ["connections"] = Arr("cloud_connections").DeepClone() };
     }
     if (c.Method == "POST" && s.Length == 4 && s[2] == "oauth" && s[3] == "start")
-      return new JsonObject { ["auth_url"] = BaseUrl + "/clouds/oauth?provider=" + Uri.EscapeDataString(s[1]), ["provider"] = s[1] };
-    throw NotFound(s.Length >= 3 && s[1] == "connections" ? "no such cloud connection" : "not found");
+    {
+      var state = NewId();
+      lock (_gate) { Obj("cloud_oauth")[state] = new JsonObject { ["provider"] = s[1], ["email"] = c.Email, ["source"] = c.B("source") }; Save(); }
+      return new JsonObject { ["auth_url"] = BaseUrl + "/clouds/oauth?state=" + Uri.EscapeDataString(state), ["provider"] = s[1] };
+    }
+    if (s.Length < 3 || s[1] != "connections") throw NotFound();
+    var conn = Find(Arr("cloud_connections"), "id", s[2]);
+    var root = CloudRoot(s[2]);
+    Directory.CreateDirectory(root);
+    var b = c.Method is "GET" or "DELETE" ? new JsonObject() : c.Body();
+    string At(string? id) => id is null or "" or "root" ? root : Path.Combine(root, Rel(id).Replace('/', Path.DirectorySeparatorChar));
+    FileSystemInfo Item(string? id) { var p = At(id); return File.Exists(p) ? new FileInfo(p) : Directory.Exists(p) ? new DirectoryInfo(p) : throw NotFound("no such cloud item"); }
+    string Free(string dir, string name) { Directory.CreateDirectory(dir); return Path.Combine(dir, Path.GetFileName(name.Replace('\\', '/').TrimEnd('/'))); }
+    JsonObject Done(FileSystemInfo fi) { fi.Refresh(); return new JsonObject { ["ok"] = true, ["item"] = CloudItem(root, fi) }; }
+    int Cap(int d) => int.TryParse(c.Arg("limit"), out var n) && n > 0 ? n : d;
+    switch (c.Method + " " + (s.Length > 3 ? s[3] : ""))
+    {
+      case "DELETE ":
+        lock (_gate) { Arr("cloud_connections").Remove(conn); Save(); }
+        Directory.Delete(root, true);
+        return Clone(Ok);
+      case "GET list":
+        var dir = (DirectoryInfo)Item(c.Arg("folder_id"));
+        return new JsonObject { ["folder_id"] = c.Arg("folder_id") ?? "root", ["items"] = A(CloudWalk(dir, 1).Take(Cap(100)).Select(x => CloudItem(root, x))) };
+      case "GET search":
+        var q = (c.Arg("q") ?? "").ToLowerInvariant();
+        return new JsonObject { ["query"] = q, ["items"] = A(CloudWalk(new DirectoryInfo(root)).Where(x => x.Name.ToLowerInvariant().Contains(q)).Take(Cap(50)).Select(x => CloudItem(root, x))) };
+      case "POST scan":
+        var all = CloudWalk((DirectoryInfo)Item(S(b, "folder_id")), (int)L(b, "max_depth", 4)).Take((int)L(b, "max_items", 500)).ToList();
+        var files = all.OfType<FileInfo>().ToList();
+        return new JsonObject
+        {
+          ["folder_id"] = S(b, "folder_id") ?? "root", ["total_items"] = all.Count, ["folders"] = all.Count - files.Count, ["files"] = files.Count, ["total_bytes"] = files.Sum(f => f.Length),
+          ["largest"] = A(files.OrderByDescending(f => f.Length).Take(10).Select(f => CloudItem(root, f)))
+        };
+      case "GET read":
+        var doc = (FileInfo)Item(c.Arg("item_id"));
+        var text = File.ReadAllText(doc.FullName);
+        return new JsonObject { ["item"] = CloudItem(root, doc), ["content"] = text.Length > 200_000 ? text.Substring(0, 200_000) : text, ["truncated"] = text.Length > 200_000 };
+      case "POST write":
+        var target = S(b, "mode") == "update" ? Item(S(b, "item_id")).FullName : Free(At(S(b, "parent_id")), S(b, "name") ?? "Untitled.md");
+        File.WriteAllText(target, S(b, "content") ?? "");
+        return Done(new FileInfo(target));
+      case "POST folder":
+        return Done(Directory.CreateDirectory(Free(At(S(b, "parent_id")), S(b, "name") ?? throw new HttpError(400, "bad_request", "name is required"))));
+      case "POST rename":
+      case "POST move":
+        var src = Item(S(b, "item_id"));
+        var to = Free(s[3] == "rename" ? Path.GetDirectoryName(src.FullName)! : At(S(b, "destination_folder_id")), s[3] == "rename" ? S(b, "new_name") ?? "" : src.Name);
+        if (File.Exists(to) || Directory.Exists(to)) throw new HttpError(409, "conflict", "an item has that name");
+        if (src is FileInfo sf) { if (True(b, "copy_and_archive")) sf.CopyTo(to); else sf.MoveTo(to); return Done(new FileInfo(to)); }
+        ((DirectoryInfo)src).MoveTo(to);
+        return Done(new DirectoryInfo(to));
+      case "POST delete":
+        var gone = Item(S(b, "item_id"));
+        if (True(b, "permanent")) { if (gone is DirectoryInfo gd) gd.Delete(true); else gone.Delete(); }
+        else { var bin = Free(Path.Combine(root, ".trash"), NewId(6) + "-" + gone.Name); if (gone is FileInfo gf) gf.MoveTo(bin); else ((DirectoryInfo)gone).MoveTo(bin); }
+        return new JsonObject { ["ok"] = true, ["deleted"] = S(b, "item_id"), ["permanent"] = True(b, "permanent") };
+      case "POST import":
+        Writable();
+        var from = Item(S(b, "item_id"));
+        var dest = Rel(S(b, "target_path"), allowRoot: true);
+        var imported = new JsonArray();
+        foreach (var f in from is FileInfo one ? new[] { one } : CloudWalk((DirectoryInfo)from).OfType<FileInfo>())
+        {
+          var rel = (dest.Length == 0 ? "" : dest + "/") + (from is FileInfo ? f.Name : from.Name + "/" + f.FullName.Substring(from.FullName.Length + 1).Replace(Path.DirectorySeparatorChar, '/'));
+          Directory.CreateDirectory(Path.GetDirectoryName(Full(rel))!);
+          bool existed = File.Exists(Full(rel));
+          f.CopyTo(Full(rel), true);
+          Emit(existed ? "written" : "created", rel, f.Length, DateTime.UtcNow);
+          imported.Add(JsonValue.Create(rel));
+        }
+        return new JsonObject { ["ok"] = true, ["imported"] = imported };
+      case "POST export":
+        var vf = Stat(Rel(S(b, "source_path"))) as FileInfo ?? throw NotFound("no such vault file");
+        var copy = Free(At(S(b, "parent_id")), S(b, "name") ?? vf.Name);
+        vf.CopyTo(copy, true);
+        return Done(new FileInfo(copy));
+    }
+    throw NotFound();
   }
 
   // ---------- MCP: JSON-RPC 2.0 over HTTP ----------

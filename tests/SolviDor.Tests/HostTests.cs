@@ -94,7 +94,7 @@ public class HostTests
                 "--api-base", server.BaseUrl, "--control-file", _control, "--state-out", _state })
                 info.ArgumentList.Add(a);
             foreach (var a in extra) info.ArgumentList.Add(a);
-            info.EnvironmentVariables["LD_LIBRARY_PATH"] = folder;
+            ProgramRun.SetStartEnvironment(info);
             _process = Process.Start(info)!;
         }
 

@@ -49,16 +49,36 @@ public sealed class ProgramRun : IDisposable
             RedirectStandardOutput = true,
             RedirectStandardError = true,
         };
-        info.ArgumentList.Add(Path.Combine(folder, "SolviDor.exe"));
-        foreach (var a in args) info.ArgumentList.Add(a);
-        info.EnvironmentVariables["LD_LIBRARY_PATH"] = folder;
-        using var process = System.Diagnostics.Process.Start(info)!;
-        var output = process.StandardOutput.ReadToEndAsync();
-        var error = process.StandardError.ReadToEndAsync();
+        // A first argument naming an .exe runs that copy; otherwise the built one.
+        var exe = args.Length > 0 && args[0].EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? args[0] : Path.Combine(folder, "SolviDor.exe");
+        info.ArgumentList.Add(exe);
+        foreach (var a in args.SkipWhile(a => a == exe)) info.ArgumentList.Add(a);
+        SetStartEnvironment(info);
+        using var process = new System.Diagnostics.Process { StartInfo = info };
+        var (output, error) = (new StringBuilder(), new StringBuilder());
+        var ended = new CountdownEvent(2);
+        process.OutputDataReceived += (_, e) => { if (e.Data is null) ended.Signal(); else lock (output) output.AppendLine(e.Data); };
+        process.ErrorDataReceived += (_, e) => { if (e.Data is null) ended.Signal(); else lock (error) error.AppendLine(e.Data); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
         process.StandardInput.Write(stdin ?? "");
         process.StandardInput.Close();
         Assert.True(process.WaitForExit(60_000), "the program did not end");
-        return (process.ExitCode, output.Result, error.Result);
+        // The end of its output is waited for only a while: an app that setup starts keeps it open.
+        ended.Wait(5_000);
+        lock (output) lock (error) return (process.ExitCode, output.ToString(), error.ToString());
+    }
+
+    /// <summary>What the README's start command sets: the native stand-ins, Mono's map to them, the stand-in host programs.</summary>
+    public static void SetStartEnvironment(System.Diagnostics.ProcessStartInfo info)
+    {
+        var folder = AppDomain.CurrentDomain.BaseDirectory;
+        var root = folder;
+        while (!File.Exists(Path.Combine(root, "SolviDor.sln"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+        info.EnvironmentVariables["LD_LIBRARY_PATH"] = folder;
+        info.EnvironmentVariables["MONO_CONFIG"] = Path.Combine(folder, "mono.config");
+        info.EnvironmentVariables["PATH"] = Path.Combine(root, "stubs", "bin") + ":" + System.Environment.GetEnvironmentVariable("PATH");
     }
 
     /// <summary>Stores a device token the way the signed-in app does.</summary>

@@ -24,11 +24,21 @@ internal sealed class StudioHarness : IDisposable
     private readonly Thread _uiThread;
     private StudioWindow? _window;
 
+    /// <summary>The host programs' stand-ins (stubs/bin) go first on PATH, as the start command puts them.</summary>
+    static StudioHarness()
+    {
+        var bin = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/bin"));
+        var path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        if (!path.Split(Path.PathSeparator).Contains(bin)) Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
+    }
+
     public StudioHarness(bool paid = true)
     {
         if (paid) Server.SetPlan();
         Run.SignIn(Server.NewToken());
-        Engine = new EngineHost(Run.Identity, new CredentialStore(Run.Identity), null, NullLog.Instance);
+        // The test identity pointed at the stand-in server, as --api-base points it.
+        var identity = Run.Identity.WithApiBase(Server.BaseUrl);
+        Engine = new EngineHost(identity, new CredentialStore(identity), null, NullLog.Instance);
         Control? ui = null;
         using var ready = new ManualResetEventSlim();
         _uiThread = new Thread(() =>
@@ -44,7 +54,7 @@ internal sealed class StudioHarness : IDisposable
         _ui = ui!;
         var context = new HostServiceContext
         {
-            Identity = Run.Identity,
+            Identity = identity,
             Engine = Engine,
             Services = new WindowServices { Identity = Run.Identity, UiFolder = UiFiles.Extract(Run.Identity) },
             Ui = _ui,

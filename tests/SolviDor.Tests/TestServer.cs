@@ -10,11 +10,21 @@ public sealed class TestServer : IDisposable
     public readonly VaultServer.Server Server;
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "zd-test-" + Guid.NewGuid().ToString("N"));
     private static readonly HttpClient Http = new();
+    private static int _nextPort = 20000 + new Random().Next(20000);
 
     public TestServer()
     {
         Directory.CreateDirectory(Folder);
-        Server = VaultServer.Server.Start(Folder);
+        // A port of its own in each run: a pooled connection to an earlier server on a reused port would be dead.
+        for (var tries = 0; ; tries++)
+        {
+            try
+            {
+                Server = VaultServer.Server.Start(Folder, Interlocked.Increment(ref _nextPort));
+                break;
+            }
+            catch (Exception) when (tries < 50) { }
+        }
     }
 
     public string BaseUrl => Server.BaseUrl;

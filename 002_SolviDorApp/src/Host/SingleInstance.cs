@@ -89,33 +89,47 @@ internal sealed class SingleInstance : IDisposable
     private void Serve(Action<string> onCommand, Func<int> pending)
     {
         var failures = 0;
-        while (!_stopped)
+        NamedPipeServerStream? server = null;
+        try
         {
-            string? command = null;
-            try
+            while (!_stopped)
             {
-                using var server = new NamedPipeServerStream(_identity.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None);
-                server.WaitForConnection();
-                if (_stopped) break;
-                command = ReadLine(server);
-                int count;
-                try { count = pending(); } catch (Exception) { count = 0; }
-                var answer = Encoding.UTF8.GetBytes(count + "\n");
-                server.Write(answer, 0, answer.Length);
-                server.Flush();
-                failures = 0;
-            }
-            catch (Exception)
-            {
-                // A broken client is skipped; a pipe that cannot be made is tried again a few times.
-                if (++failures > 20) return;
-                Thread.Sleep(200);
-            }
+                string? command = null;
+                try
+                {
+                    // One server for the app's whole life, disconnected after each client: where a
+                    // pipe is a socket file (Mono), a server made anew each time would leave moments
+                    // with no pipe, in which the app looks gone.
+                    server ??= new NamedPipeServerStream(_identity.PipeName, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.None);
+                    server.WaitForConnection();
+                    if (_stopped) break;
+                    command = ReadLine(server);
+                    int count;
+                    try { count = pending(); } catch (Exception) { count = 0; }
+                    var answer = Encoding.UTF8.GetBytes(count + "\n");
+                    server.Write(answer, 0, answer.Length);
+                    server.Flush();
+                    server.Disconnect();
+                    failures = 0;
+                }
+                catch (Exception)
+                {
+                    // A broken client is skipped; a pipe that cannot be made is tried again a few times.
+                    server?.Dispose();
+                    server = null;
+                    if (++failures > 20) return;
+                    Thread.Sleep(200);
+                }
 
-            if (!string.IsNullOrEmpty(command) && command != PendingCommand && !_stopped)
-            {
-                try { onCommand(command!); } catch (Exception) { }
+                if (!string.IsNullOrEmpty(command) && command != PendingCommand && !_stopped)
+                {
+                    try { onCommand(command!); } catch (Exception) { }
+                }
             }
+        }
+        finally
+        {
+            server?.Dispose();
         }
     }
 
@@ -163,6 +177,8 @@ internal sealed class SingleInstance : IDisposable
         _stopped = true;
         // A waiting server is woken by one last connection of its own.
         if (_listener is { IsAlive: true }) _ = Send(_identity, PendingCommand, 200);
+        // The pipe is gone before this returns, so a launch that finds no pipe never races its removal.
+        _listener?.Join(2000);
         Release(_mutex);
     }
 }

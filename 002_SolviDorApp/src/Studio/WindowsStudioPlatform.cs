@@ -43,6 +43,11 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
         _machineId = LoadOrCreateMachineId();
     }
 
+    // The Core speaks Windows paths ("C:\a\b"). Where '\' is no separator (Mono elsewhere) they map
+    // onto the local file system by their separators, and paths handed back take the Windows form.
+    private static string Local(string path) => Path.DirectorySeparatorChar == '\\' ? path : path.Replace('\\', '/');
+    private static string Win(string path) => Path.DirectorySeparatorChar == '\\' ? path : path.Replace('/', '\\');
+
     public string SyncRootPath => _identity.SyncRootFolder;
     public string MachineName => Environment.MachineName;
     public string MachineId => _machineId;
@@ -162,34 +167,34 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
         if (string.IsNullOrWhiteSpace(sourcePath)) return results;
 
         string fullSource;
-        try { fullSource = Path.GetFullPath(sourcePath); }
+        try { fullSource = Win(Path.GetFullPath(Local(sourcePath))); }
         catch { return results; }
 
         // Paths inside the sync root are already in cloud storage. The root itself or anything
         // beneath it counts as one skipped stub and yields no candidates. The trailing separator
         // stops a sibling such as "SyncRootX" from matching as a prefix.
-        var syncRoot = SyncRootPath.TrimEnd('\\') + "\\";
-        if (string.Equals(fullSource.TrimEnd('\\'), SyncRootPath.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
+        var syncRoot = Win(SyncRootPath).TrimEnd('\\') + "\\";
+        if (string.Equals(fullSource.TrimEnd('\\'), Win(SyncRootPath).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase) ||
             fullSource.StartsWith(syncRoot, StringComparison.OrdinalIgnoreCase))
         {
             skippedStubs++;
             return results;
         }
 
-        if (File.Exists(fullSource))
+        if (File.Exists(Local(fullSource)))
         {
             // For a single-file source, RootPath is the file path itself, the same value the
             // directory walk would pass for its root.
-            TryCollectFileInfo(new FileInfo(fullSource), fullSource, skipConfigs, skipEnvKeys, results, ref skippedStubs);
+            TryCollectFileInfo(new FileInfo(Local(fullSource)), fullSource, skipConfigs, skipEnvKeys, results, ref skippedStubs);
             return results;
         }
 
-        if (!Directory.Exists(fullSource)) return results;
+        if (!Directory.Exists(Local(fullSource))) return results;
         sourceIsDirectory = true;
 
-        var syncRootNorm = SyncRootPath.TrimEnd('\\');
+        var syncRootNorm = Win(SyncRootPath).TrimEnd('\\');
         var stack = new Stack<DirectoryInfo>();
-        stack.Push(new DirectoryInfo(fullSource));
+        stack.Push(new DirectoryInfo(Local(fullSource)));
 
         // The walk uses an explicit stack instead of recursion, so deep trees cannot overflow the
         // call stack. An access or IO error on one directory skips only that directory.
@@ -209,7 +214,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
                     if (skipVcs && VcsAndBuildNames.Contains(nm)) continue;
                     // Skips the sync root even when it sits below the scanned folder, so synced
                     // content is never offered back as a candidate.
-                    if (string.Equals(sub.FullName.TrimEnd('\\'), syncRootNorm, StringComparison.OrdinalIgnoreCase)) continue;
+                    if (string.Equals(Win(sub.FullName).TrimEnd('\\'), syncRootNorm, StringComparison.OrdinalIgnoreCase)) continue;
                     stack.Push(sub);
                 }
 
@@ -272,7 +277,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
 
             list.Add(new LocalCandidateFile
             {
-                FullPath = info.FullName,
+                FullPath = Win(info.FullName),
                 RootPath = rootPath,
                 SizeBytes = info.Length,
                 ModifiedUtc = info.LastWriteTimeUtc,
@@ -292,7 +297,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     /// writing.
     /// </summary>
     public Stream OpenLocalRead(string fullPath)
-        => new FileStream(fullPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan);
+        => new FileStream(Local(fullPath), FileMode.Open, FileAccess.Read, FileShare.ReadWrite, 65536, FileOptions.SequentialScan);
 
     /// <summary>
     /// Deletes only when the file still looks like the copy that was verified: it must exist, must
@@ -301,6 +306,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     /// </summary>
     public bool DeleteVerifiedLocalFile(string fullPath, long verifiedSize)
     {
+        fullPath = Local(fullPath);
         try
         {
             if (!File.Exists(fullPath)) return false;
@@ -329,6 +335,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     /// </summary>
     public bool TryDeleteEmptyOrJunkFolder(string folderPath)
     {
+        folderPath = Local(folderPath);
         try
         {
             if (!Directory.Exists(folderPath)) return false;
@@ -366,6 +373,7 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
     /// </summary>
     public bool CreateShortcut(string shortcutFilePath, string targetPath)
     {
+        (shortcutFilePath, targetPath) = (Local(shortcutFilePath), Local(targetPath));
         var created = false;
         var thread = new Thread(() =>
         {
