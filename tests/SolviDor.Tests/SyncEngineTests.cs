@@ -80,7 +80,7 @@ public class SyncEngineTests
             var clock = new SystemClock();
             // As EngineHost.RunOnceAsync: the state machine hears the events and drives pause/resume.
             rig.Machine = new EngineStateMachine(clock, NullLog.Instance, rig.Root, "3.8.0");
-            rig.Engine = new SyncEngine(rig.Platform, new DiskFileSystem(), rig._api, rig.Machine, NullLog.Instance,
+            rig.Engine = new SyncEngine(rig.Platform, new SolviDor.App.Engine.LocalFileSystem(), rig._api, rig.Machine, NullLog.Instance,
                 rig.Root, rig.Changes, clock, new EngineOptions());
             rig.Machine.AttachControl(rig.Engine);
             Assert.True(await rig.Engine.StartAsync(rig._cts.Token), "first listing");
@@ -156,22 +156,5 @@ public class SyncEngineTests
         public void Start(Action<LocalChange> sink) => _sink = sink;
         public void Stop() => _sink = null;
         public void Raise(LocalChangeKind kind, string path) => _sink?.Invoke(new LocalChange { Kind = kind, Path = path });
-    }
-
-    /// <summary>The App's LocalFileSystem re-expressed (Core has no ILocalFileSystem of its own).</summary>
-    private sealed class DiskFileSystem : ILocalFileSystem
-    {
-        public bool FileExists(string path) => File.Exists(path);
-        public bool DirectoryExists(string path) => Directory.Exists(path);
-        public void CreateDirectory(string path) => Directory.CreateDirectory(path);
-        public Stream OpenRead(string path) => new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        public long GetLength(string path) => new FileInfo(path).Length;
-        public DateTime GetLastWriteUtc(string path) => File.GetLastWriteTimeUtc(path);
-        public void MoveFile(string from, string to) => File.Move(from, to);
-        public void DeleteFile(string path) => File.Delete(path);
-        public void DeleteEmptyDirectory(string path) => Directory.Delete(path, false);
-        public IReadOnlyList<LocalEntry> EnumerateTree(string directory) =>
-            new DirectoryInfo(directory).EnumerateFileSystemInfos("*", SearchOption.AllDirectories)
-                .Select(i => new LocalEntry { FullPath = i.FullName, IsDirectory = (i.Attributes & FileAttributes.Directory) != 0 }).ToList();
     }
 }

@@ -45,7 +45,7 @@ internal static class NativeDialogs
             DefaultButton = download,
         };
         if (onShown is not null) page.Created += (_, _) => onShown(() => close.PerformClick());
-        if (Show(page) == download && Switches.Value(Environment.GetCommandLineArgs(), "--test-prefix") is null)
+        if (SolviDor.App.Setup.SetupDialog.ShowInFront(page) == download && Switches.Value(Environment.GetCommandLineArgs(), "--test-prefix") is null)
         {
             try
             {
@@ -72,22 +72,6 @@ internal static class NativeDialogs
             Buttons = { quit, stay },
             DefaultButton = stay,
         };
-        return Show(page) == quit;
-    }
-
-    private static TaskDialogButton Show(TaskDialogPage page)
-    {
-        using Form owner = new()
-        {
-            ShowInTaskbar = false,
-            FormBorderStyle = FormBorderStyle.None,
-            StartPosition = FormStartPosition.CenterScreen,
-            Size = new Size(1, 1),
-            Opacity = 0d,
-            TopMost = true,
-        };
-        owner.Show();
-        Shell32.ForceForeground(owner.Handle);
-        return TaskDialog.ShowDialog(owner, page, TaskDialogStartupLocation.CenterOwner);
+        return SolviDor.App.Setup.SetupDialog.ShowInFront(page) == quit;
     }
 }

@@ -33,6 +33,13 @@ internal static class SetupDialog
         if (onShown != null)
             page.Created += (_, _) => onShown(() => close.PerformClick());
 
+        if (ShowInFront(page) == download)
+            session.OpenRuntimeDownloadPage();
+    }
+
+    /// <summary>Shows a task dialog in front of other windows and returns the button pressed.</summary>
+    internal static TaskDialogButton ShowInFront(TaskDialogPage page)
+    {
         // an invisible topmost owner brings the dialog to the foreground.
         using Form owner = new()
         {
@@ -47,7 +54,6 @@ internal static class SetupDialog
         // front of other windows.
         owner.Show();
         Shell32.ForceForeground(owner.Handle);
-        if (TaskDialog.ShowDialog(owner, page, TaskDialogStartupLocation.CenterOwner) == download)
-            session.OpenRuntimeDownloadPage();
+        return TaskDialog.ShowDialog(owner, page, TaskDialogStartupLocation.CenterOwner);
     }
 }
