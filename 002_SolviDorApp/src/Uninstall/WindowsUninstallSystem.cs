@@ -39,31 +39,8 @@ internal sealed class WindowsUninstallSystem : IUninstallSystem
 
     public int? QueryRunningPending() => SingleInstance.AskPendingChanges(_identity);
 
-    public QuitResult AskRunningAppToQuit(TimeSpan timeout)
-    {
-        if (!AppIsRunning()) return QuitResult.NotRunning;
-        SingleInstance.AskRunningInstance(_identity, "quit");
-        DateTime deadline = DateTime.UtcNow + timeout;
-        while (DateTime.UtcNow < deadline)
-        {
-            if (!AppIsRunning()) return QuitResult.Quit;
-            Thread.Sleep(200);
-        }
-        return AppIsRunning() ? QuitResult.StillRunning : QuitResult.Quit;
-    }
-
-    // The app holds its mutex for its whole life; where mutexes stay inside one process (Mono),
-    // its pipe answering tells instead.
-    private bool AppIsRunning()
-    {
-        try
-        {
-            using (Mutex.OpenExisting(_identity.MutexName)) return true;
-        }
-        catch (WaitHandleCannotBeOpenedException) { }
-        catch (Exception) { return true; }
-        return SingleInstance.AskPendingChanges(_identity) is not null;
-    }
+    // Setup asks the same question of the same app.
+    public QuitResult AskRunningAppToQuit(TimeSpan timeout) => new WindowsSetupSystem(_identity, _log).AskRunningAppToQuit(timeout);
 
     // Files in the sync folder that hold changes made on this PC: anything not a placeholder,
     // and placeholders changed since they were last in sync. Null when the folder cannot be read.
