@@ -68,6 +68,40 @@ public class SetupTests
         }
     }
 
+    [Fact]
+    public void TheSetupWindowInstallsOnItsButtonAndClosesOnQuit()
+    {
+        using var server = new TestServer();
+        using var run = new ProgramRun();
+        var setup = Downloaded(run);
+        var control = Path.GetTempFileName();
+        var info = new System.Diagnostics.ProcessStartInfo("mono") { UseShellExecute = false };
+        foreach (var a in new[] { setup, "--test-prefix", run.Prefix, "--api-base", server.BaseUrl, "--setup-control-file", control })
+            info.ArgumentList.Add(a);
+        ProgramRun.SetStartEnvironment(info);
+        using var process = System.Diagnostics.Process.Start(info)!;
+        string Out() => File.Exists(control + ".out") ? File.ReadAllText(control + ".out") : "";
+        void Say(string line) => File.AppendAllText(control, line + "\n");
+        try
+        {
+            // The stand-in renders no page, so the page's own "ready" is sent as its button would.
+            Assert.True(StudioHarness.Eventually(() => { Say("click ready"); Say("state"); Thread.Sleep(500); return Out().Contains("\"detail\":\"ready "); }), Out());
+            Say("click setup_install same");
+            Assert.True(StudioHarness.Eventually(() => File.Exists(Path.Combine(run.Identity.InstallFolder, "current", "SolviDor.exe")), 60), Out());
+            Assert.True(StudioHarness.Eventually(() => { Say("quit"); Thread.Sleep(500); return process.HasExited; }, 60), Out());
+            Assert.Equal(0, process.ExitCode);
+            Assert.Contains("setup_install Handled", Out());
+        }
+        finally
+        {
+            if (!process.HasExited) process.Kill();
+            ProgramRun.Process(null, ["--uninstall", "--silent", "--test-prefix", run.Prefix]);
+            File.Delete(setup);
+            File.Delete(control);
+            File.Delete(control + ".out");
+        }
+    }
+
     /// <summary>A copy of the built SolviDor.exe outside the install folder, as a download would be.</summary>
     private static string Downloaded(ProgramRun run)
     {
