@@ -265,9 +265,8 @@ internal static class PcSmartCareEngine
         return total;
     }
 
-    /// <summary>Twelve hex characters of the SHA-256 of the text: a stable short id.</summary>
-    public static string ShortHash(string text) =>
-        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text ?? ""))).Substring(0, 12).ToLowerInvariant();
+    /// <summary>A stable short id of the text, the same one the rest of the Studio uses.</summary>
+    public static string ShortHash(string text) => StudioParityLogic.ShortHash(text);
 
     private static string Norm(string p) => p.Replace('/', Path.DirectorySeparatorChar).TrimEnd(Path.DirectorySeparatorChar, '\\');
 

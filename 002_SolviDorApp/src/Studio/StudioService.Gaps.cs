@@ -406,7 +406,7 @@ internal sealed partial class StudioService : IHostService
                         var publisher = k.GetValue("Publisher") as string;
                         var app = new InstalledWindowsApp
                         {
-                            Id = "app_" + PcSmartCareEngine.ShortHash(hiveName + "\\" + keyPath + "\\" + sub),
+                            Id = "app_" + StudioParityLogic.ShortHash(hiveName + "\\" + keyPath + "\\" + sub),
                             DisplayName = name.Trim(),
                             Publisher = publisher,
                             DisplayVersion = k.GetValue("DisplayVersion") as string,
