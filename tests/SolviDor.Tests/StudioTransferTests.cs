@@ -165,8 +165,13 @@ public class StudioTransferTests
         using var h = new StudioHarness();
         h.Server.Write("docs/report-q3.txt", "q3");
         h.Server.Write("docs/reports/old.txt", "old");
+        // Other patches carry the earlier, empty search too: the answer is the first later one with files.
+        var before = h.Posted.Count;
         h.Send("search_vault", new { query = "report" });
-        var search = Studio(h.WaitForPost("\"search\":{", "report-q3.txt")).GetProperty("search");
+        string? answer = null;
+        Assert.True(StudioHarness.Eventually(() => (answer = h.Posted.Skip(before).FirstOrDefault(m => m.Contains("\"search\":{")
+            && Studio(m).TryGetProperty("search", out var s) && s.TryGetProperty("files", out var f) && f.GetArrayLength() > 0)) is not null), "no search answer");
+        var search = Studio(answer!).GetProperty("search");
         Assert.Equal(["docs/report-q3.txt"], search.GetProperty("files").EnumerateArray().Select(f => f.GetProperty("path").GetString()));
 
         // The dashboard loads the vault's listing; the workspace search then runs over it.
