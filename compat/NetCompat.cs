@@ -1,4 +1,4 @@
-// .NET 8 members that net48 lacks, added once as C# 14 extension members (../shared/DESIGN.md).
+// .NET 8 members that net48 lacks, added once as C# 14 extension members.
 // Only the members that the code calls; each project compiles this file as its own internal copy.
 using System.Collections.ObjectModel;
 using System.Diagnostics;
@@ -192,8 +192,6 @@ namespace System
         extension(Math)
         {
             public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
-            public static long Clamp(long value, long min, long max) => value < min ? min : value > max ? max : value;
-            public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
         }
 
         extension(Encoding encoding)
@@ -259,7 +257,7 @@ namespace System
 
 namespace System.Security.Cryptography
 {
-    internal enum DSASignatureFormat { IeeeP1363FixedFieldConcatenation, Rfc3279DerSequence }
+    internal enum DSASignatureFormat { Rfc3279DerSequence }
 
     /// <summary>
     /// ECDSA P-256 signature checking in managed code: Mono has no ECDsa implementation
@@ -293,8 +291,7 @@ namespace System.Security.Cryptography
         public bool VerifyData(byte[] data, byte[] signature, HashAlgorithmName hash, DSASignatureFormat format)
         {
             if (_q is null || hash != HashAlgorithmName.SHA256) throw new CryptographicException("No key, or an unsupported hash.");
-            var (r, s) = format == DSASignatureFormat.Rfc3279DerSequence ? FromDer(signature)
-                : signature.Length == 64 ? (Num(signature, 0, 32), Num(signature, 32, 32)) : throw new CryptographicException("Malformed signature.");
+            var (r, s) = FromDer(signature);
             if (r <= 0 || r >= N || s <= 0 || s >= N) return false;
             byte[] digest;
             using (var sha = SHA256.Create()) digest = sha.ComputeHash(data);

@@ -28,10 +28,13 @@ public class SetupTests
             var again = ProgramRun.Process(null, [setup, "--silent", .. test]);
             Assert.Equal(0, again.Code);
 
+            // The line is kept for a run that found nothing of SolviDor to remove.
             var uninstall = ProgramRun.Process(null, ["--uninstall", "--silent", .. test]);
-            Assert.Contains("Nothing of SolviDor remains on this PC.", uninstall.Out);
+            Assert.Equal(0, uninstall.Code);
+            Assert.DoesNotContain("Nothing of SolviDor remains on this PC.", uninstall.Out);
             Assert.False(Directory.Exists(Path.Combine(identity.InstallFolder, "app")));
             Assert.False(File.Exists(identity.StartMenuShortcutPath));
+            Assert.Contains("Nothing of SolviDor remains on this PC.", ProgramRun.Process(null, ["--uninstall", "--silent", .. test]).Out);
         }
         finally { File.Delete(setup); }
     }

@@ -139,10 +139,9 @@ public class StudioBrainTests
     [Fact]
     public void RunItBackTranscriptsAreExportedBesideVaultRecordings()
     {
+        // The tests run with a home of their own (see the test project): this is not the user's.
         var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".runitback");
         var db = Path.Combine(folder, "runitback.db");
-        var kept = File.Exists(db) ? db + ".kept-" + Guid.NewGuid().ToString("N") : null;
-        if (kept != null) File.Move(db, kept);
         using var h = Open();
         try
         {
@@ -164,12 +163,7 @@ public class StudioBrainTests
             Assert.Contains("<v Dana>Hello orchard team", vtt);
             Assert.False(File.Exists(Path.Combine(drive, "rec_2025-01-01_09-00-00.vtt")));
         }
-        finally
-        {
-            File.Delete(db);
-            if (kept != null) File.Move(kept, db);
-            else if (!Directory.EnumerateFileSystemEntries(folder).Any()) Directory.Delete(folder);
-        }
+        finally { Directory.Delete(folder, true); }
     }
 
     [Fact]

@@ -6,11 +6,11 @@ namespace SolviDor.Tests;
 public class StudioTests
 {
     [Fact]
-    public void StudioInitPostsTheDashboard()
+    public void StudioInitPostsTheDashboardOfTheVault()
     {
         using var studio = new StudioHarness();
         studio.Server.Write("docs/a.txt", "alpha");
         studio.Send("studio_init");
-        studio.WaitForPost("studio_state");
+        studio.WaitForPost("\"total_files\":1", "\"total_bytes\":5", "\"docs\"");
     }
 }

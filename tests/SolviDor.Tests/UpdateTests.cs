@@ -1,4 +1,5 @@
 using System.Net.Http;
+using SolviDor.App.Update;
 using SolviDor.Core;
 using SolviDor.Core.Engine;
 using SolviDor.Core.Update;
@@ -23,7 +24,7 @@ public class UpdateTests
             Sha256 = new string('a', 64), Signature = "MEUCIQ==",
         };
         var runner = new RecordingRunner();
-        var files = new DiskFiles();
+        var files = new DiskUpdateFiles();
         var clock = new SystemClock();
         var coordinator = new UpdateCoordinator(new OneOffer(offer), new ResumableDownloader(new HttpClient(), clock, files),
             new UpdateVerifier(), runner, files, clock, NullLog.Instance, "3.8.0", folder, null);
@@ -49,7 +50,7 @@ public class UpdateTests
             sha = BitConverter.ToString(s.ComputeHash(File.ReadAllBytes(file))).Replace("-", "").ToLowerInvariant();
         var verifier = new UpdateVerifier();
         VerifyOutcome Check(long size, string signature) => verifier.Verify(file,
-            new ExpectedArtifact { Version = "9.0.0", Size = size, Sha256 = sha.ToUpperInvariant(), Signature = signature }, new DiskFiles());
+            new ExpectedArtifact { Version = "9.0.0", Size = size, Sha256 = sha.ToUpperInvariant(), Signature = signature }, new DiskUpdateFiles());
         try
         {
             Assert.Equal(VerifyOutcome.BadSize, Check(16, "MEUCIQ=="));
@@ -73,17 +74,5 @@ public class UpdateTests
     {
         public readonly List<string> Ran = new();
         public UpdateRunResult Run(string verifiedFilePath) { Ran.Add(verifiedFilePath); return new UpdateRunResult(); }
-    }
-
-    /// <summary>The App's DiskUpdateFiles re-expressed (Core has no IUpdateFiles of its own).</summary>
-    private sealed class DiskFiles : IUpdateFiles
-    {
-        public bool Exists(string path) => File.Exists(path);
-        public long Length(string path) => new FileInfo(path).Length;
-        public Stream OpenRead(string path) => File.OpenRead(path);
-        public Stream OpenWrite(string path, bool append) => new FileStream(path, append ? FileMode.Append : FileMode.Create, FileAccess.Write);
-        public void Move(string from, string to) => File.Move(from, to);
-        public void Delete(string path) { if (File.Exists(path)) File.Delete(path); }
-        public void EnsureFolder(string path) => Directory.CreateDirectory(path);
     }
 }

@@ -96,8 +96,8 @@ public sealed class UninstallPlan
             result.Warnings.Add("The temporary copy of the uninstaller could not be scheduled for removal.");
         }
         result.ExitCode = result.Failed.Count != 0 ? 1 : 0;
-        // True when nothing failed: every part that was there is gone.
-        result.NothingRemains = result.Failed.Count == 0;
+        // True only when nothing failed and nothing except the extraction folder was removed.
+        result.NothingRemains = result.Failed.Count == 0 && !AnythingRemoved(result);
         return result;
     }
 
@@ -164,5 +164,18 @@ public sealed class UninstallPlan
             result.FailedThing = thing;
         }
         result.Failed.Add(thing);
+    }
+
+    private static bool AnythingRemoved(UninstallResult result)
+    {
+        foreach (var id in result.Removed)
+        {
+            // The extraction folder does not count as part of the installation.
+            if (id != RemovedIds.ExtractionFolder)
+            {
+                return true;
+            }
+        }
+        return false;
     }
 }

@@ -984,7 +984,7 @@ public sealed class AppHost : IAppMode
 
     private async Task StartEngineAsync(bool restart)
     {
-        // Only a Different verdict keeps the engine stopped. Unknown, for example from a failed
+        // Only an Other verdict keeps the engine stopped. Unknown, for example from a failed
         // read or network call, still starts it.
         if (await Task.Run(() => CheckOwnerAsync()) == OwnerVerdict.Other)
         {
@@ -1007,7 +1007,7 @@ public sealed class AppHost : IAppMode
     }
 
     /// <summary>
-    /// A check that could not complete is Unknown, never Different.
+    /// A check that could not complete is Unknown, never Other.
     /// </summary>
     private async Task<OwnerVerdict> CheckOwnerAsync()
     {

@@ -8,9 +8,9 @@ using SolviDor.Core.Studio;
 namespace SolviDor.App.Studio;
 
 /// <summary>
-/// Handlers the dispatchers name beside the ones the other partials hold: the workspace state
-/// section, duplicate groups kept aside, the Brain graph arguments and single folder rule, review
-/// batches, watch folders, installed apps and winget, and node pairing codes.
+/// The workspace state section, duplicate groups kept aside, the Brain graph arguments and the
+/// single folder rule, review batches, watch folders, installed apps and winget updates, and node
+/// pairing codes.
 /// </summary>
 internal sealed partial class StudioService : IHostService
 {

@@ -6,7 +6,11 @@ using SolviDor.Core.Studio;
 
 namespace SolviDor.App.Studio;
 
-/// <summary>The Studio's shared state that the partials use beside the field block in StudioService.cs.</summary>
+/// <summary>
+/// The Studio's state, area by area: its locks, the vault cache and dashboard, AI chat, the Brain,
+/// account and settings, the checkup, smart care and brokered clouds, routines and installed apps,
+/// nodes and the workspace.
+/// </summary>
 internal sealed partial class StudioService : IHostService
 {
     /// <summary>The writer options of every studio_state message.</summary>
