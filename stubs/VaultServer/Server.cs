@@ -1,5 +1,5 @@
 // Stands in for the SolviDor API server: a small HTTP server on 127.0.0.1 over one data folder (the vault),
-// doing the real work behind every endpoint the code calls (../../../shared/API.md).
+// doing the real work behind every endpoint the code calls (the README says what it serves).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
@@ -119,6 +119,7 @@ public sealed partial class Server : IDisposable
       catch (HttpListenerException) when (port == 0 && attempt < 8) { try { l.Close(); } catch { } }
     }
     new Thread(s.Loop) { IsBackground = true, Name = "VaultServer" }.Start();
+    new Thread(s.Announce) { IsBackground = true, Name = "VaultServer feed" }.Start();
     return s;
   }
 
@@ -135,6 +136,7 @@ public sealed partial class Server : IDisposable
   {
     if (_stop.IsCancellationRequested) return;
     _stop.Cancel();
+    _feed.CompleteAdding();
     lock (_gate) foreach (var q in _subs) q.CompleteAdding();
     try { _http.Stop(); _http.Close(); } catch { }
   }
@@ -149,13 +151,36 @@ public sealed partial class Server : IDisposable
     }
   }
 
+  /// <summary>The changes a request made (each request has a thread of its own).</summary>
+  [ThreadStatic] static List<Action>? _unannounced;
+  /// <summary>
+  /// Changes go to the event stream and the activity feed in order, half a second after the answer
+  /// to the request that made them, as a feed that follows the store's writes.
+  /// </summary>
+  readonly BlockingCollection<(DateTime Due, Action Announce)> _feed = new();
+  const int FeedDelayMs = 500;
+
+  void Announce()
+  {
+    foreach (var (due, announce) in _feed.GetConsumingEnumerable())
+    {
+      var wait = due - DateTime.UtcNow;
+      if (wait > TimeSpan.Zero) Thread.Sleep(wait);
+      announce();
+    }
+  }
+
   void Handle(HttpListenerContext ctx)
   {
     Call? c = null;
+    var changes = _unannounced = new List<Action>();
     try { c = new Call(ctx); if (Route(c) is { } body) Send(ctx, 200, body); }
     catch (HttpError e) { TrySend(ctx, e.Status, new JsonObject { ["error"] = e.Error, ["message"] = e.Message }); }
     catch (Exception e) { TrySend(ctx, 500, new JsonObject { ["error"] = "server_error", ["message"] = e.Message }); }
     finally { try { ctx.Response.Close(); } catch { } }
+    _unannounced = null;
+    try { foreach (var announce in changes) _feed.Add((DateTime.UtcNow.AddMilliseconds(FeedDelayMs), announce)); }
+    catch (InvalidOperationException) { /* the server has stopped */ }
   }
 
   static void TrySend(HttpListenerContext ctx, int status, JsonNode body) { try { Send(ctx, status, body); } catch { } }
@@ -454,6 +479,7 @@ public sealed partial class Server : IDisposable
 
   void Emit(string kind, string rel, long size, DateTime when)
   {
+    if (_unannounced is { } later) { later.Add(() => Emit(kind, rel, size, when)); return; }
     lock (_gate)
     {
       long id = L(_state, "last_event_id", 0) + 1;

@@ -2,14 +2,18 @@
  * Sync roots are recorded in $HOME/.local/share/cfstub/syncroots. Placeholders are real files:
  * sparse (ftruncate) while dehydrated, with identity and state in xattrs (see winstub.h).
  * A connection watches its root with inotify: opening a dehydrated placeholder fires the
- * FETCH_DATA callback for the whole file (asynchronously: the reader is not held), and CfExecute
- * TRANSFER_DATA writes the bytes at their offset until the file has no holes left.
+ * FETCH_DATA callback for the whole file, and CfExecute TRANSFER_DATA writes the bytes at their
+ * offset until the file has no holes left. As on Windows, another program's open or read of a
+ * placeholder that is not whole is held until its transfer has filled it (fanotify permission
+ * events, which need root; without them nothing is held). The App's own read of it fails instead:
+ * Mono cannot stop a thread held in the kernel for its garbage collector, which the transfer needs.
  * Structures follow the declarations in 002_SolviDorApp/src/Native/CldApi.cs (x64/LP64). */
 #include "winstub.h"
 #include <dirent.h>
 #include <fcntl.h>
 #include <poll.h>
 #include <pthread.h>
+#include <sys/fanotify.h>
 #include <sys/inotify.h>
 
 typedef struct { uint32_t StructSize; WCHAR *ProviderName, *ProviderVersion; void *SyncRootIdentity;
@@ -95,8 +99,10 @@ HRESULT CfUnregisterSyncRoot(const WCHAR *root)
 }
 
 /* ---- connections, the inotify watcher, transfers ---- */
+/* The fanotify descriptor, shared with the threads that hold readers: the last one closes it. */
+typedef struct { int fd, refs; } fanfd;
 typedef struct conn { int64_t key; char *root; CF_CALLBACK fetch; void *ctx; int ifd, wake[2]; pthread_t th;
-    char **wdpath; int nwd; struct conn *next; } conn;
+    char **wdpath; int nwd; fanfd *fan; struct conn *next; } conn;
 typedef struct xfer { int64_t tkey, rkey, ckey; char *path; struct xfer *next; } xfer;
 typedef struct ownopen { dev_t dev; ino_t ino; int n; struct ownopen *next; } ownopen;
 static conn *conns;
@@ -138,6 +144,7 @@ static void watch_tree(conn *c, const char *dir)
 {
     int wd = inotify_add_watch(c->ifd, dir, IN_OPEN | IN_CREATE | IN_MOVED_TO | IN_ONLYDIR);
     if (wd < 0) return;
+    if (c->fan) fanotify_mark(c->fan->fd, FAN_MARK_ADD, FAN_OPEN_PERM | FAN_ACCESS_PERM | FAN_EVENT_ON_CHILD, AT_FDCWD, dir);
     if (wd >= c->nwd) { c->wdpath = realloc(c->wdpath, (wd + 64) * sizeof(char *)); memset(c->wdpath + c->nwd, 0, (wd + 64 - c->nwd) * sizeof(char *)); c->nwd = wd + 64; }
     free(c->wdpath[wd]); c->wdpath[wd] = strdup(dir);
     DIR *d = opendir(dir);
@@ -159,13 +166,13 @@ static void *run_call(void *a)
     return NULL;
 }
 
-/* A reader opened a dehydrated placeholder: ask the provider for the whole file. */
-static void fire_fetch(conn *c, const char *p)
+/* A reader opened (or reads) a dehydrated placeholder: ask the provider for the whole file. */
+static void fire_fetch(conn *c, const char *p, int opened)
 {
     struct stat st, rs;
     if (stat(p, &st) || !S_ISREG(st.st_mode)) return;
     pthread_mutex_lock(&mu);
-    int own = take_own(&st), busy = 0;
+    int own = opened && take_own(&st), busy = 0;
     for (xfer *x = xfers; x; x = x->next) busy |= !strcmp(x->path, p);
     xfer *x = NULL;
     if (!own && !busy && c->fetch && (ws_pstate(p) & PS_PARTIAL)) {
@@ -196,13 +203,85 @@ static void fire_fetch(conn *c, const char *p)
     pthread_attr_destroy(&at);
 }
 
+static int transferring(const char *p)
+{
+    int busy = 0;
+    pthread_mutex_lock(&mu);
+    for (xfer *x = xfers; x; x = x->next) busy |= !strcmp(x->path, p);
+    pthread_mutex_unlock(&mu);
+    return busy;
+}
+
+static void answer(fanfd *f, int fd, uint32_t verdict)
+{
+    struct fanotify_response r = { fd, verdict };
+    if (write(f->fd, &r, sizeof r) < 0) { /* the kernel lets the reader go when the descriptor closes */ }
+    close(fd);
+}
+
+static void release_fan(fanfd *f)
+{
+    pthread_mutex_lock(&mu);
+    int last = --f->refs == 0;
+    pthread_mutex_unlock(&mu);
+    if (last) { close(f->fd); free(f); }
+}
+
+/* A held open or read: let go once the file is whole, refused once its transfer ended without
+ * filling it or after 60 s (the provider timeout on Windows). */
+typedef struct { fanfd *fan; int fd; char *path; } held;
+static void *hold_until_whole(void *a)
+{
+    held *h = a;
+    int whole = 0;
+    for (int i = 0; i < 6000 && !whole; i++) {
+        int busy = transferring(h->path);
+        whole = !(ws_pstate(h->path) & PS_PARTIAL);
+        if (!busy) break;
+        usleep(10000);
+    }
+    answer(h->fan, h->fd, whole ? FAN_ALLOW : FAN_DENY);
+    release_fan(h->fan);
+    free(h->path); free(h);
+    return NULL;
+}
+
+/* An open or a read in the tree: one of a placeholder that is not whole starts its transfer, and
+ * another program's waits for it on a thread of its own, so other opens and reads go on. */
+static void on_access(conn *c, int fd, int ours)
+{
+    char link[64], p[4096];
+    snprintf(link, sizeof link, "/proc/self/fd/%d", fd);
+    ssize_t n = readlink(link, p, sizeof p - 1);
+    if (n <= 0 || (p[n] = 0, !(ws_pstate(p) & PS_PARTIAL))) { answer(c->fan, fd, FAN_ALLOW); return; }
+    fire_fetch(c, p, 0);
+    if (ours) { answer(c->fan, fd, FAN_DENY); return; }
+    held *h = calloc(1, sizeof *h);
+    h->fan = c->fan; h->fd = fd; h->path = strdup(p);
+    pthread_mutex_lock(&mu); c->fan->refs++; pthread_mutex_unlock(&mu);
+    pthread_t t;
+    pthread_attr_t at;
+    pthread_attr_init(&at); pthread_attr_setdetachstate(&at, PTHREAD_CREATE_DETACHED);
+    if (pthread_create(&t, &at, hold_until_whole, h)) { answer(c->fan, fd, FAN_ALLOW); release_fan(c->fan); free(h->path); free(h); }
+    pthread_attr_destroy(&at);
+}
+
 static void *watcher(void *arg)
 {
     conn *c = arg;
     char buf[16384] __attribute__((aligned(8)));
-    struct pollfd pf[2] = { { c->ifd, POLLIN, 0 }, { c->wake[0], POLLIN, 0 } };
-    while (poll(pf, 2, -1) >= 0 || errno == EINTR) {
+    struct pollfd pf[3] = { { c->ifd, POLLIN, 0 }, { c->wake[0], POLLIN, 0 }, { c->fan ? c->fan->fd : -1, POLLIN, 0 } };
+    while (poll(pf, 3, -1) >= 0 || errno == EINTR) {
         if (pf[1].revents) break;
+        if (pf[2].revents & POLLIN) {
+            ssize_t n = read(c->fan->fd, buf, sizeof buf);
+            for (struct fanotify_event_metadata *m = (void *)buf; n > 0 && FAN_EVENT_OK(m, n); m = FAN_EVENT_NEXT(m, n)) {
+                if (m->fd < 0) continue;
+                /* our own opens (the transfers' writes among them) go on */
+                if ((m->mask & FAN_OPEN_PERM) && m->pid == getpid()) answer(c->fan, m->fd, FAN_ALLOW);
+                else on_access(c, m->fd, m->pid == getpid());
+            }
+        }
         if (!(pf[0].revents & POLLIN)) continue;
         ssize_t n = read(c->ifd, buf, sizeof buf);
         for (char *q = buf; n > 0 && q < buf + n;) {
@@ -212,7 +291,7 @@ static void *watcher(void *arg)
             char *p = malloc(strlen(c->wdpath[e->wd]) + e->len + 2);
             sprintf(p, "%s/%s", c->wdpath[e->wd], e->name);
             if (e->mask & IN_ISDIR) { if (e->mask & (IN_CREATE | IN_MOVED_TO)) watch_tree(c, p); }
-            else if (e->mask & IN_OPEN) fire_fetch(c, p);
+            else if (e->mask & IN_OPEN) fire_fetch(c, p, 1);
             free(p);
         }
     }
@@ -234,6 +313,8 @@ HRESULT CfConnectSyncRoot(const WCHAR *root, const CF_CALLBACK_REGISTRATION *tab
     for (const CF_CALLBACK_REGISTRATION *t = table; t->Type != 0xFFFFFFFFu; t++)
         if (t->Type == 0) c->fetch = (CF_CALLBACK)t->Callback;
     c->ifd = inotify_init1(IN_CLOEXEC);
+    int fan = fanotify_init(FAN_CLASS_CONTENT | FAN_CLOEXEC, O_RDONLY | O_LARGEFILE | O_CLOEXEC);
+    if (fan >= 0) { c->fan = calloc(1, sizeof *c->fan); c->fan->fd = fan; c->fan->refs = 1; }
     if (c->ifd >= 0 && !pipe2(c->wake, O_CLOEXEC)) {
         watch_tree(c, p);
         pthread_create(&c->th, NULL, watcher, c);
@@ -262,6 +343,7 @@ HRESULT CfDisconnectSyncRoot(int64_t key)
     }
     if (c->ifd >= 0) close(c->ifd);
     if (!pthread_equal(pthread_self(), c->th)) {
+        if (c->fan) release_fan(c->fan);
         for (int i = 0; i < c->nwd; i++) free(c->wdpath[i]);
         free(c->wdpath); free(c->root); free(c);
     }

@@ -8,7 +8,7 @@ namespace SolviDor.Tests;
 public class HeadlessTests
 {
     [Fact]
-    public void HeadlessSyncPlacesUploadsFollowsAndPauses()
+    public void HeadlessSyncPlacesUploadsRenamesFollowsAndPauses()
     {
         using var server = new TestServer();
         using var run = new ProgramRun();
@@ -18,35 +18,78 @@ public class HeadlessTests
         run.SignIn(server.NewToken());
         var state = Path.GetTempFileName();
         var control = Path.GetTempFileName();
+        var stop = state + ".stop";
         var drive = Path.Combine(run.Identity.SyncRootFolder, "Primary Drive");
+        string Local(string path) => Path.Combine(drive, path);
+        string Vault(string path) => Path.Combine(server.Folder, path);
         var headless = Task.Run(() => run.Run(null, "--headless", "--test-prefix", run.Prefix, "--api-base", server.BaseUrl,
-            "--state-out", state, "--control-file", control, "--duration", "25"));
+            "--state-out", state, "--control-file", control, "--stop-file", stop, "--duration", "120"));
+        using var other = new VaultApiClient(server.BaseUrl, new FixedToken(server.NewToken()));
+        void WriteElsewhere(string path, string text)
+        {
+            var bytes = Encoding.UTF8.GetBytes(text);
+            Assert.True(other.UploadAsync(path, new MemoryStream(bytes), bytes.Length, CancellationToken.None).Result.IsOk);
+        }
+        void Say(string line, string shows)
+        {
+            File.AppendAllText(control, line + "\n");
+            Assert.True(Eventually(() => File.ReadLines(state).Last().Contains(shows)), line);
+        }
         try
         {
-            Assert.True(Eventually(() => new FileInfo(Path.Combine(drive, "docs", "b.txt")) is { Exists: true, Length: 6 }));
-            Assert.Equal(5, new FileInfo(Path.Combine(drive, "a.txt")).Length);
+            Assert.True(Eventually(() => new FileInfo(Local("docs/b.txt")) is { Exists: true, Length: 6 }), "placed");
+            // A program's first read of a placeholder waits for its bytes.
+            Assert.Equal("alpha", Cat(Local("a.txt")));
 
-            File.WriteAllText(Path.Combine(drive, "local.txt"), "written here");
-            Assert.True(Eventually(() => File.Exists(Path.Combine(server.Folder, "local.txt"))));
+            File.WriteAllText(Local("local.txt"), "written here");
+            var binary = new byte[300_000];
+            new Random(7).NextBytes(binary);
+            Directory.CreateDirectory(Local("new"));
+            File.WriteAllBytes(Local("new/bin.dat"), binary);
+            Assert.True(Eventually(() => File.Exists(Vault("local.txt")) && File.Exists(Vault("new/bin.dat"))
+                && File.ReadAllBytes(Vault("new/bin.dat")).SequenceEqual(binary)), "uploaded");
+            Assert.Equal("written here", File.ReadAllText(Vault("local.txt")));
 
-            using (var other = new VaultApiClient(server.BaseUrl, new FixedToken(server.NewToken())))
-            {
-                var bytes = Encoding.UTF8.GetBytes("from the server");
-                Assert.True(other.UploadAsync("remote.txt", new MemoryStream(bytes), bytes.Length, CancellationToken.None).Result.IsOk);
-            }
-            Assert.True(Eventually(() => File.Exists(Path.Combine(drive, "remote.txt"))));
+            File.Move(Local("local.txt"), Local("renamed.txt"));
+            Assert.True(Eventually(() => !File.Exists(Vault("local.txt")) && File.Exists(Vault("renamed.txt"))), "renamed");
+            Assert.Equal("written here", File.ReadAllText(Vault("renamed.txt")));
 
-            File.AppendAllText(control, "pause\n");
-            Assert.True(Eventually(() => File.ReadAllText(state).Contains("\"paused\":true")));
-            File.AppendAllText(control, "resume\n");
+            WriteElsewhere("remote.txt", "from the server");
+            Assert.True(Eventually(() => File.Exists(Local("remote.txt"))), "followed");
+
+            // Made while paused on this PC, and one file edited on both sides.
+            Assert.Equal("bravo!", Cat(Local("docs/b.txt")));
+            Say("pause", "\"paused\":true");
+            for (var i = 1; i <= 3; i++) File.WriteAllText(Local($"p{i}.txt"), $"paused {i}");
+            File.WriteAllText(Local("docs/b.txt"), "bravo edited on this PC");
+            WriteElsewhere("docs/b.txt", "bravo edited on the server");
+            Thread.Sleep(1500);
+            Assert.False(File.Exists(Vault("p1.txt")), "uploaded while paused");
+            Say("resume", "\"paused\":false");
+            Assert.True(Eventually(() => Enumerable.Range(1, 3).All(i => File.Exists(Vault($"p{i}.txt")))), "uploaded after resume");
+            Assert.All(Enumerable.Range(1, 3), i => Assert.Equal($"paused {i}", File.ReadAllText(Vault($"p{i}.txt"))));
+            Assert.True(Eventually(() => Directory.GetFiles(Vault("docs"), "b (from this PC*").Length == 1), "conflict copy");
+            var copy = Path.GetFileName(Directory.GetFiles(Vault("docs"), "b (from this PC*").Single());
+            Assert.Equal("bravo edited on this PC", File.ReadAllText(Vault("docs/" + copy)));
+            Assert.Equal("bravo edited on this PC", File.ReadAllText(Local("docs/" + copy)));
+            Assert.Equal("bravo edited on the server", File.ReadAllText(Vault("docs/b.txt")));
+            Assert.Equal("bravo edited on the server", Cat(Local("docs/b.txt")));
+
+            Thread.Sleep(2000);
+            Assert.Equal(new[] { copy }, Directory.GetFiles(drive, "*(from this PC*", SearchOption.AllDirectories).Select(Path.GetFileName));
+            Assert.Equal(new[] { copy }, Directory.GetFiles(server.Folder, "*(from this PC*", SearchOption.AllDirectories).Select(Path.GetFileName));
+            File.WriteAllText(stop, "");
             var (code, output, _) = headless.Result;
             Assert.Equal(0, code);
             Assert.Contains("HEADLESS DONE", output);
         }
         finally
         {
+            File.WriteAllText(stop, "");
+            headless.Wait(30_000);
             File.Delete(state);
             File.Delete(control);
+            File.Delete(stop);
         }
     }
 
@@ -67,6 +110,17 @@ public class HeadlessTests
             Assert.False(File.Exists(Path.Combine(run.Identity.SyncRootFolder, "Primary Drive", "a.txt")));
         }
         finally { File.Delete(state); }
+    }
+
+    /// <summary>Reads a file as another program does: the App's own read of a placeholder whose bytes are not in fails.</summary>
+    private static string Cat(string path)
+    {
+        var info = new System.Diagnostics.ProcessStartInfo("cat") { UseShellExecute = false, RedirectStandardOutput = true };
+        info.ArgumentList.Add(path);
+        using var cat = System.Diagnostics.Process.Start(info)!;
+        var text = cat.StandardOutput.ReadToEnd();
+        cat.WaitForExit();
+        return text;
     }
 
     private static bool Eventually(Func<bool> condition)

@@ -159,12 +159,13 @@ public sealed class SyncEngine : IHydrationHandler, IEngineControl, IDisposable
     }
 
     /// <summary>
-    /// Lets the paused work resume, then applies the remote changes the
-    /// follower held meanwhile; if it reports any, the drive is listed again.
+    /// Applies the remote changes the follower held meanwhile, then lets the
+    /// paused work resume, so a file changed on both sides becomes a conflict
+    /// copy before its local upload could overwrite the drive's version; if
+    /// the hold overflowed, the drive is listed again.
     /// </summary>
     public void Resume()
     {
-        _queue.ResumeFromPause();
         // Before StartAsync there is no token source, so the held changes are applied without
         // cancellation.
         CancellationToken ct = _cts == null ? CancellationToken.None : _cts.Token;
@@ -182,6 +183,7 @@ public sealed class SyncEngine : IHydrationHandler, IEngineControl, IDisposable
                 }
                 catch (OperationCanceledException) { }
                 catch (Exception ex) { _ctx.Log.Error("the changes held during a pause could not be applied: " + ex.GetType().Name); }
+                finally { _queue.ResumeFromPause(); }
             }));
         }
     }
