@@ -235,7 +235,8 @@ namespace SolviDor.App.Update
                 var area = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea;
                 // The scale is never below 1, so at 144 DPI it is 1.5, and at any DPI below 96 it
                 // stays 1.0.
-                double scale = Math.Max(1.0, _context.Ui.DeviceDpi / 96.0);
+                using var g = System.Drawing.Graphics.FromHwnd(IntPtr.Zero);
+                double scale = Math.Max(1.0, g.DpiX / 96.0);
                 UpdateWindow window = new UpdateWindow(_context.Services, new SolviDor.Core.State.PixelRect(area.Left, area.Top, area.Right, area.Bottom), scale);
                 _window = window;
                 // Clear the field only if it still points at this window, so a newer window is
