@@ -69,6 +69,19 @@ public class HostTests
         Assert.Contains("\"host\":\"er1\",\"detail\":\"closed\"", host.State);
     }
 
+    [Fact]
+    public void QuitEndsTheHostWhileADialogIsOpen()
+    {
+        using var server = new TestServer();
+        using var run = new ProgramRun();
+        using var host = new Host(run, server);
+        Assert.True(Eventually(() => host.State.Contains("\"host\":\"started\"")), host.State);
+        host.Control("tray quitconfirm 3");
+        host.Control("quit");
+        Assert.Equal(0, host.Exit());
+        Assert.Contains("\"host\":\"quitconfirm\",\"detail\":\"closed\"", host.State);
+    }
+
     private static bool Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 150; i++)

@@ -70,6 +70,7 @@ public sealed class AppHost : IAppMode
     private int _tipWrittenAt;
     private bool _trayAdded;
     private bool _quitting;
+    private volatile bool _loopEnded;
     private int _controlApplied;
     private bool _controlBusy;
     private Action? _closeDialog;
@@ -179,6 +180,7 @@ public sealed class AppHost : IAppMode
             // This returns only when Application.ExitThread runs, which QuitNow posts; the finally
             // block then releases everything.
             Application.Run();
+            _loopEnded = true;
             return 0;
         }
         finally
@@ -1267,7 +1269,9 @@ public sealed class AppHost : IAppMode
             {
             }
 
-            if (_ui is { IsDisposed: false })
+            // Under Mono, ExitThread ends only the innermost loop: an open modal dialog's loop
+            // takes the quit and the host's loop runs on, so it is asked again until Run returns.
+            while (!_loopEnded && _ui is { IsDisposed: false })
             {
                 try
                 {
@@ -1276,6 +1280,8 @@ public sealed class AppHost : IAppMode
                 catch (Exception)
                 {
                 }
+
+                Thread.Sleep(500);
             }
         });
     }
