@@ -1,6 +1,7 @@
 /* Stand-in for the Windows DLL user32.dll, for Mono on Linux (libuser32.dll.so). There is no
  * Win32 window manager under Mono/Xvfb: one monitor (the Xvfb screen, see winstub.h), window
- * calls on Mono's own handles are plain answers, menus are kept but never shown (no selection). */
+ * calls on Mono's own handles are plain answers, menus are kept but never shown: the user's pick
+ * is read from a file (see TrackPopupMenuEx). */
 #include "winstub.h"
 
 #define MONITOR ((void *)(intptr_t)0x10001)
@@ -83,7 +84,8 @@ BOOL SetWindowPos(void *hwnd, void *after, int x, int y, int cx, int cy, unsigne
 BOOL PrintWindow(void *hwnd, void *hdc, unsigned flags) { (void)hwnd; (void)hdc; (void)flags; FAIL_LE(ERROR_INVALID_WINDOW_HANDLE, 0); }
 BOOL GetWindowRect(void *hwnd, RECT *r) { (void)hwnd; if (r) memset(r, 0, sizeof *r); FAIL_LE(ERROR_INVALID_WINDOW_HANDLE, 0); }
 
-/* Popup menus: the items are kept; with no shell to show them, tracking selects nothing. */
+/* Popup menus: the items are kept; with no shell to show them, the user's pick is a line appended
+ * to the file that SOLVIDOR_MENU_PICKS names (see TrackPopupMenuEx). */
 #define MENU_MAGIC 0x4D454E55u
 typedef struct { uint32_t magic; int n; struct { unsigned flags; uintptr_t id; char *text; } item[64]; } menu;
 static int is_menu(void *m) { return m && *(uint32_t *)m == MENU_MAGIC; }
@@ -98,8 +100,33 @@ BOOL AppendMenuW(void *hm, unsigned flags, uintptr_t id, const WCHAR *text)
     return 1;
 }
 BOOL AppendMenu(void *hm, unsigned flags, uintptr_t id, const WCHAR *text) ALIAS(AppendMenuW);
+/* Each menu tracked takes the picks file's next line not yet taken, and returns the id of the first
+ * enabled item whose text begins with it (case-insensitive); with no new line, or no such item, the
+ * menu is dismissed: 0. */
+static long picks_taken;
 int TrackPopupMenuEx(void *hm, unsigned flags, int x, int y, void *hwnd, void *tpm)
-{ (void)flags; (void)x; (void)y; (void)hwnd; (void)tpm; if (!is_menu(hm)) FAIL_LE(1401, 0); errno = 0; return 0; }
+{
+    (void)flags; (void)x; (void)y; (void)hwnd; (void)tpm;
+    menu *m = hm;
+    if (!is_menu(m)) FAIL_LE(1401, 0);
+    const char *path = getenv("SOLVIDOR_MENU_PICKS");
+    FILE *f = path ? fopen(path, "r") : NULL;
+    int id = 0;
+    if (f) {
+        char line[256];
+        for (long n = 0; fgets(line, sizeof line, f); n++) {
+            if (n < picks_taken) continue;
+            picks_taken++;
+            line[strcspn(line, "\r\n")] = 0;
+            for (int i = 0; *line && !id && i < m->n; i++) /* not separators, MF_GRAYED or MF_DISABLED */
+                if (m->item[i].text && !(m->item[i].flags & 3) && !strncasecmp(m->item[i].text, line, strlen(line))) id = (int)m->item[i].id;
+            break;
+        }
+        fclose(f);
+    }
+    errno = 0;
+    return id;
+}
 BOOL DestroyMenu(void *hm)
 {
     menu *m = hm;

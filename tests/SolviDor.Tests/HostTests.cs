@@ -82,6 +82,18 @@ public class HostTests
         Assert.Contains("\"host\":\"quitconfirm\",\"detail\":\"closed\"", host.State);
     }
 
+    [Fact]
+    public void AnItemPickedInTheTrayMenuRunsItsAction()
+    {
+        using var server = new TestServer();
+        using var run = new ProgramRun();
+        using var host = new Host(run, server);
+        Assert.True(Eventually(() => host.State.Contains("\"host\":\"started\"")), host.State);
+        host.Pick("Quit");
+        host.Control("tray menu");
+        Assert.Equal(0, host.Exit());
+    }
+
     private static bool Eventually(Func<bool> condition)
     {
         for (var i = 0; i < 150; i++)
@@ -97,6 +109,7 @@ public class HostTests
         private readonly Process _process;
         private readonly string _state = Path.GetTempFileName();
         private readonly string _control = Path.GetTempFileName();
+        private readonly string _picks = Path.GetTempFileName();
 
         public Host(ProgramRun run, TestServer server, params string[] extra)
         {
@@ -108,6 +121,7 @@ public class HostTests
                 info.ArgumentList.Add(a);
             foreach (var a in extra) info.ArgumentList.Add(a);
             ProgramRun.SetStartEnvironment(info);
+            info.EnvironmentVariables["SOLVIDOR_MENU_PICKS"] = _picks;
             _process = Process.Start(info)!;
         }
 
@@ -119,6 +133,9 @@ public class HostTests
             Thread.Sleep(600);
         }
 
+        /// <summary>The item the next tray menu shown picks, through the user32 stand-in.</summary>
+        public void Pick(string item) => File.AppendAllText(_picks, item + "\n");
+
         public int Exit() => _process.WaitForExit(30_000) ? _process.ExitCode : -1;
 
         public void Dispose()
@@ -126,6 +143,7 @@ public class HostTests
             if (!_process.HasExited) _process.Kill();
             File.Delete(_state);
             File.Delete(_control);
+            File.Delete(_picks);
         }
     }
 }
