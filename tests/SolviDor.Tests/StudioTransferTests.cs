@@ -65,7 +65,7 @@ public class StudioTransferTests
         using var h = new StudioHarness(paid: false);
         var pc = Pc(h, ("Music/x.mp3", "xx"), ("Music/y.mp3", "yyy"));
         var music = Path.Combine(pc, "Music");
-        h.Send("start_transfer", new { source_paths = new[] { music }, destination_vault_path = "Audio", keep_single_folder_wrapper = false });
+        h.Send("start_transfer", new { source_paths = new[] { music }, destination_vault_path = "Audio" });
         var job = Studio(h.WaitForPost("\"unfinished\":[{")).GetProperty("unfinished")[0];
         Assert.Equal(2, job.GetProperty("total_files").GetInt32());
         Assert.True(File.Exists(Path.Combine(music, "x.mp3")), "a refused upload lost the local file");
@@ -101,7 +101,7 @@ public class StudioTransferTests
         h.Send("run_backup", new { profile_id = id });
         h.WaitForPost("\"last_status\":\"Completed\"");
         var copied = Directory.GetFiles(Vault(h, "_Backups/Work"), "*", SearchOption.AllDirectories);
-        Assert.Equal("plan.txt", Path.GetFileName(Assert.Single(copied)));
+        Assert.Equal(Vault(h, "_Backups/Work/plan.txt"), Assert.Single(copied));
         Assert.True(File.Exists(Path.Combine(work, "plan.txt")), "a backup removed the local file");
 
         h.Send("delete_backup", new { profile_id = id });

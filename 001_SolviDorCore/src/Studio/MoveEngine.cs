@@ -123,9 +123,10 @@ namespace SolviDor.Core.Studio
         }
 
         /// <summary>
-        /// Without preserveFrom the item lands under destSubfolder by its leaf name. With it, the
-        /// path relative to that ancestor is kept; an ancestor that does not enclose the item, or
-        /// any ".." in either path, throws.
+        /// Without preserveFrom the item lands under destSubfolder by its leaf name, or at
+        /// destSubfolder itself when that already ends with the leaf name ("Archive/Photos" for
+        /// "C:\Photos", a backup's "_Backups/Photos"). With it, the path relative to that ancestor
+        /// is kept; an ancestor that does not enclose the item, or any ".." in either path, throws.
         /// </summary>
         public static string PreservedDestination(string sourceItemPath, string destSubfolder, string? preserveFrom)
         {
@@ -134,7 +135,7 @@ namespace SolviDor.Core.Studio
             var leaf = slash >= 0 ? src[(slash + 1)..] : src;
             var clean = SanitizeVaultSubpath(destSubfolder);
             if (string.IsNullOrWhiteSpace(preserveFrom))
-                return CombineVault(clean, leaf);
+                return string.Equals(clean[(clean.LastIndexOf('/') + 1)..], leaf, StringComparison.OrdinalIgnoreCase) ? clean : CombineVault(clean, leaf);
             var anc = NormalizeWinPath(preserveFrom);
             if (anc.IndexOf("..", StringComparison.Ordinal) >= 0)
                 throw new ArgumentException("Ancestor path cannot contain traversal segments.");
