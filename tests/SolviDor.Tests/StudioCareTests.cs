@@ -27,7 +27,8 @@ public class StudioCareTests
     public void SavedRoutineStagesAnOldFileForReviewAndApprovalMovesItIntoTheVault()
     {
         using var h = new StudioHarness();
-        var source = NewFolder();
+        // The folder is named as the destination, so the file keeps its path below that folder.
+        var source = Directory.CreateDirectory(Path.Combine(NewFolder(), "footage")).FullName;
         try
         {
             var clip = Path.Combine(source, "clip.mp4");
@@ -56,7 +57,7 @@ public class StudioCareTests
             Assert.True(File.Exists(Path.Combine(source, "fresh.mp4")));
             h.WaitForPost("\"reviewQueue\":[]", "Recycled 0 and moved 1 item(s) (14.8 MB).");
         }
-        finally { Directory.Delete(source, true); }
+        finally { Directory.Delete(Path.GetDirectoryName(source)!, true); }
     }
 
     [Fact]
