@@ -144,6 +144,29 @@ public class StudioCareTests
     }
 
     [Fact]
+    public void AUsersOwnFolderUnderTheProfileIsNeverTrashedNorCalledACache()
+    {
+        using var h = new StudioHarness();
+        // A user's own folder under the profile, with a "code" folder in it.
+        var mine = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "sdcare-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        try
+        {
+            var code = Directory.CreateDirectory(Path.Combine(mine, "code")).FullName;
+            File.WriteAllText(Path.Combine(code, "main.c"), "int main;");
+            // The checkup runs again after the clean-up, done or refused.
+            var before = h.Posted.Count;
+            h.Send("trash_orphan_leftover", new { path = mine });
+            Assert.True(StudioHarness.Eventually(() => h.Posted.Skip(before).Any(m => m.Contains("\"checkup\":{"))), "no checkup followed");
+            Assert.True(Directory.Exists(code), "the user's folder went to the trash");
+
+            h.Send("scan_space_lens", new { scope_id = "home", target_path = mine });
+            var lens = h.WaitForPost("\"spaceLens\":{", "\"current_path\":\"" + mine + "\"");
+            Assert.Contains("\"name\":\"code\",\"item_path\":\"" + code + "\",\"size_bytes\":9,\"is_dir\":true,\"is_cloud_stub\":false,\"category\":\"folder\"", lens);
+        }
+        finally { if (Directory.Exists(mine)) Directory.Delete(mine, true); }
+    }
+
+    [Fact]
     public void InstalledAppsComeFromTheUninstallKeys()
     {
         var key = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\SdCare" + Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -201,9 +201,12 @@ internal static class PcSmartCareEngine
     }
 
     /// <summary>
-    /// Whether a path may go to the Recycle Bin: under the user profile, app data or temp, never
-    /// one of those roots or a top-level user folder itself, never inside the SolviDor folder or
-    /// the app's data, the system, program folders, or through "..".
+    /// Whether a path may go to the Recycle Bin: only where caches, temp files and app leftovers
+    /// live, inside app data, local app data or temp (never one of those roots), or what the
+    /// checkup's scans name under the user profile: a repository's build output beside its .git,
+    /// a copy ("name (1).ext") or an installer lying in Downloads or on the Desktop. Never a user's
+    /// own folder, nothing inside the SolviDor folder or the app's data, the system or program
+    /// folders, and nothing through "..".
     /// </summary>
     public static bool IsSafeReclaimTrashPath(string? path, string? syncRoot, string? dataFolder)
     {
@@ -216,11 +219,15 @@ internal static class PcSmartCareEngine
         foreach (var blocked in new[] { syncRoot, dataFolder, F(Environment.SpecialFolder.Windows), F(Environment.SpecialFolder.ProgramFiles), F(Environment.SpecialFolder.ProgramFilesX86), F(Environment.SpecialFolder.CommonApplicationData) })
             if (Inside(full, blocked, orEqual: true)) return false;
         if (full.IndexOf("$Recycle.Bin", StringComparison.OrdinalIgnoreCase) >= 0) return false;
-        var home = F(Environment.SpecialFolder.UserProfile);
-        var roots = new[] { home, F(Environment.SpecialFolder.LocalApplicationData), F(Environment.SpecialFolder.ApplicationData), Path.GetTempPath() };
+        var roots = new[] { F(Environment.SpecialFolder.LocalApplicationData), F(Environment.SpecialFolder.ApplicationData), Path.GetTempPath() };
         if (roots.Any(r => !string.IsNullOrEmpty(r) && Norm(r) == full)) return false;
-        if (new[] { "Desktop", "Documents", "Downloads", "Pictures", "Music", "Videos", "AppData", "OneDrive" }.Any(n => Norm(Path.Combine(home, n)) == full)) return false;
-        return roots.Any(r => Inside(full, r, orEqual: false));
+        if (roots.Any(r => Inside(full, r, orEqual: false))) return true;
+        var home = F(Environment.SpecialFolder.UserProfile);
+        string name = Path.GetFileName(full), parent = Path.GetDirectoryName(full) ?? "";
+        if (!Inside(full, home, orEqual: false)) return false;
+        if (ArtifactDirs.Contains(name) && Directory.Exists(Path.Combine(parent, ".git"))) return true;
+        return File.Exists(full) && new[] { "Downloads", "Desktop" }.Any(n => Norm(Path.Combine(home, n)) == parent)
+            && (CopySuffix.IsMatch(name) || Path.GetExtension(name).ToLowerInvariant() is ".exe" or ".msi" or ".msix" or ".appx");
     }
 
     /// <summary>Cloud placeholders (offline or recall-on-access) and links, which a scan must not open or follow.</summary>
