@@ -557,7 +557,8 @@ public sealed partial class Server
     {
       var state = NewId();
       lock (_gate) { Obj("cloud_oauth")[state] = new JsonObject { ["provider"] = s[1], ["email"] = c.Email, ["source"] = c.B("source") }; Save(); }
-      return new JsonObject { ["auth_url"] = BaseUrl + "/clouds/oauth?state=" + Uri.EscapeDataString(state), ["provider"] = s[1] };
+      // The consent address is https (the clients open no other); here its page is served over http.
+      return new JsonObject { ["auth_url"] = "https://" + new Uri(BaseUrl).Authority + "/clouds/oauth?state=" + Uri.EscapeDataString(state), ["provider"] = s[1] };
     }
     if (s.Length < 3 || s[1] != "connections") throw NotFound();
     var conn = Find(Arr("cloud_connections"), "id", s[2]);

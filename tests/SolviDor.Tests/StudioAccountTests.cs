@@ -195,13 +195,12 @@ public class StudioAccountTests
     {
         using var h = new StudioHarness();
         h.Send("start_cloud_oauth", new { provider = "Dropbox" });
-        h.WaitForPost("Cloud provider sign-in is not configured on the server yet.");
-        // The provider's consent page (the browser's step) completes the pending sign-in.
-        var state = State(h)!["cloud_oauth"]!.AsObject().First().Key;
+        // The provider's consent page (the browser's step) completes the pending sign-in, and the Studio sees it by itself.
+        string? state = null;
+        Assert.True(StudioHarness.Eventually(() => (state = State(h)?["cloud_oauth"]?.AsObject().FirstOrDefault().Key) is not null), "the sign-in never started");
         Assert.Contains("conn_", Http.GetStringAsync(h.Server.BaseUrl + "/clouds/oauth?state=" + state).Result);
-        h.Send("refresh_clouds");
         var conn = (string)State(h)!["cloud_connections"]![0]!["id"]!;
-        h.WaitForPost("\"cloudConnections\":[{\"id\":\"" + conn + "\",\"provider\":\"dropbox\"");
+        h.WaitForPost("Connected dropbox.", "\"cloudConnections\":[{\"id\":\"" + conn + "\",\"provider\":\"dropbox\"");
 
         h.Server.Write("docs/plan.md", "the plan");
         h.Send("cloud_open_explorer", new { connection_id = conn, provider = "dropbox", title = "Dropbox" });
