@@ -370,6 +370,7 @@ public sealed partial class Server : IDisposable
     return new JsonObject { ["handoff_id"] = id, ["auth_url"] = BaseUrl + "/auth/google?handoff=" + Uri.EscapeDataString(id), ["expires_in"] = 600 };
   }
 
+  /// <summary>The sign-in page: the one signing in chooses the account (?email=), the default one when none is chosen.</summary>
   JsonNode? HandoffBrowser(Call c)
   {
     var id = c.Arg("handoff") ?? "";
@@ -378,6 +379,7 @@ public sealed partial class Server : IDisposable
     {
       if (Obj("handoffs")[id] is not JsonObject h) throw NotFound("unknown or expired hand-off");
       h["code"] = code;
+      h["email"] = string.IsNullOrWhiteSpace(c.Arg("email")) ? DefaultEmail : c.Arg("email")!.Trim();
       redirect = S(h, "redirect_uri")!;
       Save();
     }
@@ -393,6 +395,7 @@ public sealed partial class Server : IDisposable
     var id = c.B("handoff_id") ?? c.B("request_id") ?? "";
     var code = c.B("code");
     var verifier = c.B("code_verifier") ?? "";
+    string email;
     lock (_gate)
     {
       if (Obj("handoffs")[id] is not JsonObject h) throw new HttpError(400, "invalid_grant", "unknown or expired hand-off");
@@ -400,10 +403,11 @@ public sealed partial class Server : IDisposable
       string hashed;
       using (var sha = SHA256.Create()) hashed = B64Url(sha.ComputeHash(Encoding.ASCII.GetBytes(verifier)));
       if (hashed != S(h, "code_challenge")) throw new HttpError(400, "invalid_grant", "code_verifier does not match code_challenge");
+      email = S(h, "email")!;
       Obj("handoffs").Remove(id);
       Save();
     }
-    return new JsonObject { ["device_token"] = IssueToken(DefaultEmail), ["email"] = DefaultEmail };
+    return new JsonObject { ["device_token"] = IssueToken(email), ["email"] = email };
   }
 
   // ---------- vault files ----------

@@ -148,12 +148,12 @@ public class StudioAccountTests
         h.Send("link_account_key", new { key_text = "short" });
         h.WaitForPost("Enter a valid SolviDor access key.");
 
-        // The browser's part of the hand-off: open the pending sign-in page, which redirects to the Studio's loopback.
+        // The browser's part of the hand-off: sign in on the pending page as another account, which redirects to the Studio's loopback.
         h.Send("link_account_browser", new { label = "Browser" });
         string? handoff = null;
         Assert.True(StudioHarness.Eventually(() => (handoff = State(h)?["handoffs"]?.AsObject().Select(kv => kv.Key).FirstOrDefault()) is not null));
-        Assert.Contains("You can close this tab", Http.GetStringAsync(h.Server.BaseUrl + "/auth/google?handoff=" + handoff).Result);
-        h.WaitForPost("That SolviDor account is already signed in as your primary account.");
+        Assert.Contains("You can close this tab", Http.GetStringAsync(h.Server.BaseUrl + "/auth/google?handoff=" + handoff + "&email=third%40solvidor.test").Result);
+        h.WaitForPost("Linked SolviDor account: third@solvidor.test", "\"label\":\"Browser\",\"email\":\"third@solvidor.test\"");
 
         h.Send("remove_linked_account", new { account_id = id });
         h.WaitForPost("Unlinked secondary account.");
