@@ -148,12 +148,12 @@ public class StudioAccountTests
         h.Send("link_account_key", new { key_text = "short" });
         h.WaitForPost("Enter a valid SolviDor access key.");
 
-        // The browser's part of the hand-off: open the pending sign-in page, which redirects to the Studio's loopback.
+        // The browser's part of the hand-off: sign in on the pending page as another account, which redirects to the Studio's loopback.
         h.Send("link_account_browser", new { label = "Browser" });
         string? handoff = null;
         Assert.True(StudioHarness.Eventually(() => (handoff = State(h)?["handoffs"]?.AsObject().Select(kv => kv.Key).FirstOrDefault()) is not null));
-        Assert.Contains("You can close this tab", Http.GetStringAsync(h.Server.BaseUrl + "/auth/google?handoff=" + handoff).Result);
-        h.WaitForPost("That SolviDor account is already signed in as your primary account.");
+        Assert.Contains("You can close this tab", Http.GetStringAsync(h.Server.BaseUrl + "/auth/google?handoff=" + handoff + "&email=third%40solvidor.test").Result);
+        h.WaitForPost("Linked SolviDor account: third@solvidor.test", "\"label\":\"Browser\",\"email\":\"third@solvidor.test\"");
 
         h.Send("remove_linked_account", new { account_id = id });
         h.WaitForPost("Unlinked secondary account.");
@@ -195,13 +195,12 @@ public class StudioAccountTests
     {
         using var h = new StudioHarness();
         h.Send("start_cloud_oauth", new { provider = "Dropbox" });
-        h.WaitForPost("Cloud provider sign-in is not configured on the server yet.");
-        // The provider's consent page (the browser's step) completes the pending sign-in.
-        var state = State(h)!["cloud_oauth"]!.AsObject().First().Key;
+        // The provider's consent page (the browser's step) completes the pending sign-in, and the Studio sees it by itself.
+        string? state = null;
+        Assert.True(StudioHarness.Eventually(() => (state = State(h)?["cloud_oauth"]?.AsObject().FirstOrDefault().Key) is not null), "the sign-in never started");
         Assert.Contains("conn_", Http.GetStringAsync(h.Server.BaseUrl + "/clouds/oauth?state=" + state).Result);
-        h.Send("refresh_clouds");
         var conn = (string)State(h)!["cloud_connections"]![0]!["id"]!;
-        h.WaitForPost("\"cloudConnections\":[{\"id\":\"" + conn + "\",\"provider\":\"dropbox\"");
+        h.WaitForPost("Connected dropbox.", "\"cloudConnections\":[{\"id\":\"" + conn + "\",\"provider\":\"dropbox\"");
 
         h.Server.Write("docs/plan.md", "the plan");
         h.Send("cloud_open_explorer", new { connection_id = conn, provider = "dropbox", title = "Dropbox" });

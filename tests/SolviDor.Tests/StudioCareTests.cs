@@ -27,7 +27,8 @@ public class StudioCareTests
     public void SavedRoutineStagesAnOldFileForReviewAndApprovalMovesItIntoTheVault()
     {
         using var h = new StudioHarness();
-        var source = NewFolder();
+        // The folder is named as the destination, so the file keeps its path below that folder.
+        var source = Directory.CreateDirectory(Path.Combine(NewFolder(), "footage")).FullName;
         try
         {
             var clip = Path.Combine(source, "clip.mp4");
@@ -56,7 +57,7 @@ public class StudioCareTests
             Assert.True(File.Exists(Path.Combine(source, "fresh.mp4")));
             h.WaitForPost("\"reviewQueue\":[]", "Recycled 0 and moved 1 item(s) (14.8 MB).");
         }
-        finally { Directory.Delete(source, true); }
+        finally { Directory.Delete(Path.GetDirectoryName(source)!, true); }
     }
 
     [Fact]
@@ -140,6 +141,29 @@ public class StudioCareTests
             Assert.DoesNotContain("empty.txt", lens);
         }
         finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void AUsersOwnFolderUnderTheProfileIsNeverTrashedNorCalledACache()
+    {
+        using var h = new StudioHarness();
+        // A user's own folder under the profile, with a "code" folder in it.
+        var mine = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "sdcare-" + Guid.NewGuid().ToString("N").Substring(0, 8));
+        try
+        {
+            var code = Directory.CreateDirectory(Path.Combine(mine, "code")).FullName;
+            File.WriteAllText(Path.Combine(code, "main.c"), "int main;");
+            // The checkup runs again after the clean-up, done or refused.
+            var before = h.Posted.Count;
+            h.Send("trash_orphan_leftover", new { path = mine });
+            Assert.True(StudioHarness.Eventually(() => h.Posted.Skip(before).Any(m => m.Contains("\"checkup\":{"))), "no checkup followed");
+            Assert.True(Directory.Exists(code), "the user's folder went to the trash");
+
+            h.Send("scan_space_lens", new { scope_id = "home", target_path = mine });
+            var lens = h.WaitForPost("\"spaceLens\":{", "\"current_path\":\"" + mine + "\"");
+            Assert.Contains("\"name\":\"code\",\"item_path\":\"" + code + "\",\"size_bytes\":9,\"is_dir\":true,\"is_cloud_stub\":false,\"category\":\"folder\"", lens);
+        }
+        finally { if (Directory.Exists(mine)) Directory.Delete(mine, true); }
     }
 
     [Fact]
