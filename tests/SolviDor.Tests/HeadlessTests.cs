@@ -50,9 +50,13 @@ public class HeadlessTests
                 && File.ReadAllBytes(Vault("new/bin.dat")).SequenceEqual(binary)), "uploaded");
             Assert.Equal("written here", File.ReadAllText(Vault("local.txt")));
 
+            // A rename is a move in the vault, not a delete and a new upload.
+            var uploaded = File.GetLastWriteTimeUtc(Vault("local.txt"));
+            Thread.Sleep(1000);
             File.Move(Local("local.txt"), Local("renamed.txt"));
             Assert.True(Eventually(() => !File.Exists(Vault("local.txt")) && File.Exists(Vault("renamed.txt"))), "renamed");
             Assert.Equal("written here", File.ReadAllText(Vault("renamed.txt")));
+            Assert.Equal(uploaded, File.GetLastWriteTimeUtc(Vault("renamed.txt")));
 
             WriteElsewhere("remote.txt", "from the server");
             Assert.True(Eventually(() => File.Exists(Local("remote.txt"))), "followed");

@@ -117,16 +117,18 @@ public sealed class LocalChangeSource : ILocalChangeSource
             var ready = new List<LocalChange>();
             lock (_files)
             {
-                foreach (var (created, _) in _held.Where(h => h.Change.Kind == LocalChangeKind.Created).ToList())
+                var gone = _held.Select(h => h.Change)
+                    .Where(c => c.Kind == LocalChangeKind.Deleted && _files.ContainsKey(c.Path) && !File.Exists(c.Path)).ToList();
+                foreach (var created in gone.Count == 0 ? [] : _held.Select(h => h.Change).Where(c => c.Kind == LocalChangeKind.Created).ToList())
                 {
-                    if (Seen(created.Path) is not { } seen) continue;
-                    var old = _held.FindIndex(h => h.Change.Kind == LocalChangeKind.Deleted
-                        && _files.TryGetValue(h.Change.Path, out var was) && was == seen && !File.Exists(h.Change.Path));
-                    if (old < 0) continue;
-                    var at = _held.FindIndex(h => h.Change == created);
-                    _files.Remove(_held[old].Change.Path);
+                    var seen = Seen(created.Path);
+                    var deleted = gone.FirstOrDefault(d => seen is not null && _files[d.Path] == seen);
+                    if (deleted is null) continue;
+                    gone.Remove(deleted);
+                    _files.Remove(deleted.Path);
+                    int old = _held.FindIndex(h => h.Change == deleted), at = _held.FindIndex(h => h.Change == created);
                     // The pair is due at once, in the place of whichever of the two came first.
-                    _held[Math.Min(old, at)] = (new LocalChange { Kind = LocalChangeKind.Renamed, Path = created.Path, OldPath = _held[old].Change.Path }, DateTime.MinValue);
+                    _held[Math.Min(old, at)] = (new LocalChange { Kind = LocalChangeKind.Renamed, Path = created.Path, OldPath = deleted.Path }, DateTime.MinValue);
                     _held.RemoveAt(Math.Max(old, at));
                 }
                 var due = DateTime.UtcNow.AddMilliseconds(-RenamePairMs);
