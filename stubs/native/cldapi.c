@@ -313,9 +313,10 @@ HRESULT CfConnectSyncRoot(const WCHAR *root, const CF_CALLBACK_REGISTRATION *tab
     for (const CF_CALLBACK_REGISTRATION *t = table; t->Type != 0xFFFFFFFFu; t++)
         if (t->Type == 0) c->fetch = (CF_CALLBACK)t->Callback;
     c->ifd = inotify_init1(IN_CLOEXEC);
-    int fan = fanotify_init(FAN_CLASS_CONTENT | FAN_CLOEXEC, O_RDONLY | O_LARGEFILE | O_CLOEXEC);
-    if (fan >= 0) { c->fan = calloc(1, sizeof *c->fan); c->fan->fd = fan; c->fan->refs = 1; }
     if (c->ifd >= 0 && !pipe2(c->wake, O_CLOEXEC)) {
+        /* only beside the watcher, which answers its events */
+        int fan = fanotify_init(FAN_CLASS_CONTENT | FAN_CLOEXEC, O_RDONLY | O_LARGEFILE | O_CLOEXEC);
+        if (fan >= 0) { c->fan = calloc(1, sizeof *c->fan); c->fan->fd = fan; c->fan->refs = 1; }
         watch_tree(c, p);
         pthread_create(&c->th, NULL, watcher, c);
     }

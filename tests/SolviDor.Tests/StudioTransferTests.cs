@@ -164,7 +164,8 @@ public class StudioTransferTests
     {
         using var h = new StudioHarness();
         h.Server.Write("docs/report-q3.txt", "q3");
-        h.Server.Write("docs/reports/old.txt", "old");
+        // Only one name holds "report", so the server's answer and the dashboard's index (when it is loaded first) agree.
+        h.Server.Write("docs/archive/old.txt", "old");
         // Other patches carry the earlier, empty search too: the answer is the first later one with files.
         var before = h.Posted.Count;
         h.Send("search_vault", new { query = "report" });
@@ -178,7 +179,7 @@ public class StudioTransferTests
         h.Send("studio_init");
         h.WaitForPost("\"analytics\":{\"total_files\":2,\"total_bytes\":5");
         h.Send("workspace_search_vault", new { query = "old", scope_folder = "docs" });
-        h.WaitForPost("\"search\":{", "docs/reports/old.txt");
+        h.WaitForPost("\"search\":{", "docs/archive/old.txt");
     }
 
     [Fact]

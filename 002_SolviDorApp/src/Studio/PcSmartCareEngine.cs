@@ -221,8 +221,9 @@ internal static class PcSmartCareEngine
         if (full.IndexOf("$Recycle.Bin", StringComparison.OrdinalIgnoreCase) >= 0) return false;
         var roots = new[] { F(Environment.SpecialFolder.LocalApplicationData), F(Environment.SpecialFolder.ApplicationData), Path.GetTempPath() };
         if (roots.Any(r => !string.IsNullOrEmpty(r) && Norm(r) == full)) return false;
-        if (roots.Any(r => Inside(full, r, orEqual: false))) return true;
         var home = F(Environment.SpecialFolder.UserProfile);
+        // A root that holds the whole profile (a profile in the temp folder) does not open the profile's own folders.
+        if (roots.Any(r => Inside(full, r, orEqual: false) && !(Inside(full, home, orEqual: false) && Inside(Norm(home), r, orEqual: false)))) return true;
         string name = Path.GetFileName(full), parent = Path.GetDirectoryName(full) ?? "";
         if (!Inside(full, home, orEqual: false)) return false;
         if (ArtifactDirs.Contains(name) && Directory.Exists(Path.Combine(parent, ".git"))) return true;
