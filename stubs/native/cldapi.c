@@ -166,14 +166,20 @@ static void *run_call(void *a)
     return NULL;
 }
 
+/* Whether a transfer of p is outstanding; called under mu. */
+static int in_transfer(const char *p)
+{
+    for (xfer *x = xfers; x; x = x->next) if (!strcmp(x->path, p)) return 1;
+    return 0;
+}
+
 /* A reader opened (or reads) a dehydrated placeholder: ask the provider for the whole file. */
 static void fire_fetch(conn *c, const char *p, int opened)
 {
     struct stat st, rs;
     if (stat(p, &st) || !S_ISREG(st.st_mode)) return;
     pthread_mutex_lock(&mu);
-    int own = opened && take_own(&st), busy = 0;
-    for (xfer *x = xfers; x; x = x->next) busy |= !strcmp(x->path, p);
+    int own = opened && take_own(&st), busy = in_transfer(p);
     xfer *x = NULL;
     if (!own && !busy && c->fetch && (ws_pstate(p) & PS_PARTIAL)) {
         x = calloc(1, sizeof *x); x->tkey = ++next_key; x->rkey = ++next_key; x->ckey = c->key; x->path = strdup(p);
@@ -205,9 +211,8 @@ static void fire_fetch(conn *c, const char *p, int opened)
 
 static int transferring(const char *p)
 {
-    int busy = 0;
     pthread_mutex_lock(&mu);
-    for (xfer *x = xfers; x; x = x->next) busy |= !strcmp(x->path, p);
+    int busy = in_transfer(p);
     pthread_mutex_unlock(&mu);
     return busy;
 }
