@@ -91,17 +91,19 @@ public class StudioTransferTests
     public void ABackupIsSavedRunAsACopyAndDeleted()
     {
         using var h = new StudioHarness();
-        var work = Path.Combine(Pc(h, ("Work/plan.txt", "p1"), ("Work/.env", "SECRET=1")), "Work");
+        // A folder above the checkout named like the backed-up one would be the ancestor the stage keeps;
+        // "Ledger" names none.
+        var work = Path.Combine(Pc(h, ("Ledger/plan.txt", "p1"), ("Ledger/.env", "SECRET=1")), "Ledger");
         h.Send("save_backup", new { name = "", source_path = work, destination_vault_path = "", schedule = "Weekly" });
         var saved = Studio(h.WaitForPost("\"backups\":[{")).GetProperty("backups")[0];
-        Assert.Equal(("Work", "_Backups/Work", "weekly", "Never run"), (saved.GetProperty("name").GetString(), saved.GetProperty("destination_vault_path").GetString(),
+        Assert.Equal(("Ledger", "_Backups/Ledger", "weekly", "Never run"), (saved.GetProperty("name").GetString(), saved.GetProperty("destination_vault_path").GetString(),
             saved.GetProperty("schedule").GetString(), saved.GetProperty("last_status").GetString()));
 
         var id = saved.GetProperty("id").GetString();
         h.Send("run_backup", new { profile_id = id });
         h.WaitForPost("\"last_status\":\"Completed\"");
-        var copied = Directory.GetFiles(Vault(h, "_Backups/Work"), "*", SearchOption.AllDirectories);
-        Assert.Equal(Vault(h, "_Backups/Work/plan.txt"), Assert.Single(copied));
+        var copied = Directory.GetFiles(Vault(h, "_Backups/Ledger"), "*", SearchOption.AllDirectories);
+        Assert.Equal(Vault(h, "_Backups/Ledger/plan.txt"), Assert.Single(copied));
         Assert.True(File.Exists(Path.Combine(work, "plan.txt")), "a backup removed the local file");
 
         h.Send("delete_backup", new { profile_id = id });
