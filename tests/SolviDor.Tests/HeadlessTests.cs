@@ -127,13 +127,5 @@ public class HeadlessTests
         return text;
     }
 
-    private static bool Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 100; i++)
-        {
-            try { if (condition()) return true; } catch (IOException) { }
-            Thread.Sleep(200);
-        }
-        return false;
-    }
+    private static bool Eventually(Func<bool> condition) => StudioHarness.Eventually(condition, 20);
 }

@@ -3,6 +3,7 @@ using Microsoft.Win32;
 using SolviDor.App.Credentials;
 using SolviDor.Core.SignIn;
 using Xunit;
+using static SolviDor.Tests.StudioHarness;
 
 namespace SolviDor.Tests;
 
@@ -92,16 +93,6 @@ public class HostTests
         host.Pick("Quit");
         host.Control("tray menu");
         Assert.Equal(0, host.Exit());
-    }
-
-    private static bool Eventually(Func<bool> condition)
-    {
-        for (var i = 0; i < 150; i++)
-        {
-            if (condition()) return true;
-            Thread.Sleep(200);
-        }
-        return false;
     }
 
     private sealed class Host : IDisposable

@@ -171,10 +171,8 @@ internal sealed class AiConversationStore
                     foreach (var c in uc.EnumerateArray())
                     {
                         if (Str(c, "type") != "tool_result" || Str(c, "tool_use_id") is not { } id || !state.ToolBlocksById.TryGetValue(id, out var block)) continue;
-                        block.ToolOutput = c.TryGetProperty("content", out var oc) ? (oc.ValueKind == JsonValueKind.String ? oc.GetString() : ToolResultText(oc)) : "";
-                        block.IsError = c.TryGetProperty("is_error", out var ie) && ie.ValueKind == JsonValueKind.True;
-                        block.Finished = true;
-                        block.EndedUtc = now;
+                        Finish(block, c.TryGetProperty("content", out var oc) ? (oc.ValueKind == JsonValueKind.String ? oc.GetString() : ToolResultText(oc)) : "",
+                            c.TryGetProperty("is_error", out var ie) && ie.ValueKind == JsonValueKind.True, now);
                     }
 
                     state.StepLabel = "Thinking...";

@@ -203,30 +203,13 @@ internal sealed partial class StudioService : IHostService
         (int)Math.Round(GetBrainGraphDouble(payload, name, fallback));
 
     /// <summary>A number, or a numeric string, from the payload; the fallback otherwise.</summary>
-    private static double GetBrainGraphDouble(JsonElement payload, string name, double fallback)
-    {
-        if (payload.ValueKind != JsonValueKind.Object || !payload.TryGetProperty(name, out var v)) return fallback;
-        if (v.ValueKind == JsonValueKind.Number && v.TryGetDouble(out var d)) return d;
-        return v.ValueKind == JsonValueKind.String && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d) ? d : fallback;
-    }
+    private static double GetBrainGraphDouble(JsonElement payload, string name, double fallback) =>
+        payload.ValueKind == JsonValueKind.Object && payload.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String
+        && double.TryParse(v.GetString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var d)
+            ? d : GetDouble(payload, name, fallback);
 
-    /// <summary>The server's error text from a graph response body: message, error, or error.message.</summary>
-    private static string? ExtractBrainGraphError(string? body)
-    {
-        if (string.IsNullOrWhiteSpace(body)) return null;
-        try
-        {
-            using var doc = JsonDocument.Parse(body);
-            var root = doc.RootElement;
-            if (root.ValueKind != JsonValueKind.Object) return null;
-            if (root.TryGetProperty("error", out var e) && e.ValueKind == JsonValueKind.Object) return GetStr(e, "message");
-            return GetStr(root, "message") ?? GetStr(root, "error");
-        }
-        catch (JsonException)
-        {
-            return null;
-        }
-    }
+    /// <summary>The server's error text from a graph response body, read as the graph's own parser reads it.</summary>
+    private static string? ExtractBrainGraphError(string? body) => BrainGraphLogic.Parse(body)?.Error;
 
     /// <summary>Sets or clears the manual rule of one folder (prefix, bucket, client) and saves all folder rules.</summary>
     private async Task SaveSingleFolderRuleAsync(JsonElement payload)
