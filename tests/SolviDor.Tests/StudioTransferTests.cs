@@ -60,6 +60,27 @@ public class StudioTransferTests
     }
 
     [Fact]
+    public void FilesInAFolderNamedLikeTheDestinationLandInItAndAnOfferedAncestorKeepsTheirPathBelowIt()
+    {
+        using var h = new StudioHarness();
+        var pc = Pc(h, ("Shots/one.jpg", "1"), ("Shots/two.jpg", "22"));
+        var files = new[] { Path.Combine(pc, "Shots", "one.jpg"), Path.Combine(pc, "Shots", "two.jpg") };
+        // The stage suggests the shared "Shots" folder, the closest ancestor it offers, so the files land directly in "Shots".
+        h.Send("stage_transfer", new { source_paths = files, destination_vault_path = "Shots", is_copy = true });
+        var staged = Studio(h.WaitForPost("\"open_stage\":true")).GetProperty("staged");
+        var chain = staged.GetProperty("ancestor_chain").EnumerateArray().Select(a => a.GetString()!).ToList();
+        Assert.Equal(chain[0], staged.GetProperty("preserve_from").GetString());
+        h.Send("start_transfer", new { source_paths = files, destination_vault_path = "Shots", is_copy = true });
+        h.WaitForPost("\"destination\":\"Shots\"");
+        Assert.Equal("22", File.ReadAllText(Vault(h, "Shots/two.jpg")));
+
+        // An ancestor further up keeps the path below it.
+        h.Send("start_transfer", new { source_paths = files, destination_vault_path = "Copies", preserve_from = chain[1], is_copy = true });
+        h.WaitForPost("\"destination\":\"Copies\"");
+        Assert.Equal(["one.jpg", "two.jpg"], Directory.GetFiles(Vault(h, "Copies/Shots")).Select(Path.GetFileName).OrderBy(n => n));
+    }
+
+    [Fact]
     public void ATransferTheServerRefusesStaysUnfinishedAndResumes()
     {
         using var h = new StudioHarness(paid: false);

@@ -76,7 +76,11 @@ namespace SolviDor.Core.Studio
                 // full path, and then there is no shared ancestor.
                 if (idx <= 2) return Array.Empty<string>();
                 var parent = p[..idx];
-                parents.Add(parent.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries));
+                var segments = parent.Split(new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+                // The first segment keeps the path's leading separators ("\tmp", "\\server"), so
+                // each ancestor in the chain still encloses the items.
+                if (segments.Length > 0) segments[0] = parent[..parent.IndexOf(segments[0], StringComparison.Ordinal)] + segments[0];
+                parents.Add(segments);
             }
             if (parents.Count == 0) return Array.Empty<string>();
             var first = parents[0];

@@ -300,7 +300,7 @@ internal sealed partial class StudioService : IHostService
             var paths = group.Value.Select(a => a.SourcePath!).Where(p => File.Exists(p) || Directory.Exists(p)).ToList();
             skipped += group.Value.Count - paths.Count;
             if (paths.Count == 0) continue;
-            var staged = await Task.Run(() => _moveEngine.Stage(paths.Select(WindowsStudioPlatform.CorePath).ToList(), group.Key, null, false)).ConfigureAwait(false);
+            var staged = await Task.Run(() => _moveEngine.Stage(paths, group.Key, null, false)).ConfigureAwait(false);
             var t = await _moveEngine.ExecuteAsync(staged, null, _stop.Token).ConfigureAwait(false);
             moved += paths.Count;
             bytes += t?.MovedBytes ?? group.Value.Sum(a => Math.Max(0, a.SizeBytes));

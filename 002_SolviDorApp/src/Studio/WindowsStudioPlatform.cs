@@ -45,11 +45,8 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
 
     // The Core speaks Windows paths ("C:\a\b"). Where '\' is no separator (Mono elsewhere) they map
     // onto the local file system by their separators, and paths handed back take the Windows form.
-    // There the Core's ancestor chain drops the root ("\home\u" gives "home\u"): CorePath hands a
-    // local path to the Core without it, and Local puts it back.
-    private static string Local(string path) => Path.DirectorySeparatorChar == '\\' ? path : "/" + path.Replace('\\', '/').TrimStart('/');
+    private static string Local(string path) => Path.DirectorySeparatorChar == '\\' ? path : path.Replace('\\', '/');
     private static string Win(string path) => Path.DirectorySeparatorChar == '\\' ? path : path.Replace('/', '\\');
-    internal static string CorePath(string path) => Path.DirectorySeparatorChar == '\\' ? path : Win(path).TrimStart('\\');
 
     public string SyncRootPath => _identity.SyncRootFolder;
     public string MachineName => Environment.MachineName;
