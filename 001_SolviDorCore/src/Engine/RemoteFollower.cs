@@ -167,9 +167,9 @@ internal sealed class RemoteFollower
                 if (page is null) continue;
                 if (page.Events is not null)
                     foreach (var ev in page.Events) await HandleAsync(ev, ct).ConfigureAwait(false);
-                // The position moves only after every event of the page was handled, so a
-                // cancelled page is asked for again.
-                if (!string.IsNullOrEmpty(page.LastId)) lastId = page.LastId;
+                // The position moves only after every event of the page was handled with the
+                // platform up, so a cancelled or dropped page is asked for again.
+                if (!_ctx.PlatformDown && !string.IsNullOrEmpty(page.LastId)) lastId = page.LastId;
             }
             catch (OperationCanceledException) { break; }
             catch (Exception ex)
