@@ -526,14 +526,15 @@ internal sealed class UploadQueue
         switch (outcome)
         {
             case ApiOutcome.Offline:
-                // Offline retries never give up. They only stretch out to the 60 s cap.
-                item.Attempts++;
-                ScheduleRetry(item, OfflineDelayMs(item.Attempts));
+                // Offline retries never give up. They only stretch out to the 60 s cap. They are
+                // counted below zero, so they never use up the server-error attempts.
+                item.Attempts = Math.Min(item.Attempts, 0) - 1;
+                ScheduleRetry(item, OfflineDelayMs(-item.Attempts));
                 return Disposition.Retry;
             // Server errors are tried 5 times in all: four retries after 5, 10, 20 and 40 s, then
             // the fifth failure is reported.
             case ApiOutcome.ServerError:
-                item.Attempts++;
+                item.Attempts = Math.Max(item.Attempts, 0) + 1;
                 if (item.Attempts < MaxServerErrorAttempts)
                 {
                     ScheduleRetry(item, OfflineDelayMs(item.Attempts));
