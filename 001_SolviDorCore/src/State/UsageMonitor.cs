@@ -55,10 +55,10 @@ public sealed class UsageMonitor
         {
             result = await _api.GetUsageAsync(ct).ConfigureAwait(false);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
-            // Cancellation is rethrown so RunAsync can stop; every other failure is logged and
-            // skips this poll.
+            // Cancellation through ct is rethrown so RunAsync can stop; every other failure is
+            // logged and skips this poll.
             throw;
         }
         catch (Exception ex)
