@@ -239,7 +239,7 @@ public static class BrainGraphLogic
         // anything else returns the fallback.
         if (p.ValueKind == JsonValueKind.Number && p.TryGetDouble(out var d) && !double.IsNaN(d) && !double.IsInfinity(d))
             return d;
-        if (p.ValueKind == JsonValueKind.String && double.TryParse(p.GetString(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed))
+        if (p.ValueKind == JsonValueKind.String && double.TryParse(p.GetString(), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture, out var parsed) && !double.IsNaN(parsed) && !double.IsInfinity(parsed))
             return parsed;
         return fallback;
     }
