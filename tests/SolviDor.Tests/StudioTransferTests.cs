@@ -1,5 +1,7 @@
 using System.Diagnostics;
 using System.Text.Json;
+using SolviDor.Core.Api;
+using SolviDor.Core.Studio;
 using Xunit;
 
 namespace SolviDor.Tests;
@@ -154,6 +156,11 @@ public class StudioTransferTests
         Assert.False(File.Exists(Vault(h, "a/song.mp3")));
         Assert.True(File.Exists(Vault(h, "b/song copy.mp3")));
         Assert.True(File.Exists(Vault(h, "_SYSTEM/trash/a/song.mp3")), "the duplicate was not trashed");
+
+        // Two groups under one key each keep a file of their own.
+        DuplicateGroupItem Group(string folder) => new() { Files = [new() { Path = folder + "/a.txt" }, new() { Path = folder + "/b.txt" }] };
+        var choices = DuplicateCoordinator.BuildChoices([Group("x"), Group("y")], null);
+        Assert.Equal(["x/b.txt", "y/b.txt"], choices.SelectMany(c => c.RemovePaths));
     }
 
     [Fact]

@@ -60,8 +60,11 @@ namespace SolviDor.Core.Studio
                 {
                     keep = picked;
                 }
-                else if (defaults.TryGetValue(g.Key ?? "", out var def))
+                else if (defaults.TryGetValue(g.Key ?? "", out var def)
+                    && g.Files.Any(f => string.Equals(f.Path, def, System.StringComparison.Ordinal)))
                     keep = def;
+                else
+                    keep = (g.Files.FirstOrDefault(f => f.SuggestedKeep) ?? g.Files[0]).Path;
                 if (string.IsNullOrEmpty(keep))
                     continue;
                 // Every other copy of the kept path is dropped, so a group whose files all share
