@@ -492,11 +492,19 @@ namespace SolviDor.Core.Studio
                     cts.Token.ThrowIfCancellationRequested();
                     var leaf = GetLeafName(work.File.FullPath);
                     ApiResult upload;
-                    using (var underlying = _platform.OpenLocalRead(work.File.FullPath))
-                    using (var paced = new PacedReadStream(underlying, _policySource, _pacer, true))
+                    try
                     {
-                        upload = await _vaultApi.UploadAsync(work.DestVault, paced, work.File.SizeBytes, cts.Token)
-                            .ConfigureAwait(false);
+                        using (var underlying = _platform.OpenLocalRead(work.File.FullPath))
+                        using (var paced = new PacedReadStream(underlying, _policySource, _pacer, true))
+                        {
+                            upload = await _vaultApi.UploadAsync(work.DestVault, paced, work.File.SizeBytes, cts.Token)
+                                .ConfigureAwait(false);
+                        }
+                    }
+                    catch (System.IO.IOException)
+                    {
+                        Interlocked.Increment(ref failedCount);
+                        return;
                     }
                     if (!upload.IsOk)
                     {
