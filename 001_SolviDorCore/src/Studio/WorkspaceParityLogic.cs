@@ -236,7 +236,7 @@ public static class WorkspaceParityLogic
                 EtaSeconds = etaSeconds,
             };
         }
-        catch (JsonException)
+        catch (Exception ex) when (ex is JsonException or ArgumentOutOfRangeException)
         {
             return null;
         }
@@ -280,7 +280,7 @@ public static class WorkspaceParityLogic
             DateTime? updatedUtc = null;
             // The numeric last-seen time is preferred over the text form. Either one is used only
             // when the telemetry has no timestamp of its own.
-            if (node.LastSeenUnix > 0)
+            if (node.LastSeenUnix > 0 && node.LastSeenUnix <= DateTimeOffset.MaxValue.ToUnixTimeSeconds())
             {
                 updatedUtc = DateTimeOffset.FromUnixTimeSeconds(node.LastSeenUnix).UtcDateTime;
             }
