@@ -94,6 +94,11 @@ public class CliTests
         const string init = "{\"jsonrpc\":\"2.0\",\"id\":1,\"method\":\"initialize\",\"params\":{}}";
         var signedOut = ProgramRun.Process(init + "\n", mcp);
         Assert.Contains("-32000", signedOut.Out);
+        // A token the server refuses gets a JSON-RPC error for the request's id.
+        run.SignIn("no-such-token");
+        var refused = ProgramRun.Process(init + "\n", mcp).Out;
+        Assert.Contains("\"id\":1", refused);
+        Assert.Contains("-32001", refused);
 
         server.SetPlan();
         server.Write("a.txt", "alpha");

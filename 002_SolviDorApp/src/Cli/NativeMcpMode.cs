@@ -106,6 +106,20 @@ public sealed class NativeMcpMode : IAppMode
                 if (res.StatusCode is System.Net.HttpStatusCode.Accepted or System.Net.HttpStatusCode.NoContent)
                     continue;
 
+                if (!res.IsSuccessStatusCode)
+                {
+                    if (info.HasId)
+                    {
+                        await writer.WriteLineAsync(
+                            NativeCliParser.BuildJsonRpcError(
+                                info.RawIdJson,
+                                -32001,
+                                $"SolviDor MCP bridge request failed (HTTP {(int)res.StatusCode}).")).ConfigureAwait(false);
+                    }
+
+                    continue;
+                }
+
                 var body = await res.Content.ReadAsStringAsync().ConfigureAwait(false);
                 if (string.IsNullOrWhiteSpace(body))
                     continue;
