@@ -1,9 +1,11 @@
 /* Stand-in for the Windows DLL kernel32.dll, for Mono on Linux (libkernel32.dll.so).
  * FindFirstFileW/FindClose for one path (placeholder state from cldapi's xattrs), the console
- * calls of CliConsoleSupport, TerminateProcess, and directory junctions through
+ * calls of CliConsoleSupport, GetOEMCP, TerminateProcess, and directory junctions through
  * CreateFileW + DeviceIoControl(FSCTL_SET/GET/DELETE_REPARSE_POINT) as symlinks. */
 #include "winstub.h"
 #include <dirent.h>
+#include <langinfo.h>
+#include <locale.h>
 #include <signal.h>
 #include <sys/uio.h>
 
@@ -88,6 +90,15 @@ DWORD GetFileType(HANDLE h)
     if (fd < 0 || fstat(fd, &st)) FAIL_LE(6, 0);
     errno = 0; /* NO_ERROR: a known type */
     return S_ISCHR(st.st_mode) ? 2 : S_ISFIFO(st.st_mode) || S_ISSOCK(st.st_mode) ? 3 : S_ISREG(st.st_mode) || S_ISBLK(st.st_mode) ? 1 : 0;
+}
+
+/* ---- GetOEMCP: the code page that scripts are read in, from the locale's character set ---- */
+unsigned GetOEMCP(void)
+{
+    locale_t l = newlocale(LC_CTYPE_MASK, "", (locale_t)0);
+    unsigned cp = l && !strcmp(nl_langinfo_l(CODESET, l), "UTF-8") ? 65001 : 20127; /* else US-ASCII */
+    if (l) freelocale(l);
+    return cp;
 }
 
 /* ---- TerminateProcess: Mono's process handle is its own; find which child process it names ---- */

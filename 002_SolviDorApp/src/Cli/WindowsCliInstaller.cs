@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using System.Runtime.InteropServices;
 using System.Text;
 using SolviDor.Core.Studio;
 
@@ -113,11 +114,12 @@ public static class WindowsCliInstaller
             var solvidorPath = Path.Combine(binDir, "solvidor.cmd");
             var mcpPath = Path.Combine(binDir, "solvidor-mcp.cmd");
 
-            // Both CLI shims get the same content; ASCII keeps the batch files free of a byte
-            // order mark.
-            File.WriteAllText(zdPath, cliLines, Encoding.ASCII);
-            File.WriteAllText(solvidorPath, cliLines, Encoding.ASCII);
-            File.WriteAllText(mcpPath, mcpLines, Encoding.ASCII);
+            // Both CLI shims get the same content; the OEM code page matches how cmd reads batch
+            // files and keeps them free of a byte order mark.
+            var shimEncoding = ShimEncoding();
+            File.WriteAllText(zdPath, cliLines, shimEncoding);
+            File.WriteAllText(solvidorPath, cliLines, shimEncoding);
+            File.WriteAllText(mcpPath, mcpLines, shimEncoding);
 
             if (identity is not { IsTest: true })
             {
@@ -141,6 +143,17 @@ public static class WindowsCliInstaller
         }
 
         return result;
+    }
+
+    [DllImport("kernel32.dll")]
+    private static extern int GetOEMCP();
+
+    private static Encoding ShimEncoding()
+    {
+        var codePage = GetOEMCP();
+        if (codePage == 65001)
+            return new UTF8Encoding(false);
+        return Encoding.GetEncoding(codePage);
     }
 
     private static bool EnsureUserPathContains(string binDir)
