@@ -235,10 +235,13 @@ internal sealed class WindowsLocalOcrWorker
         {
             lock (_lock)
             {
-                _isRunning = false;
-                _currentFile = null;
-                _queuedCount = 0;
-                _activeCts = null;
+                if (_activeCts is null || _activeCts.Token == ct)
+                {
+                    _isRunning = false;
+                    _currentFile = null;
+                    _queuedCount = 0;
+                    _activeCts = null;
+                }
             }
             EmitState();
         }
