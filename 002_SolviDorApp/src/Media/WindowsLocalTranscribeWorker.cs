@@ -301,12 +301,15 @@ internal sealed class WindowsLocalTranscribeWorker
             // running.
             lock (_lock)
             {
-                _isRunning = false;
-                _currentFile = null;
-                _currentStage = null;
-                _currentProgress = 0;
-                _queuedPaths.Clear();
-                _activeCts = null;
+                if (_activeCts is null || _activeCts.Token == ct)
+                {
+                    _isRunning = false;
+                    _currentFile = null;
+                    _currentStage = null;
+                    _currentProgress = 0;
+                    _queuedPaths.Clear();
+                    _activeCts = null;
+                }
             }
             EmitState();
         }
