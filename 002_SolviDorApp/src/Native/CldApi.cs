@@ -221,7 +221,7 @@ public static class CldApi
     }
 
     /// <summary>WIN32_FIND_DATAW with the SDK attribute word open. Strings are NUL-terminated inline arrays.</summary>
-    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+    [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode, Pack = 4)]
     public struct WIN32_FIND_DATAW
     {
         public uint dwFileAttributes;
