@@ -75,8 +75,8 @@ internal sealed class MultiAccountManager
                 try
                 {
                     var text = File.ReadAllText(_linkedFile);
-                    // A missing, unreadable or malformed file yields an empty list, and the next
-                    // save overwrites it.
+                    // A missing, unreadable or malformed file yields an empty list here. Saves
+                    // reread the file and overwrite only a malformed one.
                     list = JsonSerializer.Deserialize<List<SecondarySolviDorAccount>>(text) ?? new List<SecondarySolviDorAccount>();
                 }
                 catch
@@ -87,6 +87,26 @@ internal sealed class MultiAccountManager
             StudioParityLogic.AssignDisambiguatedFolderNames(list);
             return list;
         }
+    }
+
+    private List<SecondarySolviDorAccount> LoadAccountsForUpdateUnlocked()
+    {
+        // A read error propagates so that a save never replaces a file that could not be read.
+        var list = new List<SecondarySolviDorAccount>();
+        if (File.Exists(_linkedFile))
+        {
+            var text = File.ReadAllText(_linkedFile);
+            try
+            {
+                list = JsonSerializer.Deserialize<List<SecondarySolviDorAccount>>(text) ?? new List<SecondarySolviDorAccount>();
+            }
+            catch (JsonException)
+            {
+                // malformed content is replaced by the next save
+            }
+        }
+        StudioParityLogic.AssignDisambiguatedFolderNames(list);
+        return list;
     }
 
     private void SaveAccountsUnlocked(List<SecondarySolviDorAccount> list)
@@ -112,11 +132,10 @@ internal sealed class MultiAccountManager
             throw new InvalidOperationException("Windows Credential Manager could not store the linked account entry.");
         }
 
-        // LoadAccounts takes the same lock again, which is allowed because Monitor locks are
-        // re-entrant on the same thread.
+        // The list is read and saved under the same lock, so concurrent updates do not interleave.
         lock (_lock)
         {
-            var list = LoadAccounts();
+            var list = LoadAccountsForUpdateUnlocked();
             // Remove if exists so we replace it with updated info
             list.RemoveAll(a => string.Equals(a.Id, candidate.Id, StringComparison.OrdinalIgnoreCase));
 
@@ -349,7 +368,7 @@ internal sealed class MultiAccountManager
 
         lock (_lock)
         {
-            var list = LoadAccounts();
+            var list = LoadAccountsForUpdateUnlocked();
             // The entry is captured before removal so its folder name is still known afterwards.
             var acct = list.FirstOrDefault(a => string.Equals(a.Id, accountId, StringComparison.OrdinalIgnoreCase));
             list.RemoveAll(a => string.Equals(a.Id, accountId, StringComparison.OrdinalIgnoreCase));
