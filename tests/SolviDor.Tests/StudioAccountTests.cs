@@ -210,6 +210,8 @@ public class StudioAccountTests
         h.WaitForPost("\"id\":\"draft.md\"");
         h.Send("cloud_read", new { item_id = "draft.md" });
         h.WaitForPost("\"content\":\"first words\"");
+        h.Send("cloud_write", new { item_id = "gone.md", content = "lost words" });
+        h.WaitForPost("Could not save cloud document.");
         h.Send("cloud_search", new { query = "draft" });
         h.WaitForPost("\"items\":[{\"id\":\"draft.md\"");
         h.Send("cloud_scan");

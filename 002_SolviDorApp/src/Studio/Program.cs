@@ -602,6 +602,18 @@ internal sealed partial class StudioService : IHostService
         }
 
         await this.ListCloudFolderAsync(connId, this._cloudCurrentFolderId, null, -1).ConfigureAwait(continueOnCapturedContext: false);
+        if (!((ApiResult)saveRes).IsOk)
+        {
+            lock (this._parityLock)
+            {
+                this._cloudError = "Could not save cloud document.";
+            }
+
+            PushStudioPatch(delegate(Utf8JsonWriter w)
+            {
+                this.WriteParityState(w);
+            });
+        }
     }
 
     private async Task CreateCloudFolderAsync(JsonElement payload)
@@ -766,6 +778,18 @@ internal sealed partial class StudioService : IHostService
         }
 
         await this.ListCloudFolderAsync(connId, this._cloudCurrentFolderId, null, -1).ConfigureAwait(continueOnCapturedContext: false);
+        if (!((ApiResult)apiResult).IsOk)
+        {
+            lock (this._parityLock)
+            {
+                this._cloudError = "Export to cloud failed.";
+            }
+
+            PushStudioPatch(delegate(Utf8JsonWriter w)
+            {
+                this.WriteParityState(w);
+            });
+        }
     }
 
     /// <summary>
