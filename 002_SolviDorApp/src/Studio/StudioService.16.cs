@@ -9,6 +9,8 @@ namespace SolviDor.App.Studio;
 
 internal sealed partial class StudioService : IHostService
 {
+    private string? _activeTransferQueueId;
+
     private async Task RenameDeviceAsync(string nodeId, string requestedName)
     {
         var fallback = _platform.MachineName;
@@ -43,9 +45,9 @@ internal sealed partial class StudioService : IHostService
                 _workspaceNotice = "Device display name saved as " + resolved + ".";
             }
             SaveWorkspacePrefs();
-            // Remote rename is attempted only outside test identities; failures are swallowed, so
-            // the local name stays saved even if the server call fails.
-            if (!_context.Identity.IsTest && !string.IsNullOrWhiteSpace(nodeId))
+            // Remote rename is attempted only outside test identities and for a non-blank name;
+            // failures are swallowed, so the local name stays saved even if the server call fails.
+            if (!_context.Identity.IsTest && !string.IsNullOrWhiteSpace(nodeId) && !string.IsNullOrWhiteSpace(trimmed))
             {
                 try
                 {
@@ -299,6 +301,17 @@ internal sealed partial class StudioService : IHostService
         {
             var localSrc = ResolveSafeLocalVaultPath(srcNorm);
             var localDest = ResolveSafeLocalVaultPath(newFull);
+            // A source under the drive folder keeps its destination under the drive folder too.
+            var archiveBase = System.IO.Path.GetFullPath(System.IO.Path.Combine(_platform.SyncRootPath, _context.Identity.DriveFolderName));
+            if (!string.IsNullOrEmpty(localSrc) && !string.IsNullOrEmpty(localDest) &&
+                localSrc.StartsWith(archiveBase + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) &&
+                !localDest.StartsWith(archiveBase + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                var archiveDest = System.IO.Path.GetFullPath(System.IO.Path.Combine(archiveBase,
+                    WorkspaceParityLogic.NormalizeVaultPrefix(newFull).Replace('/', System.IO.Path.DirectorySeparatorChar)));
+                if (archiveDest.StartsWith(archiveBase + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+                    localDest = archiveDest;
+            }
             if (!string.IsNullOrEmpty(localSrc) && !string.IsNullOrEmpty(localDest))
             {
                 var parentDir = System.IO.Path.GetDirectoryName(localDest);
@@ -315,6 +328,10 @@ internal sealed partial class StudioService : IHostService
                 {
                     System.IO.Directory.Move(localSrc, localDest);
                 }
+                else if (System.IO.Directory.Exists(localSrc) && isCopy)
+                {
+                    CopyDirectoryTree(localSrc, localDest);
+                }
             }
 
             // The vault reloads even when neither local path resolved, so the notice below reports
@@ -329,6 +346,17 @@ internal sealed partial class StudioService : IHostService
         }
     }
 
+    private static void CopyDirectoryTree(string sourceDir, string destDir)
+    {
+        var dirs = System.IO.Directory.GetDirectories(sourceDir, "*", System.IO.SearchOption.AllDirectories);
+        var files = System.IO.Directory.GetFiles(sourceDir, "*", System.IO.SearchOption.AllDirectories);
+        System.IO.Directory.CreateDirectory(destDir);
+        foreach (var dir in dirs)
+            System.IO.Directory.CreateDirectory(System.IO.Path.Combine(destDir, System.IO.Path.GetRelativePath(sourceDir, dir)));
+        foreach (var file in files)
+            System.IO.File.Copy(file, System.IO.Path.Combine(destDir, System.IO.Path.GetRelativePath(sourceDir, file)), true);
+    }
+
     private void ResumeAllUnfinishedTransfers()
     {
         var pending = _moveEngine.LoadUnfinished();
@@ -337,9 +365,10 @@ internal sealed partial class StudioService : IHostService
         {
             foreach (var cp in pending)
             {
-                // Skips checkpoints that are already queued, so calling this twice does not
-                // duplicate a transfer.
+                // Skips checkpoints that are already queued or running, so calling this twice does
+                // not duplicate a transfer.
                 if (cp == null || _transferQueue.Any(q => string.Equals(q.QueueId, cp.Id, StringComparison.Ordinal))) continue;
+                if (cp.Id != null && string.Equals(_activeTransferQueueId, cp.Id, StringComparison.Ordinal)) continue;
                 _transferQueue.Add(new QueuedTransferEntry
                 {
                     QueueId = cp.Id ?? ("q_" + Guid.NewGuid().ToString("N").Substring(0, 10)),
@@ -391,6 +420,7 @@ internal sealed partial class StudioService : IHostService
 
         _ = Task.Run(async () =>
         {
+            var released = false;
             try
             {
                 while (!_stop.IsCancellationRequested)
@@ -406,6 +436,12 @@ internal sealed partial class StudioService : IHostService
                             next = _transferQueue[0];
                             _transferQueue.RemoveAt(0);
                         }
+                        else
+                        {
+                            _queuePumpRunning = false;
+                            released = true;
+                        }
+                        _activeTransferQueueId = next?.QueueId;
                     }
                     // The pump exits once the queue is empty; a later enqueue must call
                     // EnsureQueuePumpRunning again to start a new pump.
@@ -445,7 +481,14 @@ internal sealed partial class StudioService : IHostService
             {
                 // The flag is cleared in finally so that a crashed or cancelled pump does not
                 // block every future start.
-                lock (_workspaceLock) _queuePumpRunning = false;
+                lock (_workspaceLock)
+                {
+                    if (!released)
+                    {
+                        _queuePumpRunning = false;
+                        _activeTransferQueueId = null;
+                    }
+                }
                 PushWorkspacePatch();
             }
         });
