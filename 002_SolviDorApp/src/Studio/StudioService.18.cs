@@ -377,6 +377,8 @@ internal sealed partial class StudioService : IHostService
                 }
 
                 activeConv.UpdatedAt = tEnd.ToString("o");
+                if (!string.IsNullOrWhiteSpace(turnState.SessionId))
+                    activeConv.ProviderSessionId = turnState.SessionId;
             }
 
             async Task<int> RunBrainProvider(string? resumeSessionId)
