@@ -302,16 +302,31 @@ internal sealed partial class StudioService
         // patch opens the dialog.
         _ = Task.Run(() =>
         {
-            StagedTransferRequest staged = _moveEngine.Stage(
-                combined,
-                "Archive",
-                null,
-                false,
-                true,
-                true,
-                true,
-                true,
-                null);
+            StagedTransferRequest staged;
+            try
+            {
+                staged = _moveEngine.Stage(
+                    combined,
+                    "Archive",
+                    null,
+                    false,
+                    true,
+                    true,
+                    true,
+                    true,
+                    null);
+            }
+            catch
+            {
+                lock (_parityLock)
+                {
+                    _stageModalOpen = false;
+                    _parityNotice = "The dropped items could not be prepared for transfer.";
+                }
+                NotifyFlyoutTransferState();
+                PushStudioPatch(w => WriteParityState(w));
+                return;
+            }
             lock (_parityLock)
             {
                 _pendingStageModal = staged;
