@@ -89,11 +89,11 @@ internal sealed partial class StudioService : IHostService
                 }
             }
             {
-                // The local file wins when it exists. Otherwise the platform store is read.
+                // The local file wins when it exists. Otherwise the platform store is read, if any.
                 // SafeReadFileText turns a read failure into null.
                 var cloudsStore = File.Exists(_cloudDrivesFile)
                     ? SafeReadFileText(_cloudDrivesFile)
-                    : _platform.ReadJsonState("solvidor-drives.json");
+                    : _platform?.ReadJsonState("solvidor-drives.json");
                 _cloudDrives = RoutinesCloudsParityLogic.ParseCloudDrivesStore(
                     cloudsStore,
                     _context.Identity.DriveFolderName,
