@@ -98,6 +98,28 @@ namespace System
                 ct.Register(() => exited.TrySetCanceled(ct));
                 return exited.Task;
             }
+
+            /// <summary>Kills the process and, with entireProcessTree, the processes it started:
+            /// taskkill /t on Windows, the children named in /proc elsewhere.</summary>
+            public void Kill(bool entireProcessTree)
+            {
+                if (entireProcessTree && Path.DirectorySeparatorChar == '\\')
+                    Process.Start(new ProcessStartInfo("taskkill", "/t /f /pid " + process.Id) { UseShellExecute = false, CreateNoWindow = true })?.WaitForExit();
+                else if (entireProcessTree)
+                    foreach (var dir in Directory.GetDirectories("/proc"))
+                        try
+                        {
+                            var stat = File.ReadAllText(Path.Combine(dir, "stat"));
+                            var fields = stat.Substring(stat.LastIndexOf(')') + 1).Split([' '], StringSplitOptions.RemoveEmptyEntries);
+                            if (fields.Length > 1 && fields[1] == process.Id.ToString() && int.TryParse(Path.GetFileName(dir), out var child))
+                                Process.GetProcessById(child).Kill(true);
+                        }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException or InvalidOperationException)
+                        {
+                            // not a process, or one that has ended meanwhile
+                        }
+                if (!process.HasExited) process.Kill();
+            }
         }
 
         extension(nint)

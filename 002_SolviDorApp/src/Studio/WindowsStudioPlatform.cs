@@ -798,11 +798,6 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
             StandardOutputEncoding = System.Text.Encoding.UTF8,
             StandardErrorEncoding = System.Text.Encoding.UTF8,
         };
-        if (needsShell)
-        {
-            psi.ArgumentList.Add("/c");
-            psi.ArgumentList.Add(cliPath);
-        }
 
         // An explicit MCP config path is used only if that file exists, with no fallback. Without
         // one, the working directory's .mcp.json is tried first, then the one in the agent
@@ -836,17 +831,20 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
             McpConfigPath = mcpConfigResolved,
             WorkingDirectory = workingDir,
         });
-        foreach (var arg in args) psi.ArgumentList.Add(arg);
         if (spawn is not null && isCodex && spawn.PreprovisionNetworkProxy)
         {
-            psi.ArgumentList.Insert(needsShell ? 3 : 1, "-c");
-            psi.ArgumentList.Insert(needsShell ? 4 : 2, "sandbox_workspace_write.network_access=true");
+            args.Insert(1, "-c");
+            args.Insert(2, "sandbox_workspace_write.network_access=true");
         }
         else if (spawn?.AllowedNetworkDomains is { Count: > 0 } domains && !isCodex)
         {
-            psi.ArgumentList.Add("--allowedTools");
-            foreach (var d in domains) psi.ArgumentList.Add("WebFetch(domain:" + d + ")");
+            args.Add("--allowedTools");
+            foreach (var d in domains) args.Add("WebFetch(domain:" + d + ")");
         }
+        // cmd.exe parses its command line and the shim parses %* again, so each argument is
+        // quoted and its shell metacharacters are escaped for both passes.
+        if (needsShell) psi.Arguments = BuildShellArguments(cliPath, args);
+        else foreach (var arg in args) psi.ArgumentList.Add(arg);
 
         if (isCodex)
         {
@@ -871,9 +869,13 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
         {
             try
             {
-                // Cancellation kills the process with exit code 1. Closing its pipes then ends
-                // both reader loops.
-                if (!proc.HasExited) TerminateProcess(proc.Handle, 1);
+                // Cancellation kills the process with exit code 1, or the whole process tree when
+                // it runs through cmd.exe. Closing its pipes then ends both reader loops.
+                if (!proc.HasExited)
+                {
+                    if (needsShell) proc.Kill(true);
+                    else TerminateProcess(proc.Handle, 1);
+                }
             }
             catch { }
         });
@@ -899,6 +901,43 @@ internal sealed class WindowsStudioPlatform : IStudioPlatform
 
     [DllImport("kernel32.dll", SetLastError = true)]
     private static extern bool TerminateProcess(IntPtr hProcess, uint uExitCode);
+
+    private static string BuildShellArguments(string cliPath, IEnumerable<string> cliArgs)
+    {
+        // The shim's path is quoted, as a path may hold spaces; the arguments' quotes are escaped,
+        // so cmd.exe reads them outside quotes.
+        var sb = new System.Text.StringBuilder("/s /c \"\"");
+        sb.Append(cliPath).Append('"');
+        foreach (var a in cliArgs)
+            sb.Append(' ').Append(CaretEscape(CaretEscape(QuoteArgument(a))));
+        return sb.Append('"').ToString();
+    }
+
+    private static string QuoteArgument(string arg)
+    {
+        var sb = new System.Text.StringBuilder("\"");
+        var slashes = 0;
+        foreach (var c in arg)
+        {
+            if (c == '\\') { slashes++; continue; }
+            sb.Append('\\', c == '"' ? slashes * 2 + 1 : slashes);
+            slashes = 0;
+            sb.Append(c);
+        }
+        sb.Append('\\', slashes * 2);
+        return sb.Append('"').ToString();
+    }
+
+    private static string CaretEscape(string s)
+    {
+        var sb = new System.Text.StringBuilder();
+        foreach (var c in s)
+        {
+            if ("()[]%!^\"`<>&|;, *?".IndexOf(c) >= 0) sb.Append('^');
+            sb.Append(c);
+        }
+        return sb.ToString();
+    }
 
     /// <summary>
     /// Keeps a stable per-install id in the studio folder. A stored value shorter than 8 characters
