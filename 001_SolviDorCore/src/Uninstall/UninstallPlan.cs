@@ -46,7 +46,7 @@ public sealed class UninstallPlan
 
         // If the app will not close, nothing is removed at all, so no half-removed install is left
         // behind.
-        if (_system.AskRunningAppToQuit(TimeSpan.FromSeconds((long)request.QuitSeconds)) == QuitResult.StillRunning)
+        if (_system.AskRunningAppToQuit(TimeSpan.FromSeconds(request.QuitSeconds)) == QuitResult.StillRunning)
         {
             _log.Warn("uninstall: the running app could not be closed; nothing was removed");
             Refuse(result, request.RunningAppName);

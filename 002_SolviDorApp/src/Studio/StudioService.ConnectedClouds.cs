@@ -26,7 +26,7 @@ internal sealed partial class StudioService : IHostService
     private static HashSet<string> GetInstalledApplicationNames()
     {
         HashSet<string> set = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (string item in new string[]
+        foreach (string programsFolder in new string[]
         {
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFilesX86),
@@ -35,13 +35,13 @@ internal sealed partial class StudioService : IHostService
         {
             // Some special folders resolve to an empty string, for example on a 32-bit system with
             // no x86 Program Files, so empty paths are skipped.
-            if (!string.IsNullOrEmpty(item) && Directory.Exists(item))
+            if (!string.IsNullOrEmpty(programsFolder) && Directory.Exists(programsFolder))
             {
                 try
                 {
-                    foreach (DirectoryInfo item2 in new DirectoryInfo(item).EnumerateDirectories())
+                    foreach (DirectoryInfo programDir in new DirectoryInfo(programsFolder).EnumerateDirectories())
                     {
-                        set.Add(item2.Name);
+                        set.Add(programDir.Name);
                     }
                 }
                 catch
@@ -50,26 +50,25 @@ internal sealed partial class StudioService : IHostService
             }
         }
 
-        string[] array = new string[2]
+        string[] uninstallPaths = new string[2]
         {
             "Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall",
             "Software\\WOW6432Node\\Microsoft\\Windows\\CurrentVersion\\Uninstall"
         };
-        RegistryKey[] array2 = new RegistryKey[2]
+        RegistryKey[] hives = new RegistryKey[2]
         {
             Registry.LocalMachine,
             Registry.CurrentUser
         };
         // Both hives are read through both the native and WOW6432Node paths, so 32-bit and 64-bit
         // installs are found either machine-wide or per user. Duplicate names merge in the set.
-        foreach (RegistryKey registryKey in array2)
+        foreach (RegistryKey hive in hives)
         {
-            string[] array3 = array;
-            foreach (string name in array3)
+            foreach (string name in uninstallPaths)
             {
                 try
                 {
-                    using RegistryKey rk = registryKey.OpenSubKey(name);
+                    using RegistryKey rk = hive.OpenSubKey(name);
                     // A missing Uninstall key is normal, for example WOW6432Node under the current
                     // user, and only skips that path.
                     if (rk == null)
@@ -78,12 +77,12 @@ internal sealed partial class StudioService : IHostService
                     }
 
                     string[] subKeyNames = rk.GetSubKeyNames();
-                    foreach (string name2 in subKeyNames)
+                    foreach (string subKeyName in subKeyNames)
                     {
-                        using RegistryKey registryKey2 = rk.OpenSubKey(name2);
+                        using RegistryKey entry = rk.OpenSubKey(subKeyName);
                         // Only string DisplayName values that are not blank are kept; entries
                         // without one are usually updates or components.
-                        if (registryKey2?.GetValue("DisplayName") is string s && !string.IsNullOrWhiteSpace(s))
+                        if (entry?.GetValue("DisplayName") is string s && !string.IsNullOrWhiteSpace(s))
                         {
                             set.Add(s);
                         }
@@ -139,12 +138,12 @@ internal sealed partial class StudioService : IHostService
         ApiResult<string> apiResult = await _context.Engine.StudioApi.SendStudioJsonAsync("GET", "v1/clouds/connections", null, _stop.Token).ConfigureAwait(continueOnCapturedContext: false);
         lock (this._parityLock)
         {
-            if (((ApiResult)provRes).IsOk && !string.IsNullOrWhiteSpace(provRes.Value))
+            if (provRes.IsOk && !string.IsNullOrWhiteSpace(provRes.Value))
             {
                 this._cloudProvidersJson = provRes.Value;
             }
 
-            if (((ApiResult)apiResult).IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
+            if (apiResult.IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
             {
                 this._cloudConnectionsJson = apiResult.Value;
             }
@@ -183,7 +182,7 @@ internal sealed partial class StudioService : IHostService
         // The provider is escaped as a single path segment, so a value holding a slash or a query
         // character cannot change which endpoint is called.
         ApiResult<string> apiResult = await _context!.Engine.StudioApi.SendStudioJsonAsync("POST", "v1/clouds/" + Uri.EscapeDataString(cleanProv) + "/oauth/start", jsonStart, _stop.Token).ConfigureAwait(continueOnCapturedContext: false);
-        if (!((ApiResult)apiResult).IsOk || string.IsNullOrWhiteSpace(apiResult.Value))
+        if (!apiResult.IsOk || string.IsNullOrWhiteSpace(apiResult.Value))
         {
             lock (this._parityLock)
             {
@@ -239,7 +238,7 @@ internal sealed partial class StudioService : IHostService
         {
             await Task.Delay(2500, _stop.Token).ConfigureAwait(continueOnCapturedContext: false);
             ApiResult<string> connRes = await _context.Engine.StudioApi.SendStudioJsonAsync("GET", "v1/clouds/connections", null, _stop.Token).ConfigureAwait(continueOnCapturedContext: false);
-            if (!((ApiResult)connRes).IsOk || string.IsNullOrWhiteSpace(connRes.Value))
+            if (!connRes.IsOk || string.IsNullOrWhiteSpace(connRes.Value))
             {
                 continue;
             }
@@ -295,19 +294,19 @@ internal sealed partial class StudioService : IHostService
         try
         {
             using JsonDocument jsonDocument = JsonDocument.Parse(json);
-            JsonElement element;
-            if (jsonDocument.RootElement.TryGetProperty("connections", out element) && element.ValueKind == JsonValueKind.Array)
+            JsonElement connections;
+            if (jsonDocument.RootElement.TryGetProperty("connections", out connections) && connections.ValueKind == JsonValueKind.Array)
             {
-                int num = 0;
-                foreach (JsonElement item in element.EnumerateArray())
+                int count = 0;
+                foreach (JsonElement connection in connections.EnumerateArray())
                 {
-                    if (string.Equals(GetStr(item, "provider"), provider, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(GetStr(connection, "provider"), provider, StringComparison.OrdinalIgnoreCase))
                     {
-                        num++;
+                        count++;
                     }
                 }
 
-                return num;
+                return count;
             }
         }
         catch
@@ -399,7 +398,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (((ApiResult)itemsRes).IsOk && !string.IsNullOrWhiteSpace(itemsRes.Value))
+            if (itemsRes.IsOk && !string.IsNullOrWhiteSpace(itemsRes.Value))
             {
                 this._cloudItemsJson = itemsRes.Value;
                 this.CacheCloudWebUrls(itemsRes.Value);
@@ -447,7 +446,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (((ApiResult)apiResult).IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
+            if (apiResult.IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
             {
                 this._cloudItemsJson = apiResult.Value;
                 this.CacheCloudWebUrls(apiResult.Value);
@@ -493,7 +492,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (((ApiResult)apiResult).IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
+            if (apiResult.IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
             {
                 this._cloudScanJson = apiResult.Value;
             }
@@ -531,7 +530,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (((ApiResult)apiResult).IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
+            if (apiResult.IsOk && !string.IsNullOrWhiteSpace(apiResult.Value))
             {
                 this._cloudOpenDocJson = apiResult.Value;
             }
@@ -589,7 +588,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (!((ApiResult)saveRes).IsOk)
+            if (!saveRes.IsOk)
             {
                 this._cloudError = "Could not save cloud document.";
             }
@@ -602,7 +601,7 @@ internal sealed partial class StudioService : IHostService
         }
 
         await this.ListCloudFolderAsync(connId, this._cloudCurrentFolderId, null, -1).ConfigureAwait(continueOnCapturedContext: false);
-        if (!((ApiResult)saveRes).IsOk)
+        if (!saveRes.IsOk)
         {
             lock (this._parityLock)
             {
@@ -725,7 +724,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (((ApiResult)apiResult).IsOk)
+            if (apiResult.IsOk)
             {
                 this._parityNotice = "Imported item into SolviDor.";
             }
@@ -767,7 +766,7 @@ internal sealed partial class StudioService : IHostService
         ApiResult<string> apiResult = await _context!.Engine.StudioApi.SendStudioJsonAsync("POST", "v1/clouds/connections/" + Uri.EscapeDataString(connId) + "/export", json, _stop.Token).ConfigureAwait(continueOnCapturedContext: false);
         lock (this._parityLock)
         {
-            if (((ApiResult)apiResult).IsOk)
+            if (apiResult.IsOk)
             {
                 this._parityNotice = "Exported vault file to " + (this._cloudActiveTitle ?? "cloud") + ".";
             }
@@ -778,7 +777,7 @@ internal sealed partial class StudioService : IHostService
         }
 
         await this.ListCloudFolderAsync(connId, this._cloudCurrentFolderId, null, -1).ConfigureAwait(continueOnCapturedContext: false);
-        if (!((ApiResult)apiResult).IsOk)
+        if (!apiResult.IsOk)
         {
             lock (this._parityLock)
             {
