@@ -588,11 +588,7 @@ internal sealed partial class StudioService : IHostService
         lock (this._parityLock)
         {
             this._cloudBusy = false;
-            if (!saveRes.IsOk)
-            {
-                this._cloudError = "Could not save cloud document.";
-            }
-            else
+            if (saveRes.IsOk)
             {
                 // The open document is closed only after a successful save, so on failure the
                 // editor keeps its content.
@@ -600,6 +596,7 @@ internal sealed partial class StudioService : IHostService
             }
         }
 
+        // The refresh clears the error, so a failure is reported after it.
         await this.ListCloudFolderAsync(connId, this._cloudCurrentFolderId, null, -1).ConfigureAwait(continueOnCapturedContext: false);
         if (!saveRes.IsOk)
         {
@@ -770,12 +767,9 @@ internal sealed partial class StudioService : IHostService
             {
                 this._parityNotice = "Exported vault file to " + (this._cloudActiveTitle ?? "cloud") + ".";
             }
-            else
-            {
-                this._cloudError = "Export to cloud failed.";
-            }
         }
 
+        // The refresh clears the error, so a failure is reported after it.
         await this.ListCloudFolderAsync(connId, this._cloudCurrentFolderId, null, -1).ConfigureAwait(continueOnCapturedContext: false);
         if (!apiResult.IsOk)
         {
