@@ -46,7 +46,6 @@ namespace SolviDor.Core.Studio
             var list = new List<DuplicateRemovalChoice>();
             if (groups == null)
                 return list;
-            var defaults = DefaultKeeps(groups);
             foreach (var g in groups)
             {
                 // Groups with fewer than two files have nothing to remove.
@@ -60,11 +59,10 @@ namespace SolviDor.Core.Studio
                 {
                     keep = picked;
                 }
-                else if (defaults.TryGetValue(g.Key ?? "", out var def)
-                    && g.Files.Any(f => string.Equals(f.Path, def, System.StringComparison.Ordinal)))
-                    keep = def;
                 else
-                    keep = (g.Files.FirstOrDefault(f => f.SuggestedKeep) ?? g.Files[0]).Path;
+                    // The group's own default, so groups that share a key never keep each
+                    // other's file.
+                    keep = DefaultKeeps([g])[g.Key ?? ""];
                 if (string.IsNullOrEmpty(keep))
                     continue;
                 // Every other copy of the kept path is dropped, so a group whose files all share
