@@ -69,23 +69,16 @@ internal sealed class MultiAccountManager
     {
         lock (_lock)
         {
-            var list = new List<SecondarySolviDorAccount>();
-            if (File.Exists(_linkedFile))
+            try
             {
-                try
-                {
-                    var text = File.ReadAllText(_linkedFile);
-                    // A missing, unreadable or malformed file yields an empty list here. Saves
-                    // reread the file and overwrite only a malformed one.
-                    list = JsonSerializer.Deserialize<List<SecondarySolviDorAccount>>(text) ?? new List<SecondarySolviDorAccount>();
-                }
-                catch
-                {
-                    // ignore
-                }
+                return LoadAccountsForUpdateUnlocked();
             }
-            StudioParityLogic.AssignDisambiguatedFolderNames(list);
-            return list;
+            catch
+            {
+                // A missing, unreadable or malformed file yields an empty list here. Saves
+                // reread the file and overwrite only a malformed one.
+                return new List<SecondarySolviDorAccount>();
+            }
         }
     }
 
