@@ -32,11 +32,6 @@ typedef struct { uint32_t ParamSize, Padding, Flags; int64_t RequiredFileOffset,
     OptionalLength, LastDehydrationTime; uint32_t LastDehydrationReason; } CF_CALLBACK_PARAMETERS_FETCH_DATA;
 typedef struct { int64_t StartingOffset, Length; } CF_FILE_RANGE;
 typedef void (*CF_CALLBACK)(const CF_CALLBACK_INFO *, const CF_CALLBACK_PARAMETERS_FETCH_DATA *);
-/* WIN32_FIND_DATAW as the SDK lays it out: FILETIMEs are pairs of DWORDs, so 4-aligned. */
-#pragma pack(push, 4)
-typedef struct { uint32_t dwFileAttributes; int64_t ftCreationTime, ftLastAccessTime, ftLastWriteTime;
-    uint32_t nFileSizeHigh, nFileSizeLow, dwReserved0, dwReserved1; WCHAR cFileName[260], cAlternateFileName[14]; } WIN32_FIND_DATAW;
-#pragma pack(pop)
 
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_NOT_A_CLOUD_FILE 376

@@ -9,12 +9,6 @@
 #include <signal.h>
 #include <sys/uio.h>
 
-/* WIN32_FIND_DATAW as the SDK lays it out: FILETIMEs are pairs of DWORDs, so 4-aligned. */
-#pragma pack(push, 4)
-typedef struct { uint32_t dwFileAttributes; int64_t ftCreationTime, ftLastAccessTime, ftLastWriteTime;
-    uint32_t nFileSizeHigh, nFileSizeLow, dwReserved0, dwReserved1; WCHAR cFileName[260], cAlternateFileName[14]; } WIN32_FIND_DATAW;
-#pragma pack(pop)
-
 #define FIND_MAGIC 0x46494E44u
 #define IO_REPARSE_TAG_MOUNT_POINT 0xA0000003u
 #define IO_REPARSE_TAG_SYMLINK 0xA000000Cu

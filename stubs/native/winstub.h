@@ -117,6 +117,12 @@ static inline void ws_screen(int *w, int *h)
 }
 typedef struct { int32_t left, top, right, bottom; } RECT;
 typedef struct { int32_t x, y; } POINT;
+/* WIN32_FIND_DATAW, filled by kernel32's FindFirstFileW and read by cldapi, as the SDK lays it
+ * out: FILETIMEs are pairs of DWORDs, so 4-aligned. */
+#pragma pack(push, 4)
+typedef struct { uint32_t dwFileAttributes; int64_t ftCreationTime, ftLastAccessTime, ftLastWriteTime;
+    uint32_t nFileSizeHigh, nFileSizeLow, dwReserved0, dwReserved1; WCHAR cFileName[260], cAlternateFileName[14]; } WIN32_FIND_DATAW;
+#pragma pack(pop)
 
 /* ---- placeholder state (cldapi writes it, kernel32's FindFirstFileW reads it) ---- */
 #define PS_PLACEHOLDER 1u   /* the file is a placeholder */
