@@ -22,6 +22,8 @@ public class HeadlessTests
         var drive = Path.Combine(run.Identity.SyncRootFolder, "Primary Drive");
         string Local(string path) => Path.Combine(drive, path);
         string Vault(string path) => Path.Combine(server.Folder, path);
+        Directory.CreateDirectory(drive);
+        File.WriteAllText(Local("early.txt"), "made here before the start");
         var headless = Task.Run(() => run.Run(null, "--headless", "--test-prefix", run.Prefix, "--api-base", server.BaseUrl,
             "--state-out", state, "--control-file", control, "--stop-file", stop, "--duration", "120"));
         using var other = new VaultApiClient(server.BaseUrl, new FixedToken(server.NewToken()));
@@ -37,6 +39,9 @@ public class HeadlessTests
         }
         try
         {
+            // A file the drive gains after the listing is not overwritten by a local file the scan judged new.
+            Assert.True(SpinWait.SpinUntil(() => File.Exists(Local("a.txt")), 20_000), "listed");
+            server.Write("early.txt", "made on the server after the listing");
             Assert.True(Eventually(() => new FileInfo(Local("docs/b.txt")) is { Exists: true, Length: 6 }), "placed");
             // A program's first read of a placeholder waits for its bytes.
             Assert.Equal("alpha", Cat(Local("a.txt")));
@@ -49,6 +54,7 @@ public class HeadlessTests
             Assert.True(Eventually(() => File.Exists(Vault("local.txt")) && File.Exists(Vault("new/bin.dat"))
                 && File.ReadAllBytes(Vault("new/bin.dat")).SequenceEqual(binary)), "uploaded");
             Assert.Equal("written here", File.ReadAllText(Vault("local.txt")));
+            Assert.Equal("made on the server after the listing", File.ReadAllText(Vault("early.txt")));
 
             // A rename is a move in the vault, not a delete and a new upload.
             var uploaded = File.GetLastWriteTimeUtc(Vault("local.txt"));

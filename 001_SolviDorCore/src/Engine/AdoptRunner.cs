@@ -203,7 +203,7 @@ internal sealed class AdoptRunner
         // file and the copy is uploaded under the new name, create-only.
         _ctx.TryClaim(vaultPath!);
         _writer.Apply(new[] { cloud }, null);
-        _queue.EnqueueUpload(target, vaultPath!, forceConvert: true);
+        _queue.EnqueueUpload(target, vaultPath!, forceConvert: true, createOnly: true);
 
         _ctx.RemoveAdoptCandidate(vault);
         _ctx.RaiseOnce("adopt-conflict", "Some files in your SolviDor folder differed from your drive. Your copies were kept as separate files.");

@@ -135,9 +135,10 @@ internal static class LocalScan
                 }
             }
 
-            // Anything not an in-sync or online placeholder (for example a changed hydrated file)
-            // is queued as an update.
-            queue.EnqueueUpload(entry.FullPath, mapped.Path!, forceConvert: false);
+            // A plain file goes up create-only, so a cloud file that appeared after the listing is
+            // left for adoption. Anything else not an in-sync or online placeholder (for example a
+            // changed hydrated file) is queued as an update.
+            queue.EnqueueUpload(entry.FullPath, mapped.Path!, forceConvert: false, createOnly: state == PlaceholderState.NotPlaceholder);
             queued++;
         }
 

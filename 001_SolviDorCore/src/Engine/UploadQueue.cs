@@ -65,7 +65,7 @@ internal sealed class UploadQueue
     }
 
     // Several saves of one document coalesce into the one entry; the worker reads the file again when it gets there.
-    public void EnqueueUpload(string localPath, string vaultPath, bool forceConvert)
+    public void EnqueueUpload(string localPath, string vaultPath, bool forceConvert, bool createOnly = false)
     {
         var item = new WorkItem
         {
@@ -75,6 +75,7 @@ internal sealed class UploadQueue
             VaultPath = vaultPath,
             DueUtc = _ctx.Clock.UtcNow.AddMilliseconds(DebounceMs),
             ForceConvert = forceConvert,
+            CreateOnly = createOnly,
         };
         if (Add(item))
         {
@@ -446,6 +447,17 @@ internal sealed class UploadQueue
                 _ctx.Publish(new NeedsAttention("A file on this PC is smaller than the one in your drive, so it was not uploaded."));
                 return Disposition.Done;
             }
+            // A create-only upload leaves a file that the drive has gained since the item was
+            // queued for adoption, rather than overwriting it.
+            if (item.CreateOnly)
+            {
+                ApiResult<VaultEntry> existing = await _ctx.Api.StatAsync(vault, ct).ConfigureAwait(false);
+                if (existing.IsOk && existing.Value is { IsFolder: false })
+                {
+                    _ctx.NoteAdoptCandidate(vault);
+                    return Disposition.Done;
+                }
+            }
 
             _ctx.Publish(new TransferStarted(name, TransferDirection.Up, length));
             // ownsInner is true, so disposing the paced wrapper also closes the file. The outer
@@ -465,6 +477,8 @@ internal sealed class UploadQueue
         // the check below can tell when a newer save was written.
         _ctx.Known.SetFile(vault, length, null);
         _ctx.RemoveAdoptCandidate(vault);
+        // The drive now holds this upload, so a save that lands meanwhile goes up over it.
+        item.CreateOnly = false;
         _ctx.Publish(new TransferFinished(name, TransferDirection.Up, length));
 
         // Another save landed while this one was uploading: the queued follow-up picks it up, and the file is left

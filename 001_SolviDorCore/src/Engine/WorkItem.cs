@@ -35,6 +35,9 @@ internal sealed class WorkItem
 
     public bool ForceConvert;
 
+    /// <summary>An upload that must not overwrite a file the drive already holds.</summary>
+    public bool CreateOnly;
+
     /// <summary>
     /// Set when the item changed again while queued.
     /// </summary>
